@@ -85,6 +85,7 @@ public sealed class AttendanceDialog : Form
         _code.ScrollBars = ScrollBars.Vertical;
         _code.Font = new Font("Consolas", 8.5f);
         _code.PlaceholderText = "cole o código inteiro aqui";
+        Controls.AddRange(new Control[] { _id, _code });
 
         _status.Location = new Point(24, 304);
         _status.Size = new Size(512, 44);

@@ -12,7 +12,7 @@ public static class BenchReport
     /// </summary>
     private static readonly System.Globalization.CultureInfo Br = System.Globalization.CultureInfo.GetCultureInfo("pt-BR");
 
-    public static Size SizeOf(ReportFormat f) => f == ReportFormat.SocialVertical ? new Size(1080, 1920) : new Size(1920, 1080);
+    public static Size SizeOf(ReportFormat f) => f == ReportFormat.Vertical ? new Size(1080, 1920) : new Size(1920, 1080);
 
     /// <summary>
     /// Fonts are sized in pixels so that text sizes map directly onto the bitmap's pixel grid,

@@ -30,9 +30,12 @@ public abstract class DashControl : Control
     {
         get
         {
-            return Math.Max(1f, DeviceDpi / 96f);
+            // Mono's WinForms has no DeviceDpi: the call sits in its own method so the miss is caught here.
+            try { return Math.Max(1f, Dpi() / 96f); } catch (MissingMethodException) { return 1f; }
         }
     }
+
+    private int Dpi() => DeviceDpi;
 
     /// <summary>
     /// Scales a layout length from 96-DPI units, e.g. P(14) is 17.5 pixels at 120 DPI.

@@ -57,7 +57,7 @@ public sealed class FpsChart : DashControl
         if (Lines.Count == 0)
         {
             Text(g, "Faça um teste para ver o gráfico.", small, Theme.TextMuted, plot,
-                align: StringAlignment.Center, vAlign: StringAlignment.Center);
+                h: StringAlignment.Center, v: StringAlignment.Center);
             return;
         }
 
@@ -72,13 +72,13 @@ public sealed class FpsChart : DashControl
             float y = plot.Bottom - plot.Height * i / 4f;
             g.DrawLine(gridPen, plot.Left, y, plot.Right, y);
             Text(g, (max * i / 4).ToString("0"), small, Theme.TextMuted,
-                new RectangleF(0, y - P(9), P(42), P(18)), align: StringAlignment.Far);
+                new RectangleF(0, y - P(9), P(42), P(18)), h: StringAlignment.Far);
         }
         // The X axis spans the longest series, so shorter series end early instead of being
         // stretched; the label assumes one sample per second.
         int n = Lines.Max(l => l.Values.Count);
         Text(g, "0 s", small, Theme.TextMuted, new RectangleF(plot.Left, plot.Bottom + P(4), P(60), P(16)));
-        Text(g, (n) + " s", small, Theme.TextMuted, new RectangleF(plot.Right - P(60), plot.Bottom + P(4), P(60), P(16)), align: StringAlignment.Far);
+        Text(g, (n) + " s", small, Theme.TextMuted, new RectangleF(plot.Right - P(60), plot.Bottom + P(4), P(60), P(16)), h: StringAlignment.Far);
 
         // séries
         foreach (var s in Lines)

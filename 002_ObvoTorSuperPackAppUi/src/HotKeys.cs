@@ -16,7 +16,7 @@ public sealed class HotKeyWindow : NativeWindow, IDisposable
     /// <summary>
     /// HWND_MESSAGE: the window is message-only, so it is never shown and only receives WM_HOTKEY.
     /// </summary>
-    static readonly nint HwndMessage = new(-3);
+    static readonly nint HwndMessage = (nint)(-3);
 
     [DllImport("user32.dll")] static extern bool RegisterHotKey(nint hWnd, int id, uint modifiers, uint vk);
     [DllImport("user32.dll")] static extern bool UnregisterHotKey(nint hWnd, int id);

@@ -3,7 +3,6 @@ using System.Drawing;
 namespace ObvoTor.SuperPack.App.Ui;
 
 public enum ReportFormat { Vertical, Horizontal, Full }
-public enum PresentationScene { Cover, Result, Graphs, Latency, LatencyGraph, Responsiveness, Stability, Hardware, Verdict }
 
 /// <summary>Superfície de cartão que informa o raio dos cantos.</summary>
 public interface ICardSurface

@@ -234,9 +234,9 @@ public sealed class KeyOverlay : Control
         // Levels not listed fall back to the muted text colour.
         var color = Level switch
         {
-            ExpiryLevel.Comfortable => Theme.StatusOk,
-            ExpiryLevel.Attention => Theme.StatusWarning,
-            ExpiryLevel.Urgent => Color.FromArgb(240, 110, 110),
+            ExpiryLevel.Ok => Theme.StatusOk,
+            ExpiryLevel.Soon => Theme.StatusWarning,
+            ExpiryLevel.Expired => Color.FromArgb(240, 110, 110),
             _ => Theme.TextMuted
         };
         TextRenderer.DrawText(g, "EXPIRA EM", _small, new Point(c.X + 26, c.Y + 134),

@@ -54,7 +54,7 @@ public sealed class SceneResultCard : DashControl
         using var titleF = F(9, FontStyle.Bold);
         using var lbl = F(8.5f);
         Text(g, Title, titleF, Highlight ? Theme.Accent : Theme.TextMuted,
-            new RectangleF(P(20), P(14), Width / 2f, P(18)), align: StringAlignment.Near);
+            new RectangleF(P(20), P(14), Width / 2f, P(18)), h: StringAlignment.Near);
 
         // With no result, only the title, a dash and the hint are drawn, and the method returns
         // before any metric is read.
@@ -73,7 +73,7 @@ public sealed class SceneResultCard : DashControl
         Color vc = VerdictColor(r.Verdict);
         Text(g, r.WhenLocal.ToString("dd/MM HH:mm", Br) + " · " + r.DurationSeconds + " s",
             lbl, Theme.TextMuted, new RectangleF(Width / 2f, P(14), Width / 2f - P(20), P(18)),
-            align: StringAlignment.Far);
+            h: StringAlignment.Far);
         Text(g, ScoreText, big, Theme.Text, new RectangleF(P(20), P(34), Width * .55f, P(54)));
         Text(g, "pontos", lbl, Theme.TextMuted, new RectangleF(P(22), P(86), P(120), P(16)));
 
@@ -84,7 +84,7 @@ public sealed class SceneResultCard : DashControl
         using (var vp = UiDrawing.RoundedPath(verdictRect, P(12)))
         using (var vb = new SolidBrush(Theme.Mix(Theme.Surface, vc, .18f))) g.FillPath(vb, vp);
         Text(g, r.VerdictText, stxt, vc, verdictRect,
-            align: StringAlignment.Center);
+            h: StringAlignment.Center);
 
         // linha de métricas: fps médio / low / travadas / artefatos
         float fy = P(112), colW = (Width - P(40)) / 4f;

@@ -108,9 +108,9 @@ public sealed class SearchResultsPanel : Control
     /// </summary>
     private static string IconFor(SearchEntry e) => e.Icon.Length > 0 ? e.Icon : e.Kind switch
     {
-        SearchKind.Module => "optimize",
-        SearchKind.Action => "boost",
-        SearchKind.General => "gamepad",
+        SearchKind.Tweak => "optimize",
+        SearchKind.Boost => "boost",
+        SearchKind.Game => "gamepad",
         _ => "home"
     };
 

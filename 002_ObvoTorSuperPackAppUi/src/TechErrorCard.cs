@@ -147,8 +147,8 @@ public sealed class TechErrorCard : Control
         ? Theme.TextMuted
         : Level switch
         {
-            TechVerdict.Alert => Theme.StatusDanger,
-            TechVerdict.Note => Theme.StatusWarning,
+            TechVerdict.Problem => Theme.StatusDanger,
+            TechVerdict.Attention => Theme.StatusWarning,
             _ => Theme.StatusOk,
         };
 

@@ -87,7 +87,7 @@ public sealed class TechLiveBar : DashControl
             }
 
             Text(g, blocks[i].Title, titleFont, Theme.Text,
-                new RectangleF(x + P(14f), P(10f), w - P(28f), P(20f)), end: StringAlignment.Center);
+                new RectangleF(x + P(14f), P(10f), w - P(28f), P(20f)), h: StringAlignment.Center);
 
             (string Label, string Value)[] items = blocks[i].Items;
             // Readings split the block width evenly after 14 px padding each side.
@@ -104,9 +104,9 @@ public sealed class TechLiveBar : DashControl
                     valueColor = hot >= 90 ? Theme.StatusDanger : hot >= 80 ? Theme.StatusWarning : Theme.Text;
 
                 Text(g, value, valueFont, value == "–" ? Theme.TextMuted : valueColor,
-                    new RectangleF(cx, P(36f), cell, P(26f)), end: StringAlignment.Center);
+                    new RectangleF(cx, P(36f), cell, P(26f)), h: StringAlignment.Center);
                 Text(g, items[k].Label, labelFont, Theme.TextMuted,
-                    new RectangleF(cx, P(64f), cell, P(18f)), end: StringAlignment.Center);
+                    new RectangleF(cx, P(64f), cell, P(18f)), h: StringAlignment.Center);
             }
             x += w + gap;
         }

@@ -31,7 +31,7 @@ public sealed class TempCard : DashControl
     /// <summary>
     /// A missing reading overrides Level, so the pill says "Sem sensor" whatever level was set.
     /// </summary>
-    public string StatusText => Temp is null ? "Sem sensor" : Level switch { TempLevel.Warn => "Atenção", TempLevel.Danger => "Perigo", _ => "Normal" };
+    public string StatusText => Temp is null ? "Sem sensor" : Level switch { TempLevel.Warning => "Atenção", TempLevel.Danger => "Perigo", _ => "Normal" };
 
     /// <summary>
     /// warn and danger are stored as given; the bar below maps both from a 30 °C baseline.
@@ -49,7 +49,7 @@ public sealed class TempCard : DashControl
     public static Color LevelColor(TempLevel l) => l switch
     {
         TempLevel.Danger => Color.FromArgb(0xFF, 0x6B, 0x6B),
-        TempLevel.Warn => Theme.StatusWarning,
+        TempLevel.Warning => Theme.StatusWarning,
         _ => Theme.Accent
     };
 

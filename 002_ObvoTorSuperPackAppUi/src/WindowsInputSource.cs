@@ -38,7 +38,7 @@ public sealed class WindowsInputSource : IInputSource
         private const int RidInput = 0x10000003;
         private const int RidevInputSink = 0x00000100;
         // Documented host-message window handle: CreateWindowEx(HWND_MESSAGE).
-        private static readonly nint HwndMessage = new(-3);
+        private static readonly nint HwndMessage = -3;
 
         [StructLayout(LayoutKind.Sequential)]
         private struct RawInputDevice
@@ -88,6 +88,9 @@ public sealed class WindowsInputSource : IInputSource
             var ready = new ManualResetEventSlim();
             var thread = new Thread(() =>
             {
+                // Sem janela de mensagens (Mono não cria filha de HWND_MESSAGE) a captura só fica vazia:
+                // uma exceção aqui, numa thread de fundo, derrubaria o app inteiro.
+                try {
                 var w = new RawMouse(progress);
                 w.CreateHandle(new CreateParams { Parent = HwndMessage });
                 // RIDEV_INPUTSINK receives WM_INPUT while another window has
@@ -106,6 +109,7 @@ public sealed class WindowsInputSource : IInputSource
                 // Reached only after ExitThread ends the loop, so the handle is destroyed on the
                 // thread that created it.
                 w.DestroyHandle();
+                } catch { }
             })
             { IsBackground = true, Name = "SOLRITRA raw mouse" };
             thread.SetApartmentState(ApartmentState.STA);

@@ -32,7 +32,7 @@ public static class GameMonitorLog
                 if (info.Exists && info.Length > MaxBytes)
                 {
                     var lines = File.ReadAllLines(path, Encoding.UTF8);
-                    File.WriteAllLines(path, lines[(lines.Length / 2)..], Encoding.UTF8);
+                    File.WriteAllLines(path, lines.Skip(lines.Length / 2), Encoding.UTF8);
                 }
                 File.AppendAllText(path,
                     $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff}  {message}{Environment.NewLine}",

@@ -8,6 +8,7 @@ public enum FpsFailure
   /// given.
   /// </summary>
   ChainDead,
+  None,
 }
 
 public sealed class FpsCaptureException : Exception

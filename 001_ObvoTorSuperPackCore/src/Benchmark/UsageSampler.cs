@@ -11,7 +11,7 @@ public interface IUsageSampler : IDisposable
     /// <summary>
     /// Default does nothing, so samplers without extra counters need not implement it.
     /// </summary>
-    void SampleExtra(SensorSample sample) { }
+    void SampleExtra(SensorSample sample);
 }
 
 /// <summary>Live utilization (% CPU, % GPU) combining GetSystemTimes (no dependencies) with PDH.</summary>

@@ -30,7 +30,7 @@ public static class ClipLog
                 if (fi.Exists && fi.Length > MaxBytes)
                 {
                     string[] lines = File.ReadAllLines(path, System.Text.Encoding.UTF8);
-                    File.WriteAllLines(path, lines[(lines.Length / 2)..], System.Text.Encoding.UTF8);
+                    File.WriteAllLines(path, lines.Skip(lines.Length / 2), System.Text.Encoding.UTF8);
                 }
                 File.AppendAllText(path, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + "  " + message + Environment.NewLine,
                     System.Text.Encoding.UTF8);

@@ -55,8 +55,8 @@ public sealed class FfmpegInstaller
             // bar; the hash still checks the real file.
             long total = resp.Content.Headers.ContentLength ?? 114_768_076;
 
-            await using (var src = await resp.Content.ReadAsStreamAsync(ct))
-            await using (var dst = File.Create(tmp))
+            using (var src = await resp.Content.ReadAsStreamAsync(ct))
+            using (var dst = File.Create(tmp))
             {
                 var buf = new byte[128 * 1024];
                 long got = 0;
@@ -75,7 +75,7 @@ public sealed class FfmpegInstaller
             string actual;
             // The hash is taken from the file on disk after the write stream is closed, so it
             // covers exactly the bytes that will be extracted.
-            await using (var f = File.OpenRead(tmp))
+            using (var f = File.OpenRead(tmp))
             {
                 byte[] hash = await SHA256.HashDataAsync(f, ct);
                 actual = Convert.ToHexString(hash).ToLowerInvariant();

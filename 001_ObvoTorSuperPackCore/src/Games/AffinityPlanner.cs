@@ -19,10 +19,10 @@ public sealed class CpuTopology
     /// Builds numbering 0..n-1 with one L3 group; e.g. 4 cores with SMT gives
     /// {0,1},{2,3},{4,5},{6,7}.
     /// </summary>
-    public static CpuTopology Simple(int cores, bool smt) => new()
+    public static CpuTopology Simple(int cores, bool hasSmt) => new()
     {
-        Cores = Enumerable.Range(0, cores).Select(i => smt ? new[] { i * 2, i * 2 + 1 } : new[] { i }).ToList(),
-        L3Groups = new() { Enumerable.Range(0, smt ? cores * 2 : cores).ToArray() },
+        Cores = Enumerable.Range(0, cores).Select(i => hasSmt ? new[] { i * 2, i * 2 + 1 } : new[] { i }).ToList(),
+        L3Groups = new() { Enumerable.Range(0, hasSmt ? cores * 2 : cores).ToArray() },
     };
 }
 

@@ -1,7 +1,7 @@
 namespace ObvoTor.SuperPack.Core.Games;
 
 /// <summary>Como a mudanca é aplicada.</summary>
-public enum ConfigMode { Set, Append }
+public enum ConfigMode { Set, Append, Lower }
 
 /// <summary>
 /// Uma mudanca de configuracao de um jogo.

@@ -1,4 +1,3 @@
-using ObvoTor.SuperPack.Core.Registry;
 
 namespace ObvoTor.SuperPack.Core.Games;
 

@@ -13,4 +13,4 @@ public enum TweakGroup { Game, Network }
 /// </summary>
 public enum TweakScope { Global, PerGame }
 /// Per-game tweak state.
-public enum TweakState { Ok, NeedsAdjust }
+public enum TweakState { Ok, NeedsAdjust, Active = Ok }

@@ -1,4 +1,3 @@
-using ObvoTor.SuperPack.Core.Management;
 using System;
 using System.Collections.Generic;
 using System.IO;

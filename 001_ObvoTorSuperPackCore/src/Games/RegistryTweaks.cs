@@ -15,15 +15,15 @@ public interface IRegistryAccess
     /// <summary>
     /// These defaults let a test double implement only Get, Set and Delete.
     /// </summary>
-    IReadOnlyList<string> SubKeys(RegHive hive, string path) => Array.Empty<string>();
-    IReadOnlyList<string> ValueNames(RegHive hive, string path) => Array.Empty<string>();
-    void DeleteKeyTree(RegHive hive, string path) => throw new NotSupportedException();
+    IReadOnlyList<string> SubKeys(RegHive hive, string path);
+    IReadOnlyList<string> ValueNames(RegHive hive, string path);
+    void DeleteKeyTree(RegHive hive, string path);
 
     /// <summary>Vale para a chave e também para ela ainda não existir.</summary>
-    bool CanWrite(RegHive hive, string path) => true;
+    bool CanWrite(RegHive hive, string path);
 
     /// <summary>Há como gravar com privilégio de sistema quando o acesso direto é negado.</summary>
-    bool CanWriteAsSystem => false;
+    bool CanWriteAsSystem { get; }
 }
 
 public sealed class RealRegistry : IRegistryAccess

@@ -22,10 +22,10 @@ public static class LicenseConfig
         "https://members.kiwify.com/MEMBERS_AREA_ID?club=CLUB_ID";
 
     // Fixed until the real API runs. Change here, not in the UI.
-    public const string CheckoutYearlyUrl =
+    public const string BuyYearlyUrl =
         "https://pay.kiwify.com.br/CHECKOUT_YEARLY_ID";
 
-    public const string CheckoutMonthlyUrl =
+    public const string BuyMonthlyUrl =
         "https://pay.kiwify.com.br/CHECKOUT_MONTHLY_ID";
 
     public static bool AllowUnsignedEntitlement { get; set; } = false;

@@ -59,10 +59,10 @@ public static class LicenseDisplay
             return "Faltam " + hours + (hours == 1 ? " hora" : " horas");
         }
 
-        // Days round up: 7 days and 1 hour left shows 8 days and level Good; exactly 7 days is
+        // Days round up: 7 days and 1 hour left shows 8 days and level Ok; exactly 7 days is
         // Soon.
         var days = (int)Math.Ceiling(left.TotalDays);
-        level = days <= SoonDays ? ExpiryLevel.Soon : ExpiryLevel.Good;
+        level = days <= SoonDays ? ExpiryLevel.Soon : ExpiryLevel.Ok;
         return "Faltam " + days + (days == 1 ? " dia" : " dias");
     }
 

@@ -17,9 +17,9 @@ public sealed class LicenseResult
     public string? LatestVersion { get; init; }
 
     /// <summary>
-    /// NoNetwork still allows use, so a lost connection never locks out a licensed user.
+    /// GraceOffline still allows use, so a lost connection never locks out a licensed user.
     /// </summary>
-    public bool AllowsUse => State is LicenseState.Licensed or LicenseState.NoNetwork;
+    public bool AllowsUse => State is LicenseState.Valid or LicenseState.GraceOffline;
 
     public Entitlement? Entitlement { get; init; }
 

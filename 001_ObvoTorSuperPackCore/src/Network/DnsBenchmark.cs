@@ -75,7 +75,7 @@ public static class DnsBenchmark
 
             using var udp = new UdpClient(server.AddressFamily);
             // Connect makes the socket accept datagrams only from this server and port.
-            udp.Connect(server, port);
+            udp.Connect(PingProbe.Local?.Address ?? server, PingProbe.Local?.Port ?? port);
 
             // A fresh random ID per query keeps a late reply to an earlier query from being timed
             // as this one.

@@ -4,7 +4,7 @@ namespace ObvoTor.SuperPack.Core.Network;
 public delegate (int exitCode, string output) CommandRunner(string file, string arguments);
 
 /// <summary>Where a level stands. Unknown while nothing has been measured.</summary>
-public enum NetworkQualityLevel { Unknown, Excellent, Good, Unstable, Poor }
+public enum NetworkQualityLevel { Unknown, Excellent, Good, Regular, Bad }
 
 /// <summary>
 /// Which part of a check a progress report came from.

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text.Json;
@@ -349,7 +350,7 @@ public sealed class SpeedTest
 					// On an error status the worker waits 300 ms before retrying so it does not
 					// loop tightly against the server.
 					if (!resp.IsSuccessStatusCode) { await Task.Delay(300, tok).ConfigureAwait(false); continue; }
-					await using Stream s = await resp.Content.ReadAsStreamAsync(tok).ConfigureAwait(false);
+					using Stream s = await resp.Content.ReadAsStreamAsync(tok).ConfigureAwait(false);
 					int n;
 					// Bytes are counted as they arrive, so the monitor sees progress in the middle
 					// of a request.
@@ -405,8 +406,10 @@ public sealed class SpeedTest
 		protected override async Task SerializeToStreamAsync(Stream stream, TransportContext? context)
 			=> await WriteAllAsync(stream, CancellationToken.None).ConfigureAwait(false);
 
+#if NET5_0_OR_GREATER
 		protected override async Task SerializeToStreamAsync(Stream stream, TransportContext? context, CancellationToken cancellationToken)
 			=> await WriteAllAsync(stream, cancellationToken).ConfigureAwait(false);
+#endif
 
 		private async Task WriteAllAsync(Stream stream, CancellationToken ct)
 		{

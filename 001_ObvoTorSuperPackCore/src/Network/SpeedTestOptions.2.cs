@@ -9,7 +9,7 @@ namespace ObvoTor.SuperPack.Core.Network;
 public sealed class SpeedTestOptions
 {
 	/// <summary>Base do servidor. Mesma máquina que serve HTML e /__down, /__up, /meta.</summary>
-	public string BaseUrl { get; set; } = "https://speedtest.example";
+	public string BaseUrl { get; set; } = PingProbe.Local is { } local ? "http://" + local : "https://speedtest.example";
 
 	/// <summary>
 	/// Conexões paralelas por fase. Uma conexão só não enche um link rápido — o objetivo

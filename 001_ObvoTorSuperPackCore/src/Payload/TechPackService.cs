@@ -67,8 +67,8 @@ public sealed class TechPackService
                             $"{(int)resp.StatusCode}). Tente de novo mais tarde.");
             long? declared = resp.Content.Headers.ContentLength;
             bool cut = false;
-            await using (var input = await resp.Content.ReadAsStreamAsync(ct).ConfigureAwait(false))
-            await using (var output = new FileStream(partial, FileMode.Create, FileAccess.Write, FileShare.None, 64 * 1024, useAsync: true))
+            using (var input = await resp.Content.ReadAsStreamAsync(ct).ConfigureAwait(false))
+            using (var output = new FileStream(partial, FileMode.Create, FileAccess.Write, FileShare.None, 64 * 1024, useAsync: true))
             {
                 var buffer = new byte[64 * 1024];
                 long total = 0, lastReport = 0;
@@ -120,7 +120,7 @@ public sealed class TechPackService
             File.Move(partial, target);
             try
             {
-                await new PayloadInstaller(_work, ManifestName).InstallAsync(target, cancellationToken: ct).ConfigureAwait(false);
+                await new PayloadInstaller(_work, ManifestName).InstallAsync(target, ct: ct).ConfigureAwait(false);
             }
             finally
             {
@@ -178,7 +178,7 @@ public sealed class TechPackService
     /// <summary>SHA-256 do arquivo (streaming — não carrega o pacote de ~300 MB em memória).</summary>
     private static async Task<string> HashAsync(string file, CancellationToken ct)
     {
-        await using var f = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read, 64 * 1024, useAsync: true);
+        using var f = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read, 64 * 1024, useAsync: true);
         return Convert.ToHexString(await System.Security.Cryptography.SHA256.HashDataAsync(f, ct).ConfigureAwait(false));
     }
 

@@ -71,7 +71,7 @@ public sealed class RestorePointService
         System.TimeSpan? pollDelay = null,
         int pollAttempts = 15)
     {
-        _backend = backend ?? new WmiRestoreBackend();
+        _backend = backend ?? (Type.GetType("Mono.Runtime") == null ? new WmiRestoreBackend() : (IRestoreBackend)new FileRestoreBackend());   // no WMI under Mono: stand-in (stubs/SystemRestore)
         _reg = reg ?? new Games.RealRegistry();
         _pollDelay = pollDelay ?? System.TimeSpan.FromSeconds(2);
         // At least one listing is always made after creation, even when zero or a negative count

@@ -153,16 +153,25 @@ public sealed class FreeScriptsService
         catch { /* idem */ }
     }
 
+    /// <summary>
+    /// Quem responde pelo site dos scripts (SOLRITRA_SCRIPTS_SITE, ex.: http://127.0.0.1:8787 para o
+    /// stand-in); vazio = o próprio site. Só muda de onde se baixa: os links e o SHA-256 são conferidos igual.
+    /// </summary>
+    public static string SiteOrigin = Environment.GetEnvironmentVariable("SOLRITRA_SCRIPTS_SITE") ?? "";
+
+    private static string Fetchable(string url) => SiteOrigin.Length > 0
+        ? url.Replace("https://" + FreeScriptList.SiteHost, SiteOrigin.TrimEnd('/')) : url;
+
     private static async Task<string> FetchTextHttp(string url)
     {
         using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(8) };
-        return await http.GetStringAsync(url).ConfigureAwait(false);
+        return await http.GetStringAsync(Fetchable(url)).ConfigureAwait(false);
     }
 
     private static async Task<byte[]> FetchBytesHttp(string url)
     {
         using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(60) };
-        return await http.GetByteArrayAsync(url).ConfigureAwait(false);
+        return await http.GetByteArrayAsync(Fetchable(url)).ConfigureAwait(false);
     }
 
     // Busca a lista ao vivo, refaz o cache e avisa a UI so se mudou. Falha de

@@ -181,8 +181,8 @@ public sealed class RemoteSupportService
 
             // Without Content-Length the expected size is the progress denominator.
             var total = res.Content.Headers.ContentLength ?? _bytes;
-            await using (var src = await res.Content.ReadAsStreamAsync(ct).ConfigureAwait(false))
-            await using (var dst = new System.IO.FileStream(part, System.IO.FileMode.Create,
+            using (var src = await res.Content.ReadAsStreamAsync(ct).ConfigureAwait(false))
+            using (var dst = new System.IO.FileStream(part, System.IO.FileMode.Create,
                 System.IO.FileAccess.Write, System.IO.FileShare.None, 65536, true))
             {
                 var buf = new byte[65536];
@@ -220,7 +220,7 @@ public sealed class RemoteSupportService
             }
 
             string hex;
-            await using (var fs = new System.IO.FileStream(part, System.IO.FileMode.Open,
+            using (var fs = new System.IO.FileStream(part, System.IO.FileMode.Open,
                 System.IO.FileAccess.Read, System.IO.FileShare.Read, 65536, true))
                 hex = Convert.ToHexString(await SHA256.HashDataAsync(fs, ct).ConfigureAwait(false));
 

@@ -48,6 +48,7 @@ namespace ObvoTor.SuperPack.Core.Technician
             id => id == "cod" ? new GameConfigService() : null;
     }
 
+#if false // repetido em TechGamePresets.cs, que é o copiado no build
     /// <summary>
     /// O que a Central faria (ou fez) num jogo, sempre em texto pronto para o usuário
     /// e em contagem de ajustes.
@@ -92,4 +93,5 @@ namespace ObvoTor.SuperPack.Core.Technician
         /// </summary>
         public bool Ok => Errors.Count == 0;
     }
+#endif
 }

@@ -165,7 +165,7 @@ public sealed class TechStressRunner
                 }
                 // Checks order decides the reason: allocation failure, then error, then
                 // temperature, then time.
-                if (sample.Temp is >= o.TempLimit)
+                if (sample.Temp >= o.TempLimit)
                 {
                     stopReason = TechStopReason.Temperature;
                     break;

@@ -14,17 +14,20 @@ public enum TweakCategory
     Visual = 3,
     System = 4,
     Comfort = 5,
+    Network = 6,
+    // Os nomes que os cartões usam.
+    Gaming = Games, Interface = Visual,
 }
 
 /// <summary>
 /// What restart a change needs.
 /// </summary>
-public enum RebootNeed { None, Explorer, Pc }
+public enum RebootNeed { None, Explorer, Pc, Required = Pc }
 
 /// <summary>
 /// How risky a change is.
 /// </summary>
-public enum TweakRisk { Safe, Caution, Danger }
+public enum TweakRisk { Safe, Caution, Danger, Seguro = Safe, Cuidado = Caution, AltoRisco = Danger }
 
 /// <summary>
 /// The user's intent. Flags so one finding can serve several aims; new aims
@@ -57,4 +60,6 @@ public enum ServiceLevel
     Warning = 1,
     Careful = 2,
     Essential = 3,
+    // Os nomes que a tela de serviços usa.
+    Seguro = Safe, Atencao = Warning, Cuidado = Careful,
 }

@@ -2,8 +2,6 @@ using System.Text.RegularExpressions;
 
 namespace ObvoTor.SuperPack.Core.Tweaks;
 
-public enum ServiceLevel { Safe, Warning, Careful, Essential }
-
 public sealed class ServiceEntry
 {
     public ServiceLevel Level { get; init; }

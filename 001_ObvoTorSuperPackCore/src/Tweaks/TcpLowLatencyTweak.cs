@@ -33,7 +33,7 @@ public sealed class TcpLowLatencyTweak : CommandTweak
         var r = c.Ps("$r = (Get-NetOffloadGlobalSetting).ReceiveSegmentCoalescing; " +
                      "$t = Get-NetTCPSetting -SettingName InternetCustom; " +
                      "'rsc=' + $r + ';ecn=' + $t.EcnCapability + ';ts=' + $t.Timestamps + ';auto=' + $t.AutoTuningLevelLocal");
-        var m = Parse.Match(r.Output);
+        var m = Parse.Match(r);
         return m.Success ? (m.Groups[1].Value, m.Groups[2].Value, m.Groups[3].Value, m.Groups[4].Value) : null;
     }
 

@@ -2,8 +2,6 @@ using ObvoTor.SuperPack.Core.Games;
 
 namespace ObvoTor.SuperPack.Core.Uninstall;
 
-public enum LeftoverKind { Folder, File, RegistryKey, RegistryValue, Task, Service }
-
 public sealed class InstalledProgram
 {
     public string Name { get; init; } = "";

@@ -342,7 +342,7 @@ public sealed class LeftoverScanner
 
         // Tarefas agendadas que abrem o programa ou levam o nome dele.
         // As do próprio Windows não casam pelo nome.
-        foreach (var task in _sys.Tasks())
+        foreach ((string path, string action) task in _sys.Tasks())
         {
             var pointsHere = parent.Length > 5 && task.action.Contains(parent, StringComparison.OrdinalIgnoreCase);
             // Nome sem versão: a tarefa pode levar a versão que estava instalada quando foi criada.
@@ -361,7 +361,7 @@ public sealed class LeftoverScanner
         }
 
         // Serviços que rodavam o programa ou levam o nome dele. Os do próprio Windows ficam de fora.
-        foreach (var svc in _sys.Services())
+        foreach ((string name, string display, string image) svc in _sys.Services())
         {
             // System service images are skipped before any match, so a Windows service never
             // appears even if its path contains the folder.

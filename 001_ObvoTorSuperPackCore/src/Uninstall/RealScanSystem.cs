@@ -1,5 +1,4 @@
 using System.IO;
-using System.Management;
 using System.Reflection;
 using System.Security.Principal;
 using System.Text.Json;
@@ -208,7 +207,7 @@ public sealed class RealScanSystem : IScanSystem
     /// <summary>
     /// Only services that have an ImagePath are listed. Service keys without one are skipped.
     /// </summary>
-    public IReadOnlyList<(string Name, string DisplayName, string ImagePath)> Services()
+    public IReadOnlyList<(string Name, string DisplayName, string Path)> Services()
     {
         var list = new List<(string, string, string)>();
         // Driver (tipos 1, 2, 4 e 8) não entra na lista.

@@ -31,7 +31,7 @@ public sealed class RealUninstallRunner : IUninstallRunner
         return (l[..(space + 4)], l[(space + 4)..].Trim());
     }
 
-    public (int? ExitCode, string Error) Run(string commandLine, int timeoutMs)
+    public (int? ExitCode, string LiveTitles) Run(string commandLine, int timeoutMs)
     {
         try
         {

@@ -711,7 +711,7 @@ public sealed class GameModeView : UserControl
         var apps = _appToggles.Where(t => t.Checked).Select(t => (string)t.Tag!).ToList();
         if (_others is not null)
         {
-            foreach (var raw in _others.Text.Split([',', ';'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+            foreach (var raw in _others.Text.Split([',', ';'], StringSplitOptions.RemoveEmptyEntries).Select(x => x.Trim())) // net48: sem TrimEntries
             {
                 // Accepts "Discord.exe" and "discord" alike: the suffix is cut before lowercasing,
                 // so "Game.EXE" becomes "game".

@@ -149,7 +149,7 @@ public sealed class MonitorOverviewView : UserControl
             _bannerTitle.ForeColor = Theme.StatusWarning;
             _bannerSub.Text = "Os sensores não responderam. Abra o app como administrador.";
         }
-        else if (level == TempLevel.Ok)
+        else if (level == TempLevel.Normal)
         {
             _bannerTitle.Text = "Tudo normal";
             _bannerTitle.ForeColor = Theme.StatusOk;

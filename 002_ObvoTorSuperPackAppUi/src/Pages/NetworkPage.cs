@@ -463,7 +463,7 @@ public sealed class NetworkPage : UserControl
             await Task.WhenAll(GameRegions.All.Select(async (r, i) =>
             {
                 double? median = null;
-                var ip = await PingProbe.ResolveAsync(r.Host, ct);
+                var ip = await PingProbe.ResolveAsync(r.Endpoint, ct);
                 if (ip is not null)
                 {
                     var samples = new List<double>();

@@ -1,6 +1,5 @@
 using System.Drawing;
 using System.Windows.Forms;
-using ObvoTor.SuperPack.Core.Editions;
 
 namespace ObvoTor.SuperPack.App.Ui.Pages;
 

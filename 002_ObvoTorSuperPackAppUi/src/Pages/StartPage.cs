@@ -479,10 +479,6 @@ public sealed class StartPage : UserControl
     /// </summary>
     public void Reload(bool slow)
     {
-        // Bumping the generation invalidates every background fetch still in flight from an
-        // earlier Reload, so late results from that call are discarded.
-        _generation++;
-
         _tweakCounts = _data.TweakCounts();
         UpdateUsage();
         UpdateBenchmark();
@@ -492,6 +488,10 @@ public sealed class StartPage : UserControl
         Rebuild();
 
         if (!slow) return;
+        // Bumping the generation invalidates every background fetch still in flight from an
+        // earlier slow Reload, so late results from that call are discarded. A quick Reload (the
+        // page shown again) must not drop them: it starts no fetch of its own.
+        _generation++;
         // The timestamp is set before the fetches start, so a second showing within 60 seconds
         // does not launch a duplicate round.
         _loaded = DateTime.Now;
@@ -670,7 +670,7 @@ public sealed class StartPage : UserControl
         {
             ExpiryLevel.Expired => Color.FromArgb(255, 110, 100),
             ExpiryLevel.Soon => Theme.StatusWarning,
-            ExpiryLevel.Active => Theme.StatusOk,
+            ExpiryLevel.Ok => Theme.StatusOk,
             _ => Theme.Text
         };
 

@@ -26,6 +26,17 @@ public sealed class SubscriptionPage : UserControl
     private readonly Label _machine;
     private readonly ModernButton _deactivate;
     private readonly ModernButton _refresh;
+    private readonly TextBox _keyBox, _email, _password;
+    private readonly ModernButton _activate, _signIn;
+    private readonly Label _notice;
+
+    // Test seams.
+    public string PlanText => _plan.Text;
+    public string StatusText => _status.Text;
+    public string NoticeText => _notice.Text;
+    public TextBox KeyBox => _keyBox;
+    public TextBox EmailBox => _email;
+    public TextBox PasswordBox => _password;
 
     /// <summary>
     /// Controls use fixed positions. Everything under the card is placed from card.Bottom, so the
@@ -169,6 +180,30 @@ public sealed class SubscriptionPage : UserControl
         _refresh.Click += (_, _) => LoadAsync();
         Controls.Add(_refresh);
 
+        // Ativar com a chave ou entrar com a conta: o servidor decide, a recusa aparece embaixo.
+        var activation = new RoundedPanel
+        {
+            Radius = 18, BackColor = Theme.Surface, BorderColor = Theme.Border,
+            Location = new Point(616, 90), Size = new Size(420, 322),
+        };
+        Controls.Add(activation);
+        var ay = 24;
+        _keyBox = AddBox(activation, ref ay, "CHAVE DE ATIVAÇÃO", "XXXX-XXXX-XXXX-XXXX");
+        _activate = SmallButton("Ativar", 24, ay);
+        _activate.Click += async (_, _) => await ActivateAsync();
+        activation.Controls.Add(_activate);
+        ay += _activate.Height + 20;
+        _email = AddBox(activation, ref ay, "OU ENTRE COM A SUA CONTA", "seu@email.com");
+        _password = Box(ay, "senha");
+        _password.UseSystemPasswordChar = true;
+        activation.Controls.Add(_password);
+        ay += 34;
+        _signIn = SmallButton("Entrar", 24, ay);
+        _signIn.Click += async (_, _) => await SignInAsync();
+        activation.Controls.Add(_signIn);
+        _notice = new Label { Location = new Point(24, ay + 40), Size = new Size(372, 40), ForeColor = Theme.TextMuted, Font = Theme.FontBody };
+        activation.Controls.Add(_notice);
+
         // The first load starts here. Until it finishes, every value label shows the "—"
         // placeholder set in AddRow.
         LoadAsync();
@@ -202,6 +237,66 @@ public sealed class SubscriptionPage : UserControl
         return value;
     }
 
+    private static TextBox AddBox(RoundedPanel card, ref int y, string label, string placeholder)
+    {
+        card.Controls.Add(new Label
+        {
+            Text = label, Location = new Point(24, y), AutoSize = true,
+            ForeColor = Theme.TextMuted, Font = new Font(Theme.Family, 8f, FontStyle.Bold),
+        });
+        y += 20;
+        var box = Box(y, placeholder);
+        card.Controls.Add(box);
+        y += 34;
+        return box;
+    }
+
+    private static TextBox Box(int y, string placeholder) => new()
+    {
+        Location = new Point(24, y), Size = new Size(372, 26), PlaceholderText = placeholder,
+        BackColor = Color.FromArgb(0x09, 0x0F, 0x14), ForeColor = Theme.Text, BorderStyle = BorderStyle.FixedSingle,
+    };
+
+    /// <summary>A chave vazia é recusada aqui, sem chamar o servidor.</summary>
+    public async Task ActivateAsync()
+    {
+        var key = _keyBox.Text.Trim();
+        if (key.Length == 0) { SetNotice("Digite a chave de ativação.", warn: true); return; }
+        _activate.Enabled = false;
+        SetNotice("Ativando…", warn: false);
+        var r = await _shell.License.ActivateAsync(key);
+        _activate.Enabled = true;
+        await AfterAccountAsync(r, "Não ativou: ");
+    }
+
+    /// <summary>E-mail e senha vazios são recusados aqui, sem chamar o servidor.</summary>
+    public async Task SignInAsync()
+    {
+        var email = _email.Text.Trim();
+        if (!email.Contains('@')) { SetNotice("Digite o e-mail da sua conta.", warn: true); return; }
+        if (_password.Text.Length == 0) { SetNotice("Digite a senha.", warn: true); return; }
+        _signIn.Enabled = false;
+        SetNotice("Entrando…", warn: false);
+        var r = await _shell.License.SignInAsync(email, _password.Text);
+        _signIn.Enabled = true;
+        _password.Text = "";
+        await AfterAccountAsync(r, "Não entrou: ");
+    }
+
+    private async Task AfterAccountAsync(AccountOutcome r, string refused)
+    {
+        SetNotice(r.Ok ? r.Message ?? "" : refused + r.Message, warn: !r.Ok);
+        if (!r.Ok) return;
+        await _shell.EvaluateLicenseAsync();
+        await LoadAsync();
+    }
+
+    private void SetNotice(string text, bool warn)
+    {
+        _notice.Text = text;
+        _notice.ForeColor = warn ? Theme.StatusWarning : Theme.StatusOk;
+    }
+
     private static ModernButton SmallButton(string text, int x, int y) => new()
     {
         Text = text,
@@ -227,7 +322,7 @@ public sealed class SubscriptionPage : UserControl
         try { Clipboard.SetText(text); } catch { }
     }
 
-    private async Task LoadAsync()
+    public async Task LoadAsync()
     {
         // Disabled during the check so repeated clicks don't start overlapping checks. The catch
         // below turns any exception into a result, so the line that re-enables it is always
@@ -241,9 +336,9 @@ public sealed class SubscriptionPage : UserControl
         }
         catch (Exception ex)
         {
-            // A thrown exception is shown as TransientFailure, which reads "Sem internet para
+            // A thrown exception is shown as NeedsInternet, which reads "Sem internet para
             // confirmar", instead of reaching the click handler.
-            result = new LicenseResult { State = LicenseState.TransientFailure, Message = ex.Message };
+            result = new LicenseResult { State = LicenseState.NeedsInternet, Message = ex.Message };
         }
 
         _plan.Text = string.IsNullOrWhiteSpace(result.Plan) ? "—" : Capitalize(result.Plan);
@@ -290,12 +385,12 @@ public sealed class SubscriptionPage : UserControl
     /// </summary>
     private static (string Text, Color Color) DescribeState(LicenseState state) => state switch
     {
-        LicenseState.Active => ("Ativa", Theme.StatusOk),
+        LicenseState.Valid => ("Ativa", Theme.StatusOk),
         // Mesma validade, só valida offline — não é inativa.
-        LicenseState.OfflineGrace => ("Ativa (offline — última validação)", Theme.StatusWarning),
+        LicenseState.GraceOffline => ("Ativa (offline — última validação)", Theme.StatusWarning),
         LicenseState.Expired => ("Vencida", Theme.StatusWarning),
-        LicenseState.ConcurrentPaused => ("Ativa em outro computador", Theme.StatusWarning),
-        LicenseState.TransientFailure => ("Sem internet para confirmar", Theme.StatusWarning),
+        LicenseState.MachineMismatch => ("Ativa em outro computador", Theme.StatusWarning),
+        LicenseState.NeedsInternet => ("Sem internet para confirmar", Theme.StatusWarning),
         LicenseState.Invalid => ("Inválida", Theme.StatusWarning),
         _ => ("Não ativada", Theme.TextMuted),
     };

@@ -257,7 +257,7 @@ public sealed class TechOptimizeView : UserControl
             BackColor = Theme.Surface, Name = "tech-opt-timerinfo" };
         // First throws if the runner exposes no Timer group, so the page needs exactly one such
         // group to be built at all.
-        _groups.First(g => g.Group.Kind == TechOptKind.Timer).Card.Controls.Add(_timerInfo);
+        _groups.First(g => g.Group.Kind == TechOptKind.TimerHelper).Card.Controls.Add(_timerInfo);
 
         // --- Rodapé de aplicar/desfazer, sempre visível.
         _actions = new RoundedPanel { Radius = 16, BackColor = Theme.Surface, BorderColor = Theme.Border,
@@ -513,7 +513,7 @@ public sealed class TechOptimizeView : UserControl
             // A non-empty note on an Action or Program block replaces the counted hint with the
             // block's own status line.
             bool softLine = item.Note.Length > 0
-                && group.Kind is TechOptKind.Action or TechOptKind.Program;
+                && group.Kind is TechOptKind.WindowsOld or TechOptKind.Install;
             if (softLine)
             {
                 // Programa: a linha vem pronta do estado ou a nota do próprio programa.
@@ -551,7 +551,7 @@ public sealed class TechOptimizeView : UserControl
                     : item.Blocked.Count == 1
                         ? "Um item não se aplica: "
                         : item.Blocked.Count + " itens não se aplicam: ")
-                  + string.Join("  ·  ", item.Blocked.Take(3).Select(b => b.Id + ": " + b.Reason))
+                  + string.Join("  ·  ", item.Blocked.Take(3).Select(b => b.Name + ": " + b.Motive))
                   + (item.Blocked.Count > 3 ? "  ·  …" : "");
         }
         UpdateSummary();
@@ -921,7 +921,7 @@ public sealed class TechOptimizeView : UserControl
             toggle.SetBounds(12, 8, width - 24, toggleH);
 
             int cardH = toggleH + 16;                  // 8 em cima + 8 embaixo
-            if (group.Kind == TechOptKind.Timer)
+            if (group.Kind == TechOptKind.TimerHelper)
             {
                 int infoH = TextHeight(_timerInfo.Text, BodyFont, width - 24 - 48) + 4;
                 _timerInfo.SetBounds(36, toggleH + 10, width - 24 - 48, infoH);

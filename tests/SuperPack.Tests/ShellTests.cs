@@ -1,0 +1,161 @@
+using Xunit;
+using System.Reflection;
+using ObvoTor.SuperPack.App.Ui;
+using ObvoTor.SuperPack.App.Ui.Animation;
+using ObvoTor.SuperPack.App.Ui.Dialogs;
+using ObvoTor.SuperPack.App.Ui.Pages;
+using ObvoTor.SuperPack.Core.Health;
+using ObvoTor.SuperPack.Core.Licensing;
+using ObvoTor.SuperPack.Core.Search;
+using ObvoTor.SuperPack.Core.Settings;
+using ObvoTor.SuperPack.Core.Tweaks;
+
+namespace ObvoTor.SuperPack.Tests;
+
+/// <summary>A janela principal: navegação, Início, busca, preferências, segunda instância e o plano grátis.</summary>
+[Collection("shell")]
+public sealed class ShellTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "sp-shell-" + Guid.NewGuid().ToString("N"))).FullName;
+    private readonly Func<AppSettingsStore> _store = SettingsOverlay.StoreFactory;
+
+    public ShellTests()
+    {
+        StartPage.Async = false;
+        UiAnimator.Enabled = false;
+        AppDialog.TestAnswer = (_, _) => DialogResult.No;
+        SettingsOverlay.StoreFactory = () => new AppSettingsStore(Path.Combine(_dir, "preferencias.json"));
+        HealthStore.DefaultPathProvider = () => Path.Combine(_dir, "saude-pc.json");
+    }
+
+    public void Dispose()
+    {
+        SettingsOverlay.StoreFactory = _store;
+        HealthStore.DefaultPathProvider = null;
+        AppDialog.TestAnswer = null;
+        try { Directory.Delete(_dir, true); } catch { }
+    }
+
+    private static void Click(Control c) =>
+        typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(c, [EventArgs.Empty]);
+
+    [Fact]
+    public void Rail_entries_and_navigation_keys_open_their_pages()
+    {
+        using var shell = new AppShell();
+        Assert.Contains(shell.NavItems, i => i.Key == "n-monitor");
+        foreach (var item in shell.NavItems.Where(i => i.Key != "_settings"))
+        {
+            Click(item);
+            Assert.NotNull(shell.CurrentPage);
+            Assert.True(item.Active, item.Key);
+        }
+        var keys = new (string Key, Type Page)[]
+        {
+            ("n-otimizacoes", typeof(OptimizePage)), ("n-otimizacoes.inicializacao", typeof(OptimizePage)), ("n-impulso", typeof(BoostPage)),
+            ("n-restauracao", typeof(RestorePage)), ("n-monitor", typeof(MonitorPage)), ("n-monitor.benchmark", typeof(MonitorPage)),
+            ("n-monitor.overlay", typeof(MonitorPage)), ("n-jogos.modo", typeof(GamesHubPage)), ("n-drivers", typeof(DriverUpdatePage)),
+            ("assinatura", typeof(SubscriptionPage)), ("ferramentas", typeof(AdvancedDiagnosticsPage)),
+            ("otimizacao.assistente", typeof(OptimizationFlowPage)), ("otimizacao.preparar", typeof(PreparePage)),
+            ("otimizacao.run", typeof(OptimizationRunPage)), ("diagnostico.msi", typeof(MsiModePage)), ("diagnostico.islc", typeof(StandbyMemoryPage)),
+        };
+        foreach (var (key, page) in keys)
+        {
+            shell.NavigateTo(key);
+            Assert.IsType(page, shell.CurrentPage);
+        }
+        shell.NavigateTo("n-otimizacoes.inicializacao");
+        Assert.Equal(OptimizePage.TabStartup, ((OptimizePage)shell.CurrentPage!).CurrentTab);
+        shell.NavigateTo("n-monitor.overlay");
+        Assert.Equal(MonitorPage.TabOverlay, ((MonitorPage)shell.CurrentPage!).CurrentTab);
+    }
+
+    [Fact]
+    public void Home_scores_this_pc_and_an_issue_row_opens_its_page()
+    {
+        using var shell = new AppShell();
+        var home = new StartPage(shell);
+        home.Reload(slow: true);
+        Assert.NotNull(home.Health);
+        Assert.InRange(home.Health!.Score, 0, 100);
+        Assert.NotEqual("Calculando a saúde do seu PC…", home.HealthHeadline);
+        Assert.NotEmpty(home.Suggestions);
+        var row = home.IssueRows.First(r => r.Issue!.Target.StartsWith("n-"));
+        Click(row);
+        Assert.Equal(row.Issue!.Target, shell.CurrentKey);
+    }
+
+    [Fact]
+    public void Search_lists_a_tweak_by_name_and_opens_it()
+    {
+        using var shell = new AppShell();
+        var tweak = TweakCatalog.Standard.First();
+        shell.Search.Query = tweak.Title;
+        var hit = shell.SearchResults.Hits.First(h => h.Entry.Kind == SearchKind.Tweak);
+        Assert.Equal(tweak.Id, hit.Entry.Id);
+        shell.OpenHit(hit);
+        var page = Assert.IsType<OptimizePage>(shell.CurrentPage);
+        Assert.Equal(tweak.Title, page.SearchText);
+    }
+
+    [Fact]
+    public void Settings_are_kept_after_the_app_reopens()
+    {
+        using (var shell = new AppShell())
+        {
+            shell.SettingsCard.ShowCard(null);
+            shell.SettingsCard.Toggles[0].Checked = true;   // iniciar com o Windows
+            shell.SettingsCard.Toggles[5].Checked = true;   // continuar em segundo plano
+            Assert.True(shell.SettingsCard.Save(), shell.SettingsCard.StatusText);
+        }
+        try
+        {
+            using var again = new AppShell();
+            again.SettingsCard.ShowCard(null);
+            Assert.True(again.SettingsCard.Toggles[5].Checked);
+            Assert.True(again.SettingsCard.Toggles[0].Checked);
+            Assert.False(again.SettingsCard.Dirty);
+        }
+        finally { new TaskSchedulerAutostart().Disable(out _); }
+    }
+
+    [Fact]
+    public void Second_launch_signal_brings_the_window_forward()
+    {
+        using var shell = new AppShell();
+        shell.Show();
+        shell.Hide();   // na bandeja, como ao fechar com "continuar em segundo plano"
+        Application.DoEvents();
+        EventWaitHandle.OpenExisting(AppShell.ShowEventName).Set();
+        var until = DateTime.Now.AddSeconds(10);
+        while (!shell.Visible && DateTime.Now < until) { Application.DoEvents(); Thread.Sleep(20); }
+        Assert.True(shell.Visible);
+        Assert.Equal(FormWindowState.Normal, shell.WindowState);
+    }
+
+    [Fact]
+    public async Task Free_plan_locks_paid_features_and_lets_free_ones_run()
+    {
+        using var shell = new AppShell();
+        await shell.EvaluateLicenseAsync();
+        Assert.True(shell.LastLicenseResult!.IsFree);
+        Assert.True(OptimizePage.TweakAllowed(FreePlan.TweakIds.First()));
+        Assert.False(OptimizePage.TweakAllowed(TweakCatalog.All.First(t => !FreePlan.TweakIds.Contains(t.Id)).Id));
+        shell.NavigateTo("n-monitor.benchmark");
+        Assert.NotNull(((MonitorPage)shell.CurrentPage!).ViewOf<UpgradeView>(MonitorPage.TabBenchmark));
+        shell.NavigateTo("n-clipes");
+        Assert.Equal("clips", Assert.IsType<UpgradeView>(shell.CurrentPage).Feature);
+        shell.NavigateTo("n-monitor.alertas");
+        Assert.Null(((MonitorPage)shell.CurrentPage!).ViewOf<UpgradeView>(MonitorPage.TabAlerts));
+    }
+
+    [Fact]
+    public void Advisor_puts_the_pending_reboot_first_and_never_leaves_the_carousel_empty()
+    {
+        var list = StartAdvisor.Build(new StartInput { PendingReboot = true, PendingTweaks = 3, HasRecentRestorePoint = false });
+        Assert.Equal("_reboot", list[0].Target);
+        Assert.Contains(list, s => s.Target == "n-otimizacoes");
+        var calm = StartAdvisor.Build(new StartInput { GameModeOn = true, BenchmarkBefore = true, BenchmarkAfter = true, HasRecentRestorePoint = true });
+        Assert.Equal("", Assert.Single(calm).Target);
+    }
+}
