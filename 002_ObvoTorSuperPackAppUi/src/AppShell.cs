@@ -2,7 +2,6 @@ using System.Media;
 using ObvoTor.SuperPack.App.Ui.Dialogs;
 using ObvoTor.SuperPack.App.Ui.Pages;
 using ObvoTor.SuperPack.Core.Benchmark;
-using ObvoTor.SuperPack.Core.Clips;
 using ObvoTor.SuperPack.Core.Diagnostics;
 using ObvoTor.SuperPack.Core.Filters;
 using ObvoTor.SuperPack.Core.Games;
@@ -236,6 +235,8 @@ public sealed class AppShell : Form
         if (prefs.StartMinimized && SettingsOverlay.ApplyStartMinimized) WindowState = FormWindowState.Minimized;
         StartMonitor();
         GameMonitor.StateChanged += OnGameRecording;
+        // Ajuste ligado que pede reinício entra na lista de pendentes (aviso do Início).
+        TweakEngine.Changed += (t, on) => { if (on) Pending.Note(t); };
         // Modo de Jogo, filtro por jogo e a tecla do filtro: vigias de fundo, um só no app.
         try { GamesHubPage.StartServices(); } catch { }
         try { if (GamesHubPage.Kit.Store.Load().ToggleKey is { IsSet: true } k) RegisterFilterKey(k); } catch { }
@@ -444,7 +445,6 @@ public sealed class AppShell : Form
         _update.ShowDownloading("Baixando a versão nova…");
         try
         {
-            var ui = SynchronizationContext.Current;
             var progress = new Progress<double>(p => _update.SetProgress(p));
             var file = await SetupDownload.DownloadAsync(LicenseConfig.DownloadUrl, progress);
             _update.ShowInstalling("Instalando…", "O SuperPack fecha e abre de novo sozinho.");

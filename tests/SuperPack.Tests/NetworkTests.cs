@@ -189,6 +189,7 @@ public sealed class NetworkTests : IDisposable
             await service.SaveClipAsync();
             Assert.StartsWith("Clipe salvo: ", service.Message);
             page.LoadGallery();
+            SynchronizationContext.SetSynchronizationContext(null); // the gallery's new rows installed one on this thread
             var row = Assert.Single(page.Rows);
             Assert.True(row.Entry.Seconds > 1);
             await service.StopCaptureAsync();

@@ -1,4 +1,5 @@
 using System.Diagnostics.Eventing.Reader;
+using System.Runtime.CompilerServices;
 
 namespace ObvoTor.SuperPack.Core.Technician;
 
@@ -24,30 +25,34 @@ public sealed class WinEventSource : IWinEventSource
     {
         LastError = null;
         var list = new List<RawWinEvent>();
-        try
-        {
-            var from = fromLocal.ToUniversalTime().ToString("o");
-            var to = toLocal.ToUniversalTime().ToString("o");
-            var query = new EventLogQuery("System", PathType.LogName,
-                $"*[System[TimeCreated[@SystemTime>='{from}' and @SystemTime<='{to}']]]");
-            using var reader = new EventLogReader(query);
-            for (var rec = reader.ReadEvent(); rec != null; rec = reader.ReadEvent())
-                using (rec)
-                {
-                    if (!TechErrorAnalysis.Wanted(rec.ProviderName, rec.Id)) continue;
-                    string? msg;
-                    try { msg = rec.FormatDescription(); } catch { msg = null; }
-                    list.Add(new RawWinEvent
-                    {
-                        TimeLocal = rec.TimeCreated ?? fromLocal,
-                        Provider = rec.ProviderName,
-                        Id = rec.Id,
-                        Message = msg,
-                        Props = rec.Properties.Select(p => Convert.ToString(p.Value, System.Globalization.CultureInfo.InvariantCulture) ?? "").ToArray(),
-                    });
-                }
-        }
+        try { ReadSystemLog(fromLocal, toLocal, list); }
         catch (Exception ex) { LastError = ex.Message; }
         return list;
+    }
+
+    /// <summary>À parte, para a falta do leitor de eventos (fora do Windows) cair no catch de <see cref="Read"/>.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static void ReadSystemLog(DateTime fromLocal, DateTime toLocal, List<RawWinEvent> list)
+    {
+        var from = fromLocal.ToUniversalTime().ToString("o");
+        var to = toLocal.ToUniversalTime().ToString("o");
+        var query = new EventLogQuery("System", PathType.LogName,
+            $"*[System[TimeCreated[@SystemTime>='{from}' and @SystemTime<='{to}']]]");
+        using var reader = new EventLogReader(query);
+        for (var rec = reader.ReadEvent(); rec != null; rec = reader.ReadEvent())
+            using (rec)
+            {
+                if (!TechErrorAnalysis.Wanted(rec.ProviderName, rec.Id)) continue;
+                string? msg;
+                try { msg = rec.FormatDescription(); } catch { msg = null; }
+                list.Add(new RawWinEvent
+                {
+                    TimeLocal = rec.TimeCreated ?? fromLocal,
+                    Provider = rec.ProviderName,
+                    Id = rec.Id,
+                    Message = msg,
+                    Props = rec.Properties.Select(p => Convert.ToString(p.Value, System.Globalization.CultureInfo.InvariantCulture) ?? "").ToArray(),
+                });
+            }
     }
 }

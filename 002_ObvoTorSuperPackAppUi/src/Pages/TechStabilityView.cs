@@ -14,7 +14,7 @@ public sealed class TechStabilityView : UserControl
     private readonly IWinEventSource _events;
     private readonly TechSensorHub _hub;
     private readonly TechRunMarker _marker = new();
-    private readonly Label _status;
+    private readonly Label _title, _status;
     private readonly DarkSelect _kind = new() { Name = "stability-kind" };
     private readonly DarkSelect _duration = new() { Name = "stability-duration", Width = 140 };
     private readonly ModernButton _start;
@@ -36,23 +36,21 @@ public sealed class TechStabilityView : UserControl
         AutoScroll = true;
         Padding = new Padding(32, 12, 32, 16);
 
-        var title = new Label { Text = "Estabilidade", AutoSize = true, Font = new Font(Theme.Family, 14f, FontStyle.Bold), ForeColor = Theme.Text, Location = new Point(32, 12) };
-        _status = new Label { AutoSize = false, Font = Theme.FontBody, ForeColor = Theme.TextMuted, Location = new Point(32, 92), Size = new Size(700, 40),
+        _title = new Label { Text = "Estabilidade", AutoSize = true, Font = new Font(Theme.Family, 14f, FontStyle.Bold), ForeColor = Theme.Text };
+        _status = new Label { AutoSize = false, Font = Theme.FontBody, ForeColor = Theme.TextMuted, Size = new Size(700, 40),
             Text = "Força o processador e/ou a memória, olha os sensores e o registro de erros do Windows e diz se o PC aguenta." };
         _kind.SetItems(new object[] { "Processador", "Memória", "Processador + memória" });
         _duration.SetItems(Minutes.Select(m => (object)(m + " minutos")), 1);
-        _kind.Location = new Point(32, 52);
-        _duration.Location = new Point(264, 52);
         _start = new ModernButton
         {
-            Text = "Iniciar teste", Name = "stability-start", Radius = 10, Size = new Size(180, 32), Location = new Point(416, 50),
+            Text = "Iniciar teste", Name = "stability-start", Radius = 10, Size = new Size(180, 32),
             Cursor = Cursors.Hand, Font = new Font(Theme.Family, 9.5f, FontStyle.Bold),
             FillColor = Theme.Accent, HoverColor = Theme.AccentHover, BorderColor = Theme.Accent, ForeColor = Theme.OnAccent,
         };
         _start.Click += async (_, _) => { if (_cts is null) await RunAsync(); else _cts.Cancel(); };
         ErrorCard.CheckClicked += async () => await CheckRecentAsync();
         ErrorCard.ContentChanged += LayoutAll;
-        Controls.AddRange(new Control[] { title, _kind, _duration, _start, _status, _live, _chart, ErrorCard, _grid });
+        Controls.AddRange(new Control[] { _title, _kind, _duration, _start, _status, _live, _chart, ErrorCard, _grid });
 
         _hub.Updated += () =>
         {
@@ -125,7 +123,13 @@ public sealed class TechStabilityView : UserControl
     {
         if (IsDisposed) return;
         int w = Math.Max(ClientSize.Width - Padding.Horizontal - SystemInformation.VerticalScrollBarWidth, 640);
-        int x = Padding.Left + AutoScrollPosition.X, y = Padding.Top + AutoScrollPosition.Y + 128;
+        int x = Padding.Left + AutoScrollPosition.X, y = Padding.Top + AutoScrollPosition.Y;
+        _title.Location = new Point(x, y);
+        _kind.Location = new Point(x, y + 40);
+        _duration.Location = new Point(x + 232, y + 40);
+        _start.Location = new Point(x + 384, y + 38);
+        _status.Location = new Point(x, y + 80);
+        y += 128;
         foreach (var c in new Control[] { _live, _chart, ErrorCard, _grid })
         {
             int h = c == ErrorCard ? ErrorCard.HeightFor(w) : c == _chart ? _chart.WantedHeight : c.Height;
