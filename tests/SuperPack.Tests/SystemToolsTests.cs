@@ -123,7 +123,7 @@ public sealed class SystemToolsTests : IDisposable
     {
         var diagnosis = new FormatDiagnostics(new RealCommandRunner(), new FormatStateStore(Path.Combine(_dir, "estado.json"))).Run(null, 0);
 
-        Assert.Equal(new[] { "iso", "space", "disk", "firmware", "bitlocker" }, diagnosis.Checks.Select(c => c.Id));
+        Assert.Equal(new[] { "iso", "space", "disk", "firmware", "bitlocker", "power" }, diagnosis.Checks.Select(c => c.Id));
         Assert.Contains(FormatDiagnostics.Gb(FormatDiagnostics.RequiredBytes(null, 0)), diagnosis.Checks.Single(c => c.Id == "space").Detail);
         Assert.Equal(Directory.Exists("/sys/firmware/efi") ? "UEFI" : "CSM", diagnosis.Firmware);
         Assert.Equal(diagnosis.Checks.All(c => c.Level != CheckLevel.Block), diagnosis.CanContinue);

@@ -90,7 +90,7 @@ public sealed class ClipEngine : IDisposable
 
         // relógio do app: copia os pedaços novos para a gravação e mede o espaço em disco. Desligado nos testes:
         // eles chamam Tick na mão e um relógio de fundo mexeria no estado.
-        if (autoTimer) _timer = new System.Threading.Timer(_ => { try { Tick(); } catch { } }, null, 500, 500);
+        if (autoTimer) _timer = new System.Threading.Timer(_ => { if (!System.Threading.Monitor.TryEnter(_gate)) return; try { Tick(); } catch { } finally { System.Threading.Monitor.Exit(_gate); } }, null, 500, 500);
     }
 
     /// <summary>Liga a captura da tela (cria o buffer; o jogo precisa estar aberto) no alvo já escolhido</summary>

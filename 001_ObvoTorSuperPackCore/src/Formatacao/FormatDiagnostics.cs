@@ -32,7 +32,7 @@ public sealed class FormatDiagnosis
     }
 }
 
-/// <summary>Confere, sem mudar nada, se este PC aguenta a preparação: disco, espaço no C:, firmware, BitLocker e a ISO.</summary>
+/// <summary>Confere, sem mudar nada, se este PC aguenta a preparação: disco, espaço no C:, firmware, BitLocker, energia e a ISO.</summary>
 public sealed class FormatDiagnostics
 {
     private const long OneGb = 1024L * 1024 * 1024;
@@ -51,8 +51,9 @@ public sealed class FormatDiagnostics
         "$v = Get-Volume -DriveLetter $l\n" +
         "$d = Get-Disk -Number $c.DiskNumber\n" +
         "$s = Get-PartitionSupportedSize -DiskNumber $c.DiskNumber -PartitionNumber $c.PartitionNumber\n" +
+        "$bat = Get-CimInstance Win32_Battery | Select-Object -First 1; $pw = 0; if ($bat) { $pw = [int]$bat.BatteryStatus }\n" +
         "$bl = ''; try { $bl = \"$((Get-BitLockerVolume -MountPoint $env:SystemDrive).ProtectionStatus)\" } catch { }\n" +
-        "[pscustomobject]@{ letter = $l; disk = [int]$c.DiskNumber; part = [int]$c.PartitionNumber; size = [long]$c.Size; free = [long]$v.SizeRemaining; min = [long]$s.SizeMin; style = \"$($d.PartitionStyle)\"; parts = [int]$d.NumberOfPartitions; fw = \"$env:firmware_type\"; arch = \"$env:PROCESSOR_ARCHITECTURE\"; bitlocker = $bl } | ConvertTo-Json -Compress";
+        "[pscustomobject]@{ letter = $l; disk = [int]$c.DiskNumber; part = [int]$c.PartitionNumber; size = [long]$c.Size; free = [long]$v.SizeRemaining; min = [long]$s.SizeMin; style = \"$($d.PartitionStyle)\"; parts = [int]$d.NumberOfPartitions; fw = \"$env:firmware_type\"; arch = \"$env:PROCESSOR_ARCHITECTURE\"; bitlocker = $bl; power = $pw } | ConvertTo-Json -Compress";
 
     /// <summary>"12,5 GB".</summary>
     public static string Gb(long bytes) => (bytes / (double)OneGb).ToString("0.#", CultureInfo.GetCultureInfo("pt-BR")) + " GB";
@@ -123,6 +124,13 @@ public sealed class FormatDiagnostics
             Add("bitlocker", CheckLevel.Warn, "BitLocker ligado", "Anote a chave de recuperação antes: o instalador pode pedir.");
         else
             Add("bitlocker", CheckLevel.Ok, "BitLocker", "Desligado no " + c);
+
+        // BatteryStatus 1 = descarregando (na bateria); 0 = sem bateria (desktop).
+        var power = FormatPs.Int(f, "power");
+        if (power == 1)
+            Add("power", CheckLevel.Warn, "Na bateria", "Ligue o carregador: a cópia e a instalação não podem parar no meio.");
+        else
+            Add("power", CheckLevel.Ok, "Energia", power == 0 ? "PC sem bateria, ligado na tomada." : "Ligado no carregador.");
         return diag;
     }
 }

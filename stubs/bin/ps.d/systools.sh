@@ -41,10 +41,11 @@ case "$SCRIPT" in
     set -- $(df -B1 --output=size,used,avail / | tail -1); dev=$(df --output=source / | tail -1)
     disk=$(lsblk -no PKNAME "$dev" 2>/dev/null | head -1); [ -n "$disk" ] || disk=$(basename "$dev")
     style=$(lsblk -dno PTTYPE "/dev/$disk" 2>/dev/null); case "$style" in gpt) style=GPT;; dos) style=MBR;; *) style=RAW;; esac
-    parts=$(lsblk -nro TYPE "/dev/$disk" 2>/dev/null | grep -c part)
-    printf '{"letter":"C","disk":0,"part":%s,"size":%s,"free":%s,"min":%s,"style":"%s","parts":%s,"fw":"%s","arch":"%s","bitlocker":""}\n' \
+    parts=$(lsblk -nro TYPE "/dev/$disk" 2>/dev/null | grep -c part); pw=0
+    for b in /sys/class/power_supply/*/status; do [ -f "$b" ] && case "$(cat "$b")" in Discharging) pw=1;; *) [ "$pw" = 1 ] || pw=2;; esac; done
+    printf '{"letter":"C","disk":0,"part":%s,"size":%s,"free":%s,"min":%s,"style":"%s","parts":%s,"fw":"%s","arch":"%s","bitlocker":"","power":%s}\n' \
       "$([ "$parts" -gt 0 ] && echo "${dev##*[!0-9]}" || echo 0)" "$1" "$3" "$2" "$style" "$parts" \
-      "$([ -d /sys/firmware/efi ] && echo UEFI || echo Legacy)" "$(uname -m | sed 's/x86_64/AMD64/')"; exit 0 ;;
+      "$([ -d /sys/firmware/efi ] && echo UEFI || echo Legacy)" "$(uname -m | sed 's/x86_64/AMD64/')" "$pw"; exit 0 ;;
   *"*SOLRITRA-SETUP'"*)
     l=$(lsblk -nro LABEL,SIZE -b 2>/dev/null | grep 'SOLRITRA-SETUP ' | head -1)
     [ -n "$l" ] && echo "{\"found\":true,\"letter\":\"\",\"size\":${l##* },\"sys\":false}" || echo '{"found":false}'; exit 0 ;;
