@@ -306,4 +306,39 @@ public sealed class AccountTests : IDisposable
         public bool CanWrite(RegHive hive, string path) => true;
         public bool CanWriteAsSystem => false;
     }
+
+    [Fact]
+    public void A_hand_written_license_json_stays_on_the_free_plan_and_a_refused_key_carries_no_cached_plan()
+    {
+        File.WriteAllText(Tmp("license.json"), "{\"Key\":\"ABCD-1234-EFGH-5678\",\"Token\":\"t\",\"Plan\":\"tecnico\",\"ValidUntilUtc\":\"2099-01-01T00:00:00Z\"}");
+        foreach (var answer in new[] { "offline", "invalid" })
+        {
+            var r = Wait(new LicenseManager(new KeyServer(answer), keyFile: Tmp("license.json")).CheckAsync());
+            Assert.True(r.IsFree, answer);
+            Assert.False(r.Can("tweaks.all") || TweakAccess.IsTechnician(r), answer);
+        }
+
+        // Uma chave ativada por este código neste PC ainda vale; recusada depois, não leva o plano guardado.
+        var granted = new LicenseManager(new KeyServer("ok"), keyFile: Tmp("license.json"));
+        Assert.True(Wait(granted.ActivateAsync("ABCD-1234-EFGH-5678")).Ok);
+        var offline = Wait(new LicenseManager(new KeyServer("offline"), keyFile: Tmp("license.json")).CheckAsync());
+        Assert.Equal(LicenseState.GraceOffline, offline.State);
+        Assert.True(TweakAccess.IsTechnician(offline));
+        var refused = Wait(new LicenseManager(new KeyServer("invalid"), keyFile: Tmp("license.json")).CheckAsync());
+        Assert.Equal(LicenseState.Invalid, refused.State);
+        Assert.False(refused.Can("tweaks.all") || TweakAccess.IsTechnician(refused));
+    }
+
+    /// <summary>O servidor de chaves deste teste: "offline" não responde, "ok" libera o Técnico, o resto recusa com esse erro.</summary>
+    private sealed class KeyServer(string answer) : ILicenseClient
+    {
+        private Task<LicenseServerResponse> Answer() => answer == "offline"
+            ? throw new LicenseNetworkException("sem rede")
+            : Task.FromResult(answer == "ok"
+                ? new LicenseServerResponse { Ok = true, Plan = "tecnico", Token = "tk", ValidUntilUtc = DateTime.UtcNow.AddDays(30) }
+                : new LicenseServerResponse { Error = answer });
+        public Task<LicenseServerResponse> ActivateAsync(string key, string machineId, string appVersion, CancellationToken ct = default) => Answer();
+        public Task<LicenseServerResponse> ValidateAsync(string key, string machineId, string token, string appVersion, CancellationToken ct = default) => Answer();
+        public Task<bool> DeactivateAsync(string key, string machineId, CancellationToken ct = default) => Task.FromResult(answer == "ok");
+    }
 }

@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using System.Text.Json;
 
 namespace ObvoTor.SuperPack.Core.Licensing;
@@ -29,6 +30,7 @@ public sealed class LicenseManager
         public string Token { get; set; } = "";
         public string Plan { get; set; } = "";
         public DateTime? ValidUntilUtc { get; set; }
+        public string MachineId { get; set; } = "";
     }
 
     /// <summary>A chave ativada neste PC, ou "" sem chave.</summary>
@@ -83,7 +85,7 @@ public sealed class LicenseManager
         {
             var r = await _keys.ValidateAsync(key.Key, MachineId.Current, key.Token, SolritraInfo.Version, ct).ConfigureAwait(false);
             if (!r.Ok)
-                return new LicenseResult { State = StateOf(r.Error), Plan = key.Plan, ValidUntilUtc = key.ValidUntilUtc, Message = Describe(r.Error) };
+                return new LicenseResult { State = StateOf(r.Error), ValidUntilUtc = key.ValidUntilUtc, Message = Describe(r.Error) };
             key.Token = r.Token ?? key.Token;
             key.Plan = r.Plan;
             key.ValidUntilUtc = r.ValidUntilUtc;
@@ -106,7 +108,7 @@ public sealed class LicenseManager
         {
             var r = await _keys.ActivateAsync(key, MachineId.Current, SolritraInfo.Version, ct).ConfigureAwait(false);
             if (!r.Ok) return new AccountOutcome(false, r.Error, Describe(r.Error));
-            SaveKey(new KeyData { Key = key, Token = r.Token ?? "", Plan = r.Plan, ValidUntilUtc = r.ValidUntilUtc });
+            SaveKey(new KeyData { Key = key, Token = r.Token ?? "", Plan = r.Plan, ValidUntilUtc = r.ValidUntilUtc, MachineId = MachineId.Current });
             return new AccountOutcome(true, null, "Licença ativada neste computador.", FromKey(r));
         }
         catch (LicenseNetworkException ex) { return new AccountOutcome(false, "network", ex.Message); }
@@ -185,9 +187,14 @@ public sealed class LicenseManager
         _ => "O servidor recusou" + (string.IsNullOrEmpty(error) ? "." : ": " + error + "."),
     };
 
+    /// <summary>Selada como o account.dat: um arquivo que este App não gravou neste PC vira nada.</summary>
     private KeyData? LoadKey()
     {
-        try { return File.Exists(_keyFile) ? JsonSerializer.Deserialize<KeyData>(File.ReadAllText(_keyFile)) is { Key.Length: > 0 } k ? k : null : null; }
+        try
+        {
+            return File.Exists(_keyFile) && JsonSerializer.Deserialize<KeyData>(ProtectedData.Unprotect(File.ReadAllBytes(_keyFile), null, DataProtectionScope.LocalMachine))
+                is { Key.Length: > 0 } k && k.MachineId == MachineId.Current ? k : null;
+        }
         catch { return null; }
     }
 
@@ -196,7 +203,7 @@ public sealed class LicenseManager
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_keyFile))!);
-            File.WriteAllText(_keyFile, JsonSerializer.Serialize(key));
+            File.WriteAllBytes(_keyFile, ProtectedData.Protect(JsonSerializer.SerializeToUtf8Bytes(key), null, DataProtectionScope.LocalMachine));
         }
         catch { /* sem permissão → só não guarda */ }
     }
