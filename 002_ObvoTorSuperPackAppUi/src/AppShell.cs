@@ -29,6 +29,8 @@ public sealed class AppShell : Form
     public static Func<HotKey, bool> FilterKeyRegister = _ => true;
     /// <summary>Suspende a tecla do filtro enquanto o campo de atalho grava.</summary>
     public static Action<bool> FilterKeyPause = _ => { };
+    /// <summary>A sessão de atendimento técnico em vigor neste PC (AttendanceDialog). Troca nos testes.</summary>
+    public static Func<bool> TechSessionActive = () => TechSessionService.Shared.IsActive;
     /// <summary>Nome do evento que a segunda instância sinaliza (Program.cs).</summary>
     public const string ShowEventName = @"Local\SuperPackUltimate.Show";
 
@@ -89,6 +91,7 @@ public sealed class AppShell : Form
 
         AddSection("n-inicio", "Início", Icons.Home, () => new StartPage(this));
         AddSection("n-otimizacoes", "Otimizações", Icons.Optimize, () => new OptimizePage(this));
+        AddSection("otimizacao.assistente", "Assistente", Icons.Optimize, () => new OptimizationFlowPage(this));
         AddSection("n-impulso", "Impulso", Icons.Boost, () => new BoostPage());
         AddSection("n-jogos", "Jogos", Icons.Gamepad, () => new GamesHubPage(this));
         AddSection("n-monitor", "Monitor", Icons.Monitor, () => new MonitorPage(this, Monitor));
@@ -102,8 +105,7 @@ public sealed class AppShell : Form
         AddSection("n-suporte", "Suporte", Icons.Chat, () => new SupportPage());
         AddSection("n-tecnico", "Técnico", Icons.Shield, () => new TechnicianPage(), "technician");
         AddSection("assinatura", "Assinatura", Icons.Subscription, () => new SubscriptionPage(this), rail: false);
-        // As telas do assistente antigo e do diagnóstico: abertas pelas próprias páginas.
-        AddSection("otimizacao.assistente", "Assistente de otimização", Icons.Optimize, () => new OptimizationFlowPage(this), rail: false);
+        // As telas do assistente antigo e do diagnóstico: abertas pelas próprias páginas e pela busca.
         AddSection("otimizacao.preparar", "Preparar os arquivos", Icons.Prepare, () => new PreparePage(this), rail: false);
         AddSection("otimizacao.run", "Otimização do Windows", Icons.Optimize, () => new OptimizationRunPage(this), rail: false);
         AddSection("finalizacao", "Finalização", Icons.Check, () => new FinalizationPage(this), rail: false);
@@ -114,7 +116,7 @@ public sealed class AppShell : Form
         AddSection("diagnostico.islc", "Memória em espera", Icons.Ram, () => new StandbyMemoryPage(), rail: false);
         AddSection("drivers", "Drivers do sistema", Icons.Wrench, () => new DriversPage(this), rail: false);
         AddSection("estabilidade", "Teste de estabilidade", Icons.Thermo, () => new StressTestPage(this), rail: false);
-        AddSection("benchmark", "Benchmark de jogos", Icons.Compare, OverlayHost, rail: false);
+        AddSection("benchmark", "Benchmark de jogos", Icons.Compare, OverlayHost, "monitor.benchmark", rail: false);
 
         // ---- trilho
         _rail.Dock = DockStyle.Left;
@@ -184,7 +186,9 @@ public sealed class AppShell : Form
         {
             Visible = false, ChangelogText = AppResources.LoadChangelog(),
         };
-        _settings.AttendanceRequested += () => { using var d = new AttendanceDialog(); d.ShowDialog(this); };
+        // Sessão liberada ou concluída: reaplica o plano (o Técnico abre ou tranca); a que vence, pelo relógio.
+        _settings.AttendanceRequested += () => { using var d = new AttendanceDialog(); d.Changed += ApplyPlan; d.ShowDialog(this); };
+        _techTick.Tick += (_, _) => { if (TechSessionActive() != _techOn) ApplyPlan(); };
         _keyCard.RefreshRequested += () => _ = RefreshKeyCardAsync();
         _keyCard.SignOutRequested += () => _ = SignOutAsync();
         foreach (var layer in new Control[] { _results, _settings, _keyCard })
@@ -195,7 +199,9 @@ public sealed class AppShell : Form
         Resize += (_, _) => { _settings.Bounds = _keyCard.Bounds = ClientRectangle; PlaceResults(); };
 
         // ---- plano: o que o plano grátis tranca vale até a licença dizer o contrário
-        UpgradeGate.Can = f => LastLicenseResult?.Can(f) == true;
+        // O Técnico abre também com o plano Técnico e com uma sessão de atendimento em vigor.
+        UpgradeGate.Can = f => LastLicenseResult?.Can(f) == true
+            || f == "technician" && (TweakAccess.IsTechnician(LastLicenseResult?.Plan) || TechSessionActive());
         UpgradeGate.Identity = () => License.Email;
         UpgradeGate.Refresh = () => _ = EvaluateLicenseAsync();
 
@@ -239,6 +245,9 @@ public sealed class AppShell : Form
         TweakEngine.Changed += (t, on) => { if (on) Pending.Note(t); };
         // Modo de Jogo, filtro por jogo e a tecla do filtro: vigias de fundo, um só no app.
         try { GamesHubPage.StartServices(); } catch { }
+        GamesHubPage.GameStarted += OnGameStarted;
+        GamesHubPage.GameEnded += OnGameEnded;
+        _techTick.Start();
         try { if (GamesHubPage.Kit.Store.Load().ToggleKey is { IsSet: true } k) RegisterFilterKey(k); } catch { }
         NavigateTo("n-inicio");
         _ = EvaluateLicenseAsync();
@@ -354,6 +363,9 @@ public sealed class AppShell : Form
     // ================================================================ licença
 
     private bool _locked;
+    /// <summary>Se havia sessão de atendimento na última vez que o plano foi aplicado; o relógio confere a cada 30 s.</summary>
+    private bool _techOn;
+    private readonly System.Windows.Forms.Timer _techTick = new() { Interval = 30000 };
 
     /// <summary>Checa a licença e reaplica as travas do plano; sem uso liberado, fica só a Assinatura.</summary>
     public async Task EvaluateLicenseAsync()
@@ -371,6 +383,10 @@ public sealed class AppShell : Form
     {
         var r = LastLicenseResult;
         _locked = r is { AllowsUse: false };
+        _techOn = TechSessionActive();
+        // O serviço dos Clipes (atalhos e captura com o jogo) só existe enquanto o plano libera os Clipes.
+        if (UpgradeGate.Locked("clips")) { Clips?.Dispose(); Clips = null; }
+        else Clips ??= ClipService.Factory(this);
         foreach (var item in _nav) item.Enabled = !_locked || item.Key is "assinatura" or "_settings";
         _search.Enabled = !_locked;
         // As páginas guardam o que estava trancado quando foram construídas: refaz todas.
@@ -464,7 +480,7 @@ public sealed class AppShell : Form
     public IReadOnlyList<SearchEntry> SearchEntries()
     {
         if (_entries is not null) return _entries;
-        var list = _sections.Where(s => s.Rail || s.Key == "assinatura").Select(s => new SearchEntry
+        var list = _sections.Select(s => new SearchEntry
         {
             Kind = SearchKind.Screen, Title = s.Title, Target = s.Key, Icon = s.Icon, Subtitle = "Abrir a tela",
         }).ToList();
@@ -599,6 +615,22 @@ public sealed class AppShell : Form
         if (prefs.StartHardwareWidget || GameMonitor.Settings.AutoWindow) ShowPerformanceWindow(manual: prefs.StartHardwareWidget);
     }
 
+    /// <summary>Jogo aberto (vigia do Modo de Jogo): os Clipes miram nele e, com "Ligar sozinho", ligam a captura.</summary>
+    private void OnGameStarted(GameEntry g)
+    {
+        if (Clips is not { } c) return;
+        c.GameName = g.Name;
+        c.GameExe = g.ExePath;
+        if (c.Settings.AutoWithGame) _ = c.StartCaptureAsync();
+    }
+
+    private void OnGameEnded(GameEntry g)
+    {
+        if (Clips is not { } c || c.GameExe != g.ExePath) return;
+        c.GameName = c.GameExe = null;
+        if (c.Settings.AutoWithGame) _ = c.StopCaptureAsync();
+    }
+
     /// <summary>A página do Benchmark de jogos: dona do overlay de FPS e das teclas dentro do jogo.</summary>
     public BenchmarkPage OverlayHost() => _bench ??= new BenchmarkPage(this);
 
@@ -658,6 +690,10 @@ public sealed class AppShell : Form
             Monitor?.Dispose();
             GameMonitor.Dispose();
             _filterKey?.Dispose();
+            GamesHubPage.GameStarted -= OnGameStarted;
+            GamesHubPage.GameEnded -= OnGameEnded;
+            _techTick.Dispose();
+            Clips?.Dispose();
             if (_tray is not null) { _tray.Visible = false; _tray.Dispose(); }
         }
         base.Dispose(disposing);

@@ -1,9 +1,13 @@
 using Xunit;
+using System.Diagnostics;
 using System.Reflection;
 using ObvoTor.SuperPack.App.Ui;
 using ObvoTor.SuperPack.App.Ui.Animation;
 using ObvoTor.SuperPack.App.Ui.Dialogs;
 using ObvoTor.SuperPack.App.Ui.Pages;
+using ObvoTor.SuperPack.Core.Boost;
+using ObvoTor.SuperPack.Core.Clips;
+using ObvoTor.SuperPack.Core.Games;
 using ObvoTor.SuperPack.Core.Health;
 using ObvoTor.SuperPack.Core.Licensing;
 using ObvoTor.SuperPack.Core.Search;
@@ -18,6 +22,8 @@ public sealed class ShellTests : IDisposable
 {
     private readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "sp-shell-" + Guid.NewGuid().ToString("N"))).FullName;
     private readonly Func<AppSettingsStore> _store = SettingsOverlay.StoreFactory;
+    /// <summary>A biblioteca dos vigias de fundo, ligados uma vez por processo: a mesma para todos os testes da classe.</summary>
+    private static readonly string Library = Path.Combine(Path.GetTempPath(), "sp-shell-biblioteca-" + Guid.NewGuid().ToString("N") + ".json");
 
     public ShellTests()
     {
@@ -26,6 +32,7 @@ public sealed class ShellTests : IDisposable
         AppDialog.TestAnswer = (_, _) => DialogResult.No;
         SettingsOverlay.StoreFactory = () => new AppSettingsStore(Path.Combine(_dir, "preferencias.json"));
         HealthStore.DefaultPathProvider = () => Path.Combine(_dir, "saude-pc.json");
+        GamesHubPage.LibraryFactory = () => new GameLibraryStore(Library);
     }
 
     public void Dispose()
@@ -39,11 +46,30 @@ public sealed class ShellTests : IDisposable
     private static void Click(Control c) =>
         typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(c, [EventArgs.Empty]);
 
+    private static void Until(Func<bool> done, string what)
+    {
+        var until = DateTime.UtcNow.AddSeconds(20);
+        while (!done() && DateTime.UtcNow < until) { Application.DoEvents(); Thread.Sleep(20); }
+        Assert.True(done(), what);
+    }
+
+    /// <summary>O ffmpeg da captura sem capturar: guarda a linha de comando e para quando pedem.</summary>
+    private sealed class NoCapture : IClipHost, IClipProcess
+    {
+        public string? Args;
+        public event Action<int, string>? Exited;
+        public Stream? Stdin => null;
+        public IClipProcess Start(string exe, string args, string workDir) { Args = args; return this; }
+        public CommandResult Run(string exe, string args, int timeoutMs) => new(1, "", false);
+        public void Stop() => Exited?.Invoke(0, "");
+    }
+
     [Fact]
     public void Rail_entries_and_navigation_keys_open_their_pages()
     {
         using var shell = new AppShell();
         Assert.Contains(shell.NavItems, i => i.Key == "n-monitor");
+        Assert.Contains(shell.NavItems, i => i.Key == "otimizacao.assistente");
         foreach (var item in shell.NavItems.Where(i => i.Key != "_settings"))
         {
             Click(item);
@@ -99,6 +125,18 @@ public sealed class ShellTests : IDisposable
     }
 
     [Fact]
+    public void Search_opens_the_assistant_and_the_screens_off_the_rail()
+    {
+        using var shell = new AppShell();
+        foreach (var (query, key, page) in new[] { ("assistente", "otimizacao.assistente", typeof(OptimizationFlowPage)), ("estabilidade", "estabilidade", typeof(StressTestPage)) })
+        {
+            shell.Search.Query = query;
+            shell.OpenHit(shell.SearchResults.Hits.First(h => h.Entry.Target == key));
+            Assert.IsType(page, shell.CurrentPage);
+        }
+    }
+
+    [Fact]
     public void Settings_are_kept_after_the_app_reopens()
     {
         using (var shell = new AppShell())
@@ -145,8 +183,69 @@ public sealed class ShellTests : IDisposable
         Assert.NotNull(((MonitorPage)shell.CurrentPage!).ViewOf<UpgradeView>(MonitorPage.TabBenchmark));
         shell.NavigateTo("n-clipes");
         Assert.Equal("clips", Assert.IsType<UpgradeView>(shell.CurrentPage).Feature);
+        Assert.Null(shell.Clips);
+        shell.NavigateTo("benchmark");
+        Assert.Equal("monitor.benchmark", Assert.IsType<UpgradeView>(shell.CurrentPage).Feature);
         shell.NavigateTo("n-monitor.alertas");
         Assert.Null(((MonitorPage)shell.CurrentPage!).ViewOf<UpgradeView>(MonitorPage.TabAlerts));
+    }
+
+    [Fact]
+    public async Task An_attendance_session_opens_Technician_on_the_free_plan_until_it_ends()
+    {
+        var session = AppShell.TechSessionActive;
+        var active = true;   // o código assinado só o técnico gera: o teste responde pela sessão
+        AppShell.TechSessionActive = () => active;
+        try
+        {
+            using var shell = new AppShell();
+            await shell.EvaluateLicenseAsync();
+            Assert.True(shell.LastLicenseResult!.IsFree);
+            shell.NavigateTo("n-tecnico");
+            Assert.IsType<TechnicianPage>(shell.CurrentPage);
+            active = false;
+            await shell.EvaluateLicenseAsync();
+            Assert.Equal("technician", Assert.IsType<UpgradeView>(shell.CurrentPage).Feature);
+        }
+        finally { AppShell.TechSessionActive = session; }
+    }
+
+    [Fact]
+    public void A_game_start_with_auto_clips_starts_capture_on_that_game_and_its_end_stops_it()
+    {
+        var factory = ClipService.Factory;
+        var mode = AppShell.ModeStoreFactory;
+        var host = new NoCapture();
+        var clips = new ClipSettingsStore(Path.Combine(_dir, "clipes.json"));
+        clips.Save(new ClipSettings { AutoWithGame = true, OutputDir = Path.Combine(_dir, "videos"), Sound = false });
+        ClipService.Factory = owner => new ClipService(owner, clips, host, Path.Combine(_dir, "clipes"));
+        AppShell.ModeStoreFactory = () => new GameModeStore(Path.Combine(_dir, "modo.json"));
+        var exe = Path.Combine(_dir, "clipgame.exe");
+        File.Copy("/bin/sleep", exe);
+        Process.Start("chmod", "+x \"" + exe + "\"")!.WaitForExit();
+        Process? game = null;
+        try
+        {
+            using var shell = new AppShell();
+            shell.Show();   // OnLoad liga os vigias de fundo
+            UpgradeGate.Can = f => f == "clips";   // o plano pago, só neste teste
+            var plan = shell.EvaluateLicenseAsync();
+            Until(() => plan.IsCompleted && shell.Clips is not null, "o serviço dos Clipes não foi criado");
+            new GameLibraryStore(Library).Save([new GameEntry { Id = exe.ToLowerInvariant(), Name = "Jogo dos Clipes", ExePath = exe, Type = GameType.Competitive }]);
+            game = Process.Start(new ProcessStartInfo(exe, "60") { UseShellExecute = false })!;
+            Until(() => shell.Clips!.Engine.Running, "a captura não ligou com o jogo");
+            Assert.Equal(exe, shell.Clips!.GameExe);
+            Assert.NotNull(host.Args);
+            game.Kill();
+            Until(() => !shell.Clips.Engine.Running && shell.Clips.GameExe is null, "a captura não parou com o fim do jogo");
+        }
+        finally
+        {
+            try { game?.Kill(); } catch { }
+            ClipService.Factory = factory;
+            AppShell.ModeStoreFactory = mode;
+            File.Delete(Library);
+        }
     }
 
     [Fact]

@@ -28,6 +28,9 @@ public sealed class GamesHubPage : UserControl
     public static GameModeEngine Mode => _mode ??= new GameModeEngine(AppShell.ModeStoreFactory(), ModeLogFactory(),
         new RealProcessControl(), new RealServicePauser(), new RealMemoryCleaner());
 
+    /// <summary>Jogo da biblioteca que o vigia do Modo de Jogo viu abrir e fechar (o AppShell liga e para os Clipes).</summary>
+    public static event Action<GameEntry>? GameStarted, GameEnded;
+
     /// <summary>Jogo aberto que está com o filtro dele (a tecla do filtro usa o filtro deste jogo).</summary>
     public static GameEntry? FilterPlaying => _filters?.Playing.FirstOrDefault();
 
@@ -40,6 +43,8 @@ public sealed class GamesHubPage : UserControl
         _launch = new GameLaunchWatcher(games);
         _launch.Started += (g, _) => Mode.Started(g);
         _launch.Ended += Mode.Ended;
+        _launch.Started += (g, _) => GameStarted?.Invoke(g);
+        _launch.Ended += g => GameEnded?.Invoke(g);
         _launch.Start();
         // Ajustes avançados por jogo (CPU 0, segundo CCD, SMT): valem com o app aberto.
         _affinity = new GameAffinityWatcher(() => lib.Load().Where(g => g.SpecificCount > 0).Select(g => new AffinityTarget
