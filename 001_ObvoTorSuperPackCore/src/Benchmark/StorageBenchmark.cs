@@ -45,7 +45,7 @@ namespace ObvoTor.SuperPack.Core.Benchmark
                 // Tampon: sabitlenmiş dizi, 4096 sınırına hizalanan bölümü kullanılır.
                 var bufBytes = BlockBytes + 4096;
                 var big = GC.AllocateUninitializedArray<byte>(bufBytes, pinned: false);
-                // Offset of the first 4096-aligned byte in the pinned array, 0..4095; the extra
+                // Offset of the first 4096-aligned byte in the array, 0..4095; the extra
                 // 4096 bytes allocated keep a full block after it. Unbuffered I/O needs an aligned
                 // buffer.
                 var offset = (int)((4096L - (long)Marshal.UnsafeAddrOfPinnedArrayElement(big, 0) % 4096L) % 4096L);

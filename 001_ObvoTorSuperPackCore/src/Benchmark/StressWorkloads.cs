@@ -151,7 +151,7 @@ public sealed class DiskStressWorkload : IStressWorkload
 
         try
         {
-            // Write buffer pinned and aligned to 4 KB, required by unbuffered I/O.
+            // Write buffer aligned to 4 KB, required by unbuffered I/O.
             const int block = 1 << 20;
             var raw = GC.AllocateUninitializedArray<byte>(block + 4096, pinned: false);
             // Bytes to skip so the slice starts on a 4 KB boundary; the extra 4096 bytes allocated

@@ -8,9 +8,6 @@ public interface IUsageSampler : IDisposable
 {
     void Sample(out double? cpuPercent, out double? gpuPercent);
 
-    /// <summary>
-    /// Default does nothing, so samplers without extra counters need not implement it.
-    /// </summary>
     void SampleExtra(SensorSample sample);
 }
 

@@ -12,9 +12,6 @@ public interface IRegistryAccess
     void Set(RegHive hive, string path, string name, RegKind kind, object value);
     void Delete(RegHive hive, string path, string name);
 
-    /// <summary>
-    /// These defaults let a test double implement only Get, Set and Delete.
-    /// </summary>
     IReadOnlyList<string> SubKeys(RegHive hive, string path);
     IReadOnlyList<string> ValueNames(RegHive hive, string path);
     void DeleteKeyTree(RegHive hive, string path);

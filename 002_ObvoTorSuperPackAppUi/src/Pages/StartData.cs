@@ -182,7 +182,7 @@ public sealed class StartData
             catch { return false; }
         },
         Health = () => { try { return new HealthStore(); } catch { return null; } },
-        GameModeOn = () => { try { return AppShell.ModeStoreFactory().Load().Active != ModeProfile.Normal; } catch { return false; } },
+        GameModeOn = () => { try { return AppShell.ModeStoreFactory().Load().Active != ObvoTor.SuperPack.Core.Modes.SystemMode.Normal; } catch { return false; } },
         // o mesmo resultado que a ativação já guardou — sem bater no servidor de novo
         License = () => shell.LastLicenseResult,
         MaskedKey = () => LicenseDisplay.MaskKey(shell.License.CurrentKey),

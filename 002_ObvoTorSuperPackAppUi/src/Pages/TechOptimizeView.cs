@@ -510,7 +510,7 @@ public sealed class TechOptimizeView : UserControl
             if (item == null) continue;
             string hint;
             bool allDone = false;
-            // A non-empty note on an Action or Program block replaces the counted hint with the
+            // A non-empty note on a WindowsOld or Install block replaces the counted hint with the
             // block's own status line.
             bool softLine = item.Note.Length > 0
                 && group.Kind is TechOptKind.WindowsOld or TechOptKind.Install;
