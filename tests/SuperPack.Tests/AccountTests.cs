@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Reflection;
 using ObvoTor.SuperPack.App.Ui;
 using ObvoTor.SuperPack.App.Ui.Dialogs;
 using ObvoTor.SuperPack.App.Ui.Pages;
@@ -216,6 +217,37 @@ public sealed class AccountTests : IDisposable
         Assert.False(svc.IsActive);
         Assert.False(dialog.ConcludeButton.Enabled);
         Assert.False(File.Exists(Tmp("atendimento.txt")));
+    }
+
+    [Fact]
+    public void Remote_attendance_opens_rustdesk_on_the_client_and_keeps_the_visit_in_the_history()
+    {
+        var rustdesk = Tmp("rustdesk.exe");
+        File.WriteAllText(rustdesk, "#!/bin/sh\necho \"$*\" > \"" + Tmp("rustdesk-args.txt") + "\"\n");
+        Process.Start("chmod", "+x \"" + rustdesk + "\"")!.WaitForExit();
+        TechRemoteView.ServiceFactory = () => new RemoteAttendanceService(new RemoteSupportService(Tmp("remoto"), findInstalled: () => rustdesk),
+            new AttendanceStore(Tmp("atendimentos.json")), null);
+        try
+        {
+            using var view = new TechRemoteView();
+            Assert.Equal("RustDesk pronto neste PC (o que já está instalado).", view.StatusText);
+            (view.CustomerBox.Text, view.IdBox.Text, view.PasswordBox.Text) = ("João", "123 456 789", "k9x2");
+            view.ConnectButton.GetType().GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(view.ConnectButton, [EventArgs.Empty]);
+            for (var t = DateTime.Now.AddSeconds(10); !File.Exists(Tmp("rustdesk-args.txt")) && DateTime.Now < t; ) Thread.Sleep(20);
+            Thread.Sleep(100);
+            Assert.Equal("--connect 123456789 --password k9x2", File.ReadAllText(Tmp("rustdesk-args.txt")).Trim());
+            Assert.StartsWith("Atendendo: João  ·  123 456 789  ·  desde ", view.ActiveText);
+            Assert.Equal("", view.PasswordBox.Text);
+
+            view.NotesBox.Text = "Trocou o driver de vídeo";
+            view.EndButton.GetType().GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(view.EndButton, [EventArgs.Empty]);
+            Assert.False(view.ActiveVisible);
+            var visit = Assert.Single(new AttendanceStore(Tmp("atendimentos.json")).Load());
+            Assert.Equal(("João", "123456789", "Trocou o driver de vídeo"), (visit.Customer, visit.RemoteId, visit.Notes));
+            Assert.NotNull(visit.EndedLocal);
+            Assert.Equal(1, view.RowCount);
+        }
+        finally { TechRemoteView.ServiceFactory = () => new RemoteAttendanceService(null, null, null); }
     }
 
     [Fact]

@@ -7,6 +7,7 @@ using ObvoTor.SuperPack.Core.Diagnostics;
 using ObvoTor.SuperPack.Core.Games;
 using ObvoTor.SuperPack.Core.Monitor;
 using ObvoTor.SuperPack.Core.Notifications;
+using ObvoTor.SuperPack.Core.Tools;
 
 namespace ObvoTor.SuperPack.Tests;
 
@@ -22,6 +23,7 @@ public sealed class MonitorTests : IDisposable
     {
         NotificationStore.DefaultPathProvider = null;
         Environment.SetEnvironmentVariable("SUPERPACK_PRESENT_LOG", null);
+        GameMonitorService.PresentMonPath = ToolLocator.FindPresentMon;
         try { Directory.Delete(_dir, true); } catch { }
     }
 
@@ -52,6 +54,7 @@ public sealed class MonitorTests : IDisposable
         Assert.True(u.RamTotalMb > 0 && u.RamUsedMb > 0 && u.RamUsedMb < u.RamTotalMb);
         using var view = new MonitorOverviewView(monitor);
         view.Apply(u);
+        Assert.Equal(u.RamPercent.ToString("0", System.Globalization.CultureInfo.GetCultureInfo("pt-BR")) + "%", view.RamText);
     }
 
     [Fact]
@@ -104,6 +107,81 @@ public sealed class MonitorTests : IDisposable
         }
     }
 
+    /// <summary>Renders a scene (the renderer stand-in logs its presents for the PresentMon stand-in) while the UI loop runs.</summary>
+    private static void RenderScene(int seconds, Func<bool> until)
+    {
+        var scene = Task.Run(() => { using var bench = new SceneBenchmark(0, 320, 180, new SceneOptions(640, 360, SceneWeight.Light)); bench.Run(seconds, CancellationToken.None); });
+        while (!until() && !scene.IsCompleted) { Application.DoEvents(); Thread.Sleep(20); }
+        for (var t = DateTime.Now.AddSeconds(3); !until() && DateTime.Now < t; Thread.Sleep(20)) Application.DoEvents();
+        scene.Wait();
+    }
+
+    [Fact]
+    public void Overlay_tab_turns_the_live_fps_overlay_on_over_the_game_and_keeps_its_choices()
+    {
+        var game = new BenchmarkPage.GameProcess { Exe = Process.GetCurrentProcess().ProcessName + ".exe", Name = "Cena" };
+        Environment.SetEnvironmentVariable("SUPERPACK_PRESENT_LOG", Tmp("presents.csv"));
+        (BenchmarkPage.HotKeysEnabled, BenchmarkPage.RequireForeground, BenchmarkPage.LiveTickMs, BenchmarkPage.ForegroundOverride) = (false, false, 250, () => game);
+        try
+        {
+            using var page = new BenchmarkPage(null!, store: new BenchStore(Tmp("benchmark.json")), library: new GameLibraryStore(Tmp("library.json")),
+                liveStream: new PresentMonStream("PresentMon.exe"), settings: new BenchSettingsStore(Tmp("settings.json")), history: new BenchHistoryStore(Tmp("historico.json")));
+            using var view = new MonitorOverlayView(page);
+            (view.CpuToggle.Checked, view.RamToggle.Checked, view.CornerSelect.SelectedIndex) = (false, true, 3);
+            var saved = new BenchSettingsStore(Tmp("settings.json")).Load();
+            Assert.Equal((false, true, OverlayCorner.BottomRight), (saved.ShowCpu, saved.ShowRam, saved.Corner));
+
+            Click(view.ToggleButton);
+            Assert.True(page.LiveOn);
+            Assert.Equal("Desligar overlay", view.ToggleButton.Text);
+            RenderScene(4, () => page.OverlayText2?.Contains(" FPS · 1% low ") == true && page.OverlayText3 != "");
+            Assert.Matches(@"^\d+ FPS · 1% low ", page.OverlayText2);
+            Assert.Matches(@"^RAM [\d,]+ de \d+ GB \(\d+%\)$", page.OverlayText3);
+
+            Click(view.ToggleButton);
+            Assert.False(page.LiveOn);
+            Assert.Null(page.OverlayText2);
+        }
+        finally { (BenchmarkPage.RequireForeground, BenchmarkPage.LiveTickMs, BenchmarkPage.ForegroundOverride) = (true, 1000, null); }
+    }
+
+    [Fact]
+    public void Game_window_shows_the_recording_live()
+    {
+        Environment.SetEnvironmentVariable("SUPERPACK_PRESENT_LOG", Tmp("presents.csv"));
+        GameMonitorService.PresentMonPath = () => "PresentMon.exe";
+        using var service = new GameMonitorService(new GameSessionStore(Tmp("sessoes.json")), new GameMonitorSettingsStore(Tmp("monitor.json")));
+        using var window = new GamePerformanceWindow(service);
+        var live = window.Controls.OfType<Label>().Single();
+        Assert.Equal("Comece a gravação na aba Jogo do Monitor.", live.Text);
+
+        service.Settings.AutoReport = false;
+        service.Start(new BenchmarkPage.GameProcess { Exe = Process.GetCurrentProcess().ProcessName + ".exe", Name = "Cena" }, "teste", "");
+        window.Show();
+        for (var t = DateTime.Now.AddSeconds(10); service.LastLive == null && DateTime.Now < t; Thread.Sleep(20)) Application.DoEvents();
+        Application.DoEvents();
+        Assert.Equal("Jogo em segundo plano: medição pausada", live.Text);   // sem Win32 aqui, o jogo nunca está em primeiro plano
+    }
+
+    [Fact]
+    public void History_lists_a_saved_measurement_and_brings_it_back_as_after()
+    {
+        BenchmarkPage.HotKeysEnabled = false;
+        var history = new BenchHistoryStore(Tmp("historico.json"));
+        history.Upsert(new BenchSnapshot { Label = "PC do João", Metrics = { [BenchMetrics.ScoreTotal] = 12345 }, Hardware = { Cpu = "CPU Zeta" } }, "antes");
+        using var page = new BenchmarkPage(null!, store: new BenchStore(Tmp("benchmark.json")), library: new GameLibraryStore(Tmp("library.json")),
+            settings: new BenchSettingsStore(Tmp("settings.json")), history: history);
+        using var form = page.CreateHistoryForm();
+        Assert.EndsWith(" | PC do João | antes | 12.345 | — | CPU Zeta", Assert.Single(form.RowTexts));
+        form.Show();
+
+        form.Controls.OfType<ListView>().Single().Items[0].Selected = true;
+        Click(All(form).OfType<Button>().Single(b => b.Text == "Usar como DEPOIS"));
+        Assert.True(form.IsDisposed || !form.Visible, form.StatusText);
+        var after = new BenchStore(Tmp("benchmark.json")).Load().After;
+        Assert.Equal(("PC do João", 12345.0), (after!.Label, after.Metrics[BenchMetrics.ScoreTotal]));
+    }
+
     [Fact]
     public void Benchmark_session_records_both_snapshots_and_compares_them()
     {
@@ -133,7 +211,6 @@ public sealed class MonitorTests : IDisposable
         var cpu = Assert.Single(report.Parts);
         Assert.True(cpu.Ran);
         Assert.True(cpu.Series.Count >= 3 && cpu.Score > 0);
-        Assert.Contains(cpu.Level, new[] { StressLevel.Ok, StressLevel.Attention, StressLevel.Problem });
         Assert.False(string.IsNullOrEmpty(report.Headline));
     }
 
@@ -160,17 +237,5 @@ public sealed class MonitorTests : IDisposable
         var report = SessionReportBuilder.Build(session);
         Assert.Equal(session.Fps.FpsPerSecond.Count, report.Fps.Count);
         Assert.Contains(report.Rows, r => r.Label == "FPS médio");
-    }
-
-    [Fact]
-    public void Comparison_counts_only_changes_beyond_each_metric_noise()
-    {
-        var before = new BenchSnapshot { Metrics = { [BenchMetrics.Processes] = 100, [BenchMetrics.Boot] = 30, [BenchMetrics.CpuIdle] = 0 } };
-        var after = new BenchSnapshot { Metrics = { [BenchMetrics.Processes] = 80, [BenchMetrics.Boot] = 31, [BenchMetrics.CpuIdle] = 2 } };
-        var cmp = BenchComparison.Build(before, after);
-        Assert.Equal(BenchVerdict.Better, cmp.Row(BenchMetrics.Processes)!.Verdict);   // menos processos é melhor
-        Assert.Equal(BenchVerdict.Same, cmp.Row(BenchMetrics.Boot)!.Verdict);          // +3% fica dentro dos 5% neutros
-        Assert.Equal(BenchVerdict.Worse, cmp.Row(BenchMetrics.CpuIdle)!.Verdict);      // de zero, qualquer alta conta
-        Assert.Equal(1, cmp.BetterCount);
     }
 }

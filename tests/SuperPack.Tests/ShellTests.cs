@@ -8,6 +8,7 @@ using ObvoTor.SuperPack.Core.Health;
 using ObvoTor.SuperPack.Core.Licensing;
 using ObvoTor.SuperPack.Core.Search;
 using ObvoTor.SuperPack.Core.Settings;
+using ObvoTor.SuperPack.Core.Technician;
 using ObvoTor.SuperPack.Core.Tweaks;
 
 namespace ObvoTor.SuperPack.Tests;
@@ -35,6 +36,9 @@ public sealed class ShellTests : IDisposable
         AppDialog.TestAnswer = null;
         try { Directory.Delete(_dir, true); } catch { }
     }
+
+    private static IEnumerable<Control> All(Control root) =>
+        root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
 
     private static void Click(Control c) =>
         typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(c, [EventArgs.Empty]);
@@ -131,6 +135,52 @@ public sealed class ShellTests : IDisposable
         while (!shell.Visible && DateTime.Now < until) { Application.DoEvents(); Thread.Sleep(20); }
         Assert.True(shell.Visible);
         Assert.Equal(FormWindowState.Normal, shell.WindowState);
+    }
+
+    [Fact]
+    public void Hold_timer_argument_starts_the_timer_holder_instead_of_the_window()
+    {
+        var holder = new Thread(() =>
+        {
+            try { typeof(AppShell).Assembly.EntryPoint!.Invoke(null, [new[] { "--hold-timer" }]); }
+            catch (TargetInvocationException e) when (e.InnerException is ThreadInterruptedException) { }
+        }) { IsBackground = true };
+        holder.Start();
+        for (var t = DateTime.Now.AddSeconds(10); !new TaskTimerHelper().Running() && DateTime.Now < t; ) Thread.Sleep(20);
+        Assert.True(new TaskTimerHelper().Running());
+        Assert.Empty(Application.OpenForms);
+        Assert.True(holder.IsAlive);   // segura até ser parado
+
+        holder.Interrupt();
+        Assert.True(holder.Join(5000));
+        Assert.False(new TaskTimerHelper().Running());
+    }
+
+    /// <summary>The test's own licence server side: it takes the key and says a newer version exists.</summary>
+    private sealed class OutdatedLicenseClient : ILicenseClient
+    {
+        public Task<LicenseServerResponse> ActivateAsync(string key, string machineId, string appVersion, CancellationToken ct = default) => throw new NotSupportedException();
+        public Task<LicenseServerResponse> ValidateAsync(string key, string machineId, string token, string appVersion, CancellationToken ct = default) =>
+            Task.FromResult(new LicenseServerResponse { Ok = true, Token = token, Outdated = true, LatestVersion = "9.9.9" });
+        public Task<bool> DeactivateAsync(string key, string machineId, CancellationToken ct = default) => Task.FromResult(false);
+    }
+
+    [Fact]
+    public async Task An_outdated_answer_from_the_licence_check_shows_the_update_bar()
+    {
+        var keyFile = Path.Combine(_dir, "license.json");
+        File.WriteAllText(keyFile, "{\"Key\":\"chave-do-teste\",\"Token\":\"t\"}");
+        using var shell = new AppShell();
+        var bar = All(shell).OfType<UpdateBar>().Single();
+        Assert.Equal(0, bar.Height);
+        // AppShell.License has no seam for a client: the test puts its own manager in the property's field.
+        typeof(AppShell).GetField("<License>k__BackingField", BindingFlags.Instance | BindingFlags.NonPublic)!
+            .SetValue(shell, new LicenseManager(new OutdatedLicenseClient(), null, new AccountStore(Path.Combine(_dir, "account.dat")), keyFile));
+
+        await shell.EvaluateLicenseAsync();
+
+        Assert.True(shell.LastLicenseResult!.Outdated);
+        Assert.Equal((UpdateBar.Phase.Available, "Nova versão do SuperPack (9.9.9)", 52), (bar.Mode, bar.TitleText, bar.Height));
     }
 
     [Fact]

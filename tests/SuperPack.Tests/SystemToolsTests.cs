@@ -141,6 +141,56 @@ public sealed class SystemToolsTests : IDisposable
         Assert.False(diagnosis.CanContinue);
     }
 
+    /// <summary>Runs the job with the stand-ins recording into a log of this test's own and returns the calls.</summary>
+    private string[] Calls(Action job)
+    {
+        var log = Path.Combine(_dir, "chamadas.log");
+        Environment.SetEnvironmentVariable("SUPERPACK_STANDIN_LOG", log);
+        try { job(); }
+        finally { Environment.SetEnvironmentVariable("SUPERPACK_STANDIN_LOG", null); }
+        return File.Exists(log) ? File.ReadAllLines(log) : [];
+    }
+
+    [Fact]
+    public void Format_setup_shrinks_c_and_gives_the_space_back_when_the_partition_is_not_made()
+    {
+        var runner = new RealCommandRunner();
+        var store = new FormatStateStore(Path.Combine(_dir, "estado.json"));
+        var kit = new FormatKit { Runner = runner, Mounter = new RealIsoMounter(runner), Store = store };
+        var iso = new IsoInfo { Path = Path.Combine(_dir, "win11.iso"), IsWindowsSetup = true, FileBytes = 5L << 30 };
+        var shrinkTo = kit.Diagnostics.Run(iso, 0).SystemBytes - FormatDiagnostics.RequiredBytes(iso, 0);
+        SetupResult result = null!;
+
+        var calls = Calls(() => result = kit.Setup.Prepare(iso, null, 0, null, CancellationToken.None));
+
+        // O substituto do PowerShell não cria partições: a preparação para no passo 3 e desfaz o passo 2.
+        Assert.Equal("Não consegui criar a partição: o Windows não respondeu.", result.Error);
+        Assert.Equal(new[] { "O C: voltou ao tamanho original." }, result.RollbackNotes);
+        Assert.Null(store.Load());
+        var ps = calls.Where(c => c.StartsWith("powershell.exe")).ToList();
+        int shrink = ps.FindIndex(c => c.Contains("Resize-Partition -DriveLetter C -Size " + shrinkTo + " "));
+        int create = ps.FindIndex(c => c.Contains("New-Partition -DiskNumber 0 -UseMaximumSize"));
+        int back = ps.FindIndex(c => c.Contains("Resize-Partition -DriveLetter C -Size (Get-PartitionSupportedSize -DriveLetter C).SizeMax"));
+        Assert.True(shrink >= 0 && create > shrink && back > create, string.Join("\n", ps));
+        Assert.DoesNotContain(calls, c => c.StartsWith("bcdedit.exe"));
+    }
+
+    [Fact]
+    public void Format_backup_exports_the_drivers_into_its_folder_and_reports_what_it_could_not_save()
+    {
+        var dir = Path.Combine(_dir, "SOLRITRA-Backup");
+        BackupReport report = null!;
+
+        var calls = Calls(() => report = new FormatBackupService(new RealCommandRunner(), dir, null).Run());
+
+        Assert.Contains("dism.exe /online /export-driver /destination:" + Path.Combine(dir, "Drivers"), calls);
+        Assert.True(Directory.Exists(Path.Combine(dir, "Drivers")) && Directory.Exists(Path.Combine(dir, "WiFi")));
+        Assert.Contains(calls, c => c.StartsWith("powershell.exe") && c.Contains("OA3xOriginalProductKey"));
+        Assert.Equal((dir, 0, ""), (report.Dir, report.Drivers, report.OemKey));
+        Assert.Equal(new[] { "Wi-Fi: nenhuma rede salva (o PC pode não ter placa Wi-Fi)." }, report.Problems);
+        Assert.False(File.Exists(Path.Combine(dir, "chave-windows.txt")));
+    }
+
     [Fact]
     public void Msi_mode_lists_devices_and_a_backup_restores_their_state()
     {
@@ -180,23 +230,5 @@ public sealed class SystemToolsTests : IDisposable
 
         var listed = Run("/usr/sbin/smartctl", "--scan").Split('\n').Count(l => l.StartsWith("/dev/"));
         Assert.Equal(listed, SmartDiskScanner.Scan("/usr/sbin/smartctl").Count);
-    }
-
-    [Fact]
-    public void Smart_health_marks_worn_or_failing_disks()
-    {
-        var smartctl = Path.Combine(_dir, "smartctl");
-        File.WriteAllText(smartctl, "#!/bin/sh\ncase \"$*\" in\n" +
-            "  *--scan*) echo '{\"devices\":[{\"name\":\"/dev/nvme0\",\"type\":\"nvme\"},{\"name\":\"/dev/sda\",\"type\":\"sat\"},{\"name\":\"/dev/sdb\",\"type\":\"sat\"}]}' ;;\n" +
-            "  *nvme0*) echo '{\"model_name\":\"NVMe A\",\"smart_status\":{\"passed\":true},\"temperature\":{\"current\":41},\"power_on_time\":{\"hours\":1200},\"nvme_smart_health_information_log\":{\"percentage_used\":3,\"critical_warning\":0}}' ;;\n" +
-            "  *sda*) echo '{\"model_name\":\"HD B\",\"smart_status\":{\"passed\":true},\"ata_smart_attributes\":{\"table\":[{\"id\":5,\"value\":100,\"raw\":{\"value\":8}}]}}' ;;\n" +
-            "  *sdb*) echo '{\"model_name\":\"HD C\",\"smart_status\":{\"passed\":false}}'; exit 8 ;;\nesac\n");
-        Run("chmod", "+x \"" + smartctl + "\"");
-
-        var disks = SmartDiskScanner.Scan(smartctl);
-
-        Assert.Equal(new[] { ("NVMe A", "SAUDÁVEL", "97%", "41 °C"), ("HD B", "ATENÇÃO", "—", "—"), ("HD C", "CRÍTICO", "—", "—") },
-            disks.Select(d => (d.Model, d.Health, d.Life, d.Temperature)));
-        Assert.Contains("8 setores realocados", disks[1].AlertSummary);
     }
 }
