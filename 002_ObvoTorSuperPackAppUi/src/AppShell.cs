@@ -57,7 +57,9 @@ public sealed class AppShell : Form
     private FilterHotKey? _filterKey;
     private bool _exiting;
 
-    public LicenseManager License { get; } = new(LicenseConfig.CreateClient(), LicenseConfig.CreateAccountClient());
+    /// <summary>Quem checa a licença (troca nos testes, com o cliente do próprio teste).</summary>
+    public static Func<LicenseManager> LicenseFactory = () => new(LicenseConfig.CreateClient(), LicenseConfig.CreateAccountClient());
+    public LicenseManager License { get; } = LicenseFactory();
     /// <summary>A checagem de hoje, feita ao abrir (null enquanto não terminou).</summary>
     public LicenseResult? LastLicenseResult { get; private set; }
     public HardwareMonitorService? Monitor { get; private set; }

@@ -197,7 +197,8 @@ public sealed class ShellTests : IDisposable
     /// <summary>The test's own licence server side: it takes the key and says a newer version exists.</summary>
     private sealed class OutdatedLicenseClient : ILicenseClient
     {
-        public Task<LicenseServerResponse> ActivateAsync(string key, string machineId, string appVersion, CancellationToken ct = default) => throw new NotSupportedException();
+        public Task<LicenseServerResponse> ActivateAsync(string key, string machineId, string appVersion, CancellationToken ct = default) =>
+            Task.FromResult(new LicenseServerResponse { Ok = true, Token = "t" });
         public Task<LicenseServerResponse> ValidateAsync(string key, string machineId, string token, string appVersion, CancellationToken ct = default) =>
             Task.FromResult(new LicenseServerResponse { Ok = true, Token = token, Outdated = true, LatestVersion = "9.9.9" });
         public Task<bool> DeactivateAsync(string key, string machineId, CancellationToken ct = default) => Task.FromResult(false);
@@ -206,19 +207,22 @@ public sealed class ShellTests : IDisposable
     [Fact]
     public async Task An_outdated_answer_from_the_licence_check_shows_the_update_bar()
     {
-        var keyFile = Path.Combine(_dir, "license.json");
-        File.WriteAllText(keyFile, "{\"Key\":\"chave-do-teste\",\"Token\":\"t\"}");
-        using var shell = new AppShell();
-        var bar = All(shell).OfType<UpdateBar>().Single();
-        Assert.Equal(0, bar.Height);
-        // AppShell.License has no seam for a client: the test puts its own manager in the property's field.
-        typeof(AppShell).GetField("<License>k__BackingField", BindingFlags.Instance | BindingFlags.NonPublic)!
-            .SetValue(shell, new LicenseManager(new OutdatedLicenseClient(), null, new AccountStore(Path.Combine(_dir, "account.dat")), keyFile));
+        var manager = new LicenseManager(new OutdatedLicenseClient(), null, new AccountStore(Path.Combine(_dir, "account.dat")), Path.Combine(_dir, "license.json"));
+        Assert.True((await manager.ActivateAsync("chave-do-teste")).Ok);
+        var factory = AppShell.LicenseFactory;
+        AppShell.LicenseFactory = () => manager;
+        try
+        {
+            using var shell = new AppShell();
+            var bar = All(shell).OfType<UpdateBar>().Single();
+            Assert.Equal(0, bar.Height);
 
-        await shell.EvaluateLicenseAsync();
+            await shell.EvaluateLicenseAsync();
 
-        Assert.True(shell.LastLicenseResult!.Outdated);
-        Assert.Equal((UpdateBar.Phase.Available, "Nova versão do SuperPack (9.9.9)", 52), (bar.Mode, bar.TitleText, bar.Height));
+            Assert.True(shell.LastLicenseResult!.Outdated);
+            Assert.Equal((UpdateBar.Phase.Available, "Nova versão do SuperPack (9.9.9)", 52), (bar.Mode, bar.TitleText, bar.Height));
+        }
+        finally { AppShell.LicenseFactory = factory; }
     }
 
     [Fact]
