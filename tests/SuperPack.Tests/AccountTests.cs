@@ -343,11 +343,18 @@ public sealed class AccountTests : IDisposable
     public void A_hand_written_license_json_stays_on_the_free_plan_and_a_refused_key_carries_no_cached_plan()
     {
         File.WriteAllText(Tmp("license.json"), "{\"Key\":\"ABCD-1234-EFGH-5678\",\"Token\":\"t\",\"Plan\":\"tecnico\",\"ValidUntilUtc\":\"2099-01-01T00:00:00Z\"}");
+        var factory = AppShell.LicenseFactory;
         foreach (var answer in new[] { "offline", "invalid" })
         {
-            var r = Wait(new LicenseManager(new KeyServer(answer), keyFile: Tmp("license.json")).CheckAsync());
-            Assert.True(r.IsFree, answer);
-            Assert.False(r.Can("tweaks.all") || TweakAccess.IsTechnician(r), answer);
+            AppShell.LicenseFactory = () => new LicenseManager(new KeyServer(answer), keyFile: Tmp("license.json"));
+            try
+            {
+                using var shell = new AppShell();
+                Wait(shell.EvaluateLicenseAsync());
+                Assert.True(shell.LastLicenseResult!.IsFree, answer);
+                Assert.True(UpgradeGate.Locked("tweaks.all") && UpgradeGate.Locked("technician"), answer);
+            }
+            finally { AppShell.LicenseFactory = factory; }
         }
 
         // Uma chave ativada por este código neste PC ainda vale; recusada depois, não leva o plano guardado.
