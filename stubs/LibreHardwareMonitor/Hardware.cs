@@ -1,6 +1,6 @@
 // Stand-in for the LibreHardwareMonitor library (LibreHardwareMonitor.Hardware): only the members SuperPack calls.
-// It reads what this machine exposes: CPU load (/proc/stat), clocks (/proc/cpuinfo), memory (/proc/meminfo) and
-// temperatures from /sys/class/hwmon and /sys/class/thermal where present.
+// It reads what this machine exposes: CPU load (/proc/stat), clocks (/proc/cpuinfo), memory (/proc/meminfo),
+// disk activity (/proc/diskstats) and temperatures from /sys/class/hwmon and /sys/class/thermal where present.
 using System.Globalization;
 using System.IO;
 
@@ -52,6 +52,10 @@ public sealed class Computer
         _hardware.Clear();
         if (IsCpuEnabled) _hardware.Add(new Cpu());
         if (IsMemoryEnabled) _hardware.Add(new Memory());
+        // The physical disks: the block devices backed by a device (not loop, ram or zram).
+        if (IsStorageEnabled)
+            foreach (var dev in Directory.GetDirectories("/sys/block").Where(d => Directory.Exists(Path.Combine(d, "device"))))
+                _hardware.Add(new Storage(Path.GetFileName(dev)));
     }
 
     public void Close() => _hardware.Clear();
@@ -137,6 +141,31 @@ public sealed class Computer
             Get("ram", "Memory", SensorType.Load).Value = (total - avail) / total * 100f;
             Get("ram", "Memory Used", SensorType.Data).Value = (total - avail) / 1048576f;
             Get("ram", "Memory Available", SensorType.Data).Value = avail / 1048576f;
+        }
+    }
+
+    private sealed class Storage : Device
+    {
+        private readonly string _dev;
+        private long _busyMs, _at;
+
+        public Storage(string dev)
+        {
+            _dev = dev;
+            Name = Text("/sys/block/" + dev + "/device/model") is { Length: > 0 } model ? model : dev;
+        }
+
+        public override HardwareType HardwareType => HardwareType.Storage;
+
+        public override void Update()
+        {
+            // "Total Activity": the share of time the disk was busy between two updates (io_ticks, the 10th counter).
+            var f = Lines("/proc/diskstats").Select(l => l.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
+                .FirstOrDefault(x => x.Length > 12 && x[2] == _dev);
+            if (f is null) return;
+            long busy = long.Parse(f[12]), at = System.Diagnostics.Stopwatch.GetTimestamp() * 1000 / System.Diagnostics.Stopwatch.Frequency;
+            if (_at > 0 && at > _at) Get("hdd", "Total Activity", SensorType.Load).Value = (float)Math.Min(100.0, 100.0 * (busy - _busyMs) / (at - _at));
+            _busyMs = busy; _at = at;
         }
     }
 }

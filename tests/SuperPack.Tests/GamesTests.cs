@@ -4,7 +4,9 @@ using System.Net;
 using ObvoTor.SuperPack.App.Ui;
 using ObvoTor.SuperPack.App.Ui.Pages;
 using ObvoTor.SuperPack.Core.Filters;
+using ObvoTor.SuperPack.Core;
 using ObvoTor.SuperPack.Core.Games;
+using ObvoTor.SuperPack.Core.Tweaks;
 
 namespace ObvoTor.SuperPack.Tests;
 
@@ -40,6 +42,18 @@ public sealed class GamesTests : IDisposable
         public int Close(string exeName) => 0;
         public int Prioritize(string exeName, bool high) => 0;
     }
+
+    /// <summary>O jogo "jogo.exe" aberto com o pid 42; guarda a última máscara de cada pid.</summary>
+    private sealed class Affinity : IAffinityProcesses
+    {
+        public readonly Dictionary<int, ulong> Masks = [];
+        public IReadOnlyList<(int pid, long startTicks)> Find(string exeFileName) => exeFileName == "jogo.exe" ? [(42, 0L)] : [];
+        public void SetAffinity(int pid, ulong mask) => Masks[pid] = mask;
+    }
+
+    /// <summary>Ajustes do sistema com o estado para desfazer na pasta do teste.</summary>
+    private TweakEngine Tweaks() => new(backup: new BackupStore(Path.Combine(_dir, "ajustes.json")), liveMouse: false, deniedFile: Path.Combine(_dir, "negadas.json"),
+        commands: new CommandContext(new RealCommandRunner(), new RealRegistry(), new CommandStateStore(Path.Combine(_dir, "comandos.json"))));
 
     /// <summary>Um processo de verdade com o nome pedido (uma cópia do sleep).</summary>
     private Process StartExe(string name)
@@ -99,7 +113,7 @@ public sealed class GamesTests : IDisposable
         store.Save(new GameModeConfig { Active = ModeProfile.GamingMode, CloseApps = ["trybg"] });
         var log = new GameModeLog(Path.Combine(_dir, "sessions.json"));
         var engine = new GameModeEngine(store, log, new RealProcessControl(), new RealServicePauser(), new NoMemoryPressure(),
-            gameTweaks: () => new GameTweakEngine(backup: new BackupStore(Path.Combine(_dir, "tweaks.json"))));
+            tweaks: Tweaks, gameTweaks: () => new GameTweakEngine(backup: new BackupStore(Path.Combine(_dir, "tweaks.json"))));
         var lib = new List<GameEntry> { GameEntry.Create("Jogo Teste", Path.Combine(_dir, "trygame.exe"), "Manual") };
         var watcher = new GameLaunchWatcher(() => lib);
         watcher.Started += (g, _) => engine.Started(g);
@@ -122,6 +136,53 @@ public sealed class GamesTests : IDisposable
         Assert.Equal(ProcessPriorityClass.Normal, game.PriorityClass);
         Assert.NotNull(Assert.Single(log.Load()).End);
         Assert.Equal(ModeProfile.Normal, new GameModeStore(store.Path).Load().Active);
+    }
+
+    [Fact]
+    public void GameMode_applies_power_plan_game_tweaks_and_cpu0_and_the_games_end_restores_them()
+    {
+        const string Balanced = "381b4222-f694-41f0-9685-ff5bb260df2e", Dvr = @"System\GameConfigStore", Gpu = @"Software\Microsoft\DirectX\UserGpuPreferences";
+        var run = new RealCommandRunner();
+        var reg = new RealRegistry();
+        run.Run("powercfg.exe", "/setactive " + Balanced);
+        var dvrBefore = reg.Get(RegHive.CurrentUser, Dvr, "GameDVR_Enabled");
+        var hadWork = Directory.Exists(SolritraInfo.WorkDir);
+        var pow = Path.Combine(Directory.CreateDirectory(SolritraInfo.WorkDir).FullName, "SOLRITRA.pow");
+        var hadPow = File.Exists(pow);
+        if (!hadPow) File.WriteAllText(pow, "plano");
+        try
+        {
+            var store = new GameModeStore(Path.Combine(_dir, "mode.json"));
+            store.Save(new GameModeConfig { Active = ModeProfile.GamingMode, CloseApps = [] });
+            var log = new GameModeLog(Path.Combine(_dir, "sessions.json"));
+            var aff = new Affinity();
+            var engine = new GameModeEngine(store, log, new Running(), new RealServicePauser(), new NoMemoryPressure(), tweaks: Tweaks,
+                gameTweaks: () => new GameTweakEngine(backup: new BackupStore(Path.Combine(_dir, "tweaks.json")), liveMouse: false),
+                affinity: aff, topology: () => CpuTopology.Simple(4, false));
+            var game = GameEntry.Create("Jogo Teste", Path.Combine(_dir, "jogo.exe"), "Manual");
+            game.NoCpu0 = true;
+
+            engine.Started(game);
+            var s = Assert.Single(log.Load());
+            Assert.Contains("Plano de energia SOLRITRA", s.Applied);
+            Assert.Contains(PowerPlanTweak.PlanGuid, run.Run("powercfg.exe", "/getactivescheme").Output);
+            Assert.Equal(0, Convert.ToInt32(reg.Get(RegHive.CurrentUser, Dvr, "GameDVR_Enabled")));
+            Assert.Equal("GpuPreference=2;", reg.Get(RegHive.CurrentUser, Gpu, game.ExePath));
+            Assert.InRange(Convert.ToInt32(reg.Get(RegHive.LocalMachine, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Multimedia\SystemProfile", "SystemResponsiveness")), 0, 10);
+            Assert.Equal(0b1110UL, aff.Masks[42]);
+
+            engine.Ended(game);
+            Assert.Contains(Balanced, run.Run("powercfg.exe", "/getactivescheme").Output);
+            Assert.Equal(dvrBefore, reg.Get(RegHive.CurrentUser, Dvr, "GameDVR_Enabled"));
+            Assert.Null(reg.Get(RegHive.CurrentUser, Gpu, game.ExePath));
+            Assert.Equal(0b1111UL, aff.Masks[42]);
+            Assert.NotNull(Assert.Single(log.Load()).End);
+        }
+        finally
+        {
+            if (!hadPow) File.Delete(pow);
+            if (!hadWork) Directory.Delete(SolritraInfo.WorkDir, true);
+        }
     }
 
     private const string FortniteIni = "[ScalabilityGroups]\r\nsg.ShadowQuality=3\r\nsg.TextureQuality=0\r\n\r\n[/Script/FortniteGame.FortGameUserSettings]\r\nbMotionBlur=True\r\n";

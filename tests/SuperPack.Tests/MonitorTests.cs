@@ -173,4 +173,16 @@ public sealed class MonitorTests : IDisposable
         Assert.Equal(BenchVerdict.Worse, cmp.Row(BenchMetrics.CpuIdle)!.Verdict);      // de zero, qualquer alta conta
         Assert.Equal(1, cmp.BetterCount);
     }
+
+    [Fact]
+    public void Overview_disk_tile_shows_this_machines_disk_activity()
+    {
+        using var data = new WindowsHomeData();
+        using var monitor = new HardwareMonitorService(data, () => new MonitorSettings());
+        monitor.Tick();
+        Thread.Sleep(300);
+        using var view = new MonitorOverviewView(monitor);
+        view.Apply(monitor.Tick());
+        Assert.Matches(@"^\d{1,3}%$", view.DiskText);
+    }
 }

@@ -14,6 +14,7 @@ public sealed class WindowsHomeData : IHomeData
     private readonly object _gate = new();
     private readonly WindowsUsageSampler _usage = new();
     private LhmSensorSource? _sensors;
+    private Computer? _disks;
 
     public LiveUsage Sample(bool readSensors)
     {
@@ -33,6 +34,7 @@ public sealed class WindowsHomeData : IHomeData
             {
                 Cpu = cpu ?? s?.CpuLoad ?? 0,
                 Gpu = gpu ?? s?.GpuLoad,
+                Disk = DiskActivity(),
                 RamUsedMb = used,
                 RamTotalMb = used + avail,
                 CpuTemp = s?.CpuTemp,
@@ -41,6 +43,18 @@ public sealed class WindowsHomeData : IHomeData
                 GpuClockMhz = s?.GpuClock,
             };
         }
+    }
+
+    /// <summary>Atividade (%) do disco mais ocupado, pelo sensor "Total Activity" dos discos; null sem leitura.</summary>
+    private double? DiskActivity()
+    {
+        try
+        {
+            if (_disks is null) { var c = new Computer { IsStorageEnabled = true }; c.Open(); _disks = c; }
+            return _disks.Hardware.SelectMany(h => { h.Update(); return h.Sensors; })
+                .Where(x => x.SensorType == SensorType.Load && x.Name == "Total Activity").Max(x => (double?)x.Value);
+        }
+        catch { return null; }
     }
 
     public void ReleaseSensors()
@@ -112,6 +126,7 @@ public sealed class WindowsHomeData : IHomeData
     public void Dispose()
     {
         ReleaseSensors();
+        try { _disks?.Close(); } catch { }
         try { _usage.Dispose(); } catch { }
     }
 }
