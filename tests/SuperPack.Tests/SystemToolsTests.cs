@@ -1,9 +1,15 @@
 using System.Diagnostics;
+using System.Reflection;
 using Microsoft.Win32;
+using ObvoTor.SuperPack.App.Ui;
+using ObvoTor.SuperPack.App.Ui.Dialogs;
+using ObvoTor.SuperPack.App.Ui.Pages;
+using ObvoTor.SuperPack.Core;
 using ObvoTor.SuperPack.Core.Diagnostics;
 using ObvoTor.SuperPack.Core.Drivers;
 using ObvoTor.SuperPack.Core.Formatacao;
 using ObvoTor.SuperPack.Core.Games;
+using ObvoTor.SuperPack.Core.Payload;
 using ObvoTor.SuperPack.Core.Tweaks;
 using ObvoTor.SuperPack.Core.Uninstall;
 
@@ -198,5 +204,71 @@ public sealed class SystemToolsTests : IDisposable
         Assert.Equal(new[] { ("NVMe A", "SAUDÁVEL", "97%", "41 °C"), ("HD B", "ATENÇÃO", "—", "—"), ("HD C", "CRÍTICO", "—", "—") },
             disks.Select(d => (d.Model, d.Health, d.Life, d.Temperature)));
         Assert.Contains("8 setores realocados", disks[1].AlertSummary);
+    }
+
+    private static string CpuName => File.ReadLines("/proc/cpuinfo").First(l => l.StartsWith("model name")).Split(':')[1].Trim();
+
+    private static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+
+    private static void PumpUntil(Func<bool> done)
+    {
+        var sw = Stopwatch.StartNew();
+        while (!done() && sw.Elapsed < TimeSpan.FromSeconds(60)) { Application.DoEvents(); Thread.Sleep(20); }
+    }
+
+    /// <summary>Builds the stand-in pack (stubs/payload/make_pack.py) and unpacks it as Preparar does, into a folder of
+    /// the work folder, where the pages look for their tools; the returned action removes it again.</summary>
+    private Action Prepare()
+    {
+        var repo = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(repo.FullName, "SuperPack.sln"))) repo = repo.Parent!;
+        var pack = Path.Combine(_dir, PayloadInstaller.PackFileName);
+        Run("python3", "\"" + Path.Combine(repo.FullName, "stubs", "payload", "make_pack.py") + "\" \"" + pack + "\"");
+        var target = Path.Combine(SolritraInfo.WorkDir, "teste-" + _tag);
+        new PayloadInstaller(target).InstallAsync(pack).GetAwaiter().GetResult();
+        return () =>
+        {
+            Directory.Delete(target, true);
+            if (!Directory.EnumerateFileSystemEntries(SolritraInfo.WorkDir).Any()) Directory.Delete(SolritraInfo.WorkDir);
+        };
+    }
+
+    [Fact]
+    public void CpuZ_page_runs_the_prepared_cpuz_and_saves_its_report_of_this_machine()
+    {
+        var unprepare = Prepare();
+        var asked = new List<string>();
+        AppDialog.TestAnswer = (text, _) => { asked.Add(text); return DialogResult.No; };
+        try
+        {
+            using var page = new CpuZPage(null!);
+            Assert.Contains(All(page).OfType<Label>(), l => l.Text.EndsWith("— pronto para uso"));
+            var button = All(page).OfType<ModernButton>().Single(b => b.Text == "Gerar relatório");
+            typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(button, [EventArgs.Empty]);
+            PumpUntil(() => asked.Count > 0);
+
+            Assert.StartsWith("Relatório criado com sucesso.", Assert.Single(asked));
+            var report = asked[0].Split('\n')[2];
+            try { Assert.Contains("\tName\t\t\t" + CpuName, File.ReadAllText(report)); }
+            finally { File.Delete(report); }
+        }
+        finally { AppDialog.TestAnswer = null; unprepare(); }
+    }
+
+    [Fact]
+    public void Advanced_diagnostics_shows_live_sensors_from_the_prepared_library()
+    {
+        var unprepare = Prepare();
+        try
+        {
+            using var form = new Form();
+            form.Controls.Add(new AdvancedDiagnosticsPage(null!));
+            form.Show();
+            var sensors = All(form).OfType<DarkListView>().Single(l => l.Columns[0].Text == "Sensor");
+            PumpUntil(() => sensors.Items.Count > 0);
+
+            Assert.Contains(sensors.Items.Cast<ListViewItem>(), i => i.Text.StartsWith(CpuName + " · ") && i.SubItems[1].Text.EndsWith(" MHz"));
+        }
+        finally { unprepare(); }
     }
 }
