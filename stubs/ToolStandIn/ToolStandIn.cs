@@ -1,8 +1,8 @@
 // Stand-in for the Windows programs of the prepared files (cpuz_x64.exe, smartctl.exe, HWiNFO64.exe, the installers
 // the SOLRITRA run starts...): the pack (stubs/payload/make_pack.py) holds a copy of this exe under each program's
-// name, with the program's shell stand-in beside it as "<name>.sh". The unpacked files lose the exec bit, so Mono can
-// start a shell script there no more; a managed exe it starts, and this one then becomes the script (same arguments,
-// output and exit code).
+// name, with the program's shell stand-in beside it as "<name>.sh". Unpacked files have no exec bit, so Mono cannot
+// start a shell script from there; a managed exe it starts (with mono), and this one then becomes the script (same
+// arguments, output and exit code).
 using System.Runtime.InteropServices;
 
 namespace ObvoTor.SuperPack.StandIns;

@@ -1,8 +1,8 @@
 #!/usr/bin/env python3
 """Stand-in for the prepared files, SuperPack-Payload.rmspack (the pack of Windows tools and installers that
 "Preparar" and --prepare unpack into the work folder). Builds it the way PayloadInstaller reads it: a zip with
-payload.manifest (sha256, size, path per file) at its root. Run after `dotnet build`; writes beside the App's exe,
-or to the path given.
+payload.manifest (sha256, size, path per file) at its root. Run after `dotnet build`; writes it into stubs/, the
+folder the README runs --prepare and the App from (PayloadInstaller also looks in the current folder), or to the path given.
 
 Each program is stubs/build/.../ToolStandIn.exe under the program's name, with its shell stand-in beside it as
 "<name>.sh" (see stubs/ToolStandIn): cpuz_x64.exe, smartctl.exe and PresentMon.exe from stubs/bin, and the tools
@@ -13,8 +13,7 @@ import hashlib, io, os, sys, zipfile
 
 STUBS = os.path.dirname(os.path.dirname(os.path.abspath(__file__)))
 BUILD = os.path.join(STUBS, "build", "Debug", "net48")
-OUT = sys.argv[1] if len(sys.argv) > 1 else os.path.join(
-    os.path.dirname(STUBS), "002_ObvoTorSuperPackAppUi", "bin", "Debug", "net48", "SuperPack-Payload.rmspack")
+OUT = sys.argv[1] if len(sys.argv) > 1 else os.path.join(STUBS, "SuperPack-Payload.rmspack")
 
 def read(*path):
     with open(os.path.join(*path), "rb") as f:
