@@ -22,6 +22,7 @@ public interface ISensor
     string Name { get; }
     SensorType SensorType { get; }
     float? Value { get; }
+    float? Max { get; }
     Identifier Identifier { get; }
 }
 
@@ -60,7 +61,7 @@ public sealed class Computer
 
     public void Close() => _hardware.Clear();
 
-    private sealed class Sensor : ISensor
+    public sealed class Sensor : ISensor
     {
         public Sensor(string hw, string name, SensorType type, int index)
         {
@@ -69,11 +70,13 @@ public sealed class Computer
         }
         public string Name { get; }
         public SensorType SensorType { get; }
-        public float? Value { get; set; }
+        private float? _value;
+        public float? Value { get => _value; set { _value = value; if (value > Max || Max is null) Max = value; } }
+        public float? Max { get; private set; }
         public Identifier Identifier { get; }
     }
 
-    private abstract class Device : IHardware
+    public abstract class Device : IHardware
     {
         protected readonly List<Sensor> List = new();
         public abstract HardwareType HardwareType { get; }
@@ -94,7 +97,7 @@ public sealed class Computer
         protected static float? Num(string s) => float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : null;
     }
 
-    private sealed class Cpu : Device
+    public sealed class Cpu : Device
     {
         private long _idle, _total;
 
@@ -127,7 +130,7 @@ public sealed class Computer
         private static string[] Dirs(string root) { try { return Directory.GetDirectories(root); } catch { return Array.Empty<string>(); } }
     }
 
-    private sealed class Memory : Device
+    public sealed class Memory : Device
     {
         public Memory() => Name = "Generic Memory";
 
@@ -144,7 +147,7 @@ public sealed class Computer
         }
     }
 
-    private sealed class Storage : Device
+    public sealed class Storage : Device
     {
         private readonly string _dev;
         private long _busyMs, _at;
