@@ -105,15 +105,16 @@ public sealed class OptimizeTests : IDisposable
     }
 
     /// <summary>What extracting a pack leaves in the work folder, removed at the end.</summary>
-    private void KeepWorkDir(IEnumerable<string> relative)
+    /// <summary>The test works on an empty work folder; the one that was there (a prepared pack, say) comes back at the end.</summary>
+    private void KeepWorkDir()
     {
-        var existed = Directory.Exists(SolritraInfo.WorkDir);
-        KeepFile(Path.Combine(SolritraInfo.WorkDir, PayloadManifest.FileName));
-        var rels = relative.ToList();
+        var dir = SolritraInfo.WorkDir;
+        var aside = dir + "-antes-do-teste";
+        if (Directory.Exists(dir)) Directory.Move(dir, aside);
         _cleanup.Add(() =>
         {
-            foreach (var r in rels) File.Delete(Path.Combine(SolritraInfo.WorkDir, r));
-            if (!existed) Directory.Delete(SolritraInfo.WorkDir, true);
+            if (Directory.Exists(dir)) Directory.Delete(dir, true);
+            if (Directory.Exists(aside)) Directory.Move(aside, dir);
         });
     }
 
@@ -279,7 +280,7 @@ public sealed class OptimizeTests : IDisposable
             ["SOLRITRA.pow"] = "plano", ["ajustes-teste.reg"] = "Windows Registry Editor Version 5.00",
             ["FixMenuIniciar.cmd"] = "@echo off", ["7z2301-x64.msi"] = "msi",
         };
-        KeepWorkDir(files.Keys);
+        KeepWorkDir();
         KeepFile(Path.Combine(SolritraInfo.ProgramDataDir, "pontos-de-restauracao.json"));
         var pack = Path.Combine(AppContext.BaseDirectory, PayloadInstaller.PackFileName);
         _cleanup.Add(() => File.Delete(pack));
@@ -315,7 +316,7 @@ public sealed class OptimizeTests : IDisposable
     {
         var exe = Path.Combine(RepoRoot(), "002_ObvoTorSuperPackAppUi", "bin", "Debug", "net48", "SuperPackUltimate.exe");
         var files = Enumerable.Range(0, 150).ToDictionary(i => Path.Combine("teste-prepare", i + ".txt"), i => "arquivo " + i);
-        KeepWorkDir(files.Keys);
+        KeepWorkDir();
         _cleanup.Add(() => Directory.Delete(Path.Combine(SolritraInfo.WorkDir, "teste-prepare"), true));
         var empty = Directory.CreateDirectory(Tmp("sem-pacote")).FullName;
         var withPack = Directory.CreateDirectory(Tmp("com-pacote")).FullName;
@@ -357,7 +358,7 @@ public sealed class OptimizeTests : IDisposable
         const string Balanced = "381b4222-f694-41f0-9685-ff5bb260df2e";
         ctx.Runner.Run("powercfg.exe", "/setactive " + Balanced);
         var pow = Path.Combine(SolritraInfo.WorkDir, "SOLRITRA.pow");
-        KeepWorkDir(new[] { "SOLRITRA.pow" });
+        KeepWorkDir();
         Directory.CreateDirectory(SolritraInfo.WorkDir);
         File.WriteAllText(pow, "plano");
         var engine = new TweakEngine(backup: new BackupStore(Tmp("ajustes.json")), liveMouse: false, commands: ctx, deniedFile: Tmp("n.json"));
