@@ -2,7 +2,7 @@
 // Core, Normal Priority and Reserve Bytes): Mono has none of them. Belongs to the Core library, in the namespace of its
 // caller, where it is found before System.Diagnostics. The standby list is the page cache here (Active(file) +
 // Inactive(file) in /proc/meminfo, as the GlobalMemoryStatusEx stand-in in stubs/native counts it), all of it at
-// normal priority.
+// normal priority. Compiled only off Windows (Compile.props): a Windows build reads the real counters.
 namespace ObvoTor.SuperPack.Core.Games;
 
 internal sealed class PerformanceCounter : IDisposable
