@@ -29,9 +29,11 @@ def program(rel, script):
 tools = "SOLRITRA Tools/"
 for name in ("cpuz_x64.exe", "smartctl.exe", "PresentMon.exe"):
     program(tools + name, name)
-for name in ("HWiNFO64.exe", "OCCT.exe", "DiskMark64.exe", "Autoruns64.exe", "NVCleanstall.exe", "MSI_util_v3.exe",
-             "SOLRITRA Clean.exe"):
+for name in ("DiskMark64.exe", "Autoruns64.exe", "NVCleanstall.exe", "MSI_util_v3.exe"):
     program(tools + name, "record-call")
+# The "Utilitários" of PayloadComponents, at the root, where the stability test looks for OCCT and HWiNFO.
+for name in ("HWiNFO64.exe", "OCCT.exe", "SOLRITRA Clean.exe"):
+    program(name, "record-call")
 files[tools + "LibreHardwareMonitorLib.dll"] = read(BUILD, "SuperPack.StandIns.dll")
 
 # The SOLRITRA run (SolritraEngine): installers it starts, and the files it hands to powercfg, msiexec, reg and cmd.

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Reflection;
+using System.Security.Cryptography;
 using ObvoTor.SuperPack.App.Ui;
 using ObvoTor.SuperPack.App.Ui.Dialogs;
 using ObvoTor.SuperPack.App.Ui.Pages;
@@ -342,17 +343,21 @@ public sealed class AccountTests : IDisposable
     [Fact]
     public void A_hand_written_license_json_stays_on_the_free_plan_and_a_refused_key_carries_no_cached_plan()
     {
-        File.WriteAllText(Tmp("license.json"), "{\"Key\":\"ABCD-1234-EFGH-5678\",\"Token\":\"t\",\"Plan\":\"tecnico\",\"ValidUntilUtc\":\"2099-01-01T00:00:00Z\"}");
+        const string Json = "{\"Key\":\"ABCD-1234-EFGH-5678\",\"Token\":\"t\",\"Plan\":\"tecnico\",\"ValidUntilUtc\":\"2099-01-01T00:00:00Z\"";
+        // Escrito à mão, e selado como o App sela mas com o MachineId de outro PC.
+        File.WriteAllText(Tmp("license.json"), Json + "}");
+        File.WriteAllBytes(Tmp("outro-pc.json"), ProtectedData.Protect(System.Text.Encoding.UTF8.GetBytes(Json + ",\"MachineId\":\"OUTRO-PC\"}"), null, DataProtectionScope.LocalMachine));
         var factory = AppShell.LicenseFactory;
+        foreach (var file in new[] { "license.json", "outro-pc.json" })
         foreach (var answer in new[] { "offline", "invalid" })
         {
-            AppShell.LicenseFactory = () => new LicenseManager(new KeyServer(answer), keyFile: Tmp("license.json"));
+            AppShell.LicenseFactory = () => new LicenseManager(new KeyServer(answer), keyFile: Tmp(file));
             try
             {
                 using var shell = new AppShell();
                 Wait(shell.EvaluateLicenseAsync());
-                Assert.True(shell.LastLicenseResult!.IsFree, answer);
-                Assert.True(UpgradeGate.Locked("tweaks.all") && UpgradeGate.Locked("technician"), answer);
+                Assert.True(shell.LastLicenseResult!.IsFree, file + " " + answer);
+                Assert.True(UpgradeGate.Locked("tweaks.all") && UpgradeGate.Locked("technician"), file + " " + answer);
             }
             finally { AppShell.LicenseFactory = factory; }
         }

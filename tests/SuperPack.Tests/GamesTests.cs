@@ -43,14 +43,6 @@ public sealed class GamesTests : IDisposable
         public int Prioritize(string exeName, bool high) => 0;
     }
 
-    /// <summary>O jogo "jogo.exe" aberto com o pid 42; guarda a última máscara de cada pid.</summary>
-    private sealed class Affinity : IAffinityProcesses
-    {
-        public readonly Dictionary<int, ulong> Masks = [];
-        public IReadOnlyList<(int pid, long startTicks)> Find(string exeFileName) => exeFileName == "jogo.exe" ? [(42, 0L)] : [];
-        public void SetAffinity(int pid, ulong mask) => Masks[pid] = mask;
-    }
-
     /// <summary>Ajustes do sistema com o estado para desfazer na pasta do teste.</summary>
     private TweakEngine Tweaks() => new(backup: new BackupStore(Path.Combine(_dir, "ajustes.json")), liveMouse: false, deniedFile: Path.Combine(_dir, "negadas.json"),
         commands: new CommandContext(new RealCommandRunner(), new RealRegistry(), new CommandStateStore(Path.Combine(_dir, "comandos.json"))));
@@ -139,47 +131,59 @@ public sealed class GamesTests : IDisposable
     }
 
     [Fact]
-    public void GameMode_applies_power_plan_game_tweaks_and_cpu0_and_the_games_end_restores_them()
+    public void GameMode_applies_power_plan_and_each_listed_game_tweak_and_the_games_end_restores_them()
     {
-        const string Balanced = "381b4222-f694-41f0-9685-ff5bb260df2e", Dvr = @"System\GameConfigStore", Gpu = @"Software\Microsoft\DirectX\UserGpuPreferences";
+        const string Balanced = "381b4222-f694-41f0-9685-ff5bb260df2e", Mmcss = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Multimedia\SystemProfile";
         var run = new RealCommandRunner();
         var reg = new RealRegistry();
+        var game = GameEntry.Create("Jogo Teste", Path.Combine(_dir, "jogo.exe"), "Manual");
+        // Each value the Game Mode page's tweaks write (dvr, foreground, responsiveness, mmcss-games, gpu): Windows' own value, then the applied one.
+        var values = new (RegHive Hive, string Path, string Name, RegKind Kind, object? Before, object Applied)[]
+        {
+            (RegHive.CurrentUser, @"System\GameConfigStore", "GameDVR_Enabled", RegKind.DWord, 1, 0),
+            (RegHive.CurrentUser, @"Software\Microsoft\Windows\CurrentVersion\GameDVR", "AppCaptureEnabled", RegKind.DWord, 1, 0),
+            (RegHive.LocalMachine, @"SYSTEM\CurrentControlSet\Control\PriorityControl", "Win32PrioritySeparation", RegKind.DWord, 2, 0x26),
+            (RegHive.LocalMachine, Mmcss, "SystemResponsiveness", RegKind.DWord, 20, 10),
+            (RegHive.LocalMachine, Mmcss + @"\Tasks\Games", "GPU Priority", RegKind.DWord, 2, 8),
+            (RegHive.LocalMachine, Mmcss + @"\Tasks\Games", "Priority", RegKind.DWord, 2, 6),
+            (RegHive.LocalMachine, Mmcss + @"\Tasks\Games", "Scheduling Category", RegKind.String, "Medium", "High"),
+            (RegHive.LocalMachine, Mmcss + @"\Tasks\Games", "SFIO Priority", RegKind.String, "Normal", "High"),
+            (RegHive.CurrentUser, @"Software\Microsoft\DirectX\UserGpuPreferences", game.ExePath, RegKind.String, null, "GpuPreference=2;"),
+        };
+        var kept = Now().ToList();
+        void Put((RegHive Hive, string Path, string Name, RegKind Kind, object?, object) v, object? value)
+        {
+            if (value is null) reg.Delete(v.Hive, v.Path, v.Name);
+            else reg.Set(v.Hive, v.Path, v.Name, v.Kind, value);
+        }
+        IEnumerable<object?> Now() => values.Select(v => reg.Get(v.Hive, v.Path, v.Name));
         run.Run("powercfg.exe", "/setactive " + Balanced);
-        var dvrBefore = reg.Get(RegHive.CurrentUser, Dvr, "GameDVR_Enabled");
         var hadWork = Directory.Exists(SolritraInfo.WorkDir);
         var pow = Path.Combine(Directory.CreateDirectory(SolritraInfo.WorkDir).FullName, "SOLRITRA.pow");
         var hadPow = File.Exists(pow);
         if (!hadPow) File.WriteAllText(pow, "plano");
         try
         {
+            foreach (var v in values) Put(v, v.Before);
             var store = new GameModeStore(Path.Combine(_dir, "mode.json"));
             store.Save(new GameModeConfig { Active = ModeProfile.GamingMode, CloseApps = [] });
             var log = new GameModeLog(Path.Combine(_dir, "sessions.json"));
-            var aff = new Affinity();
             var engine = new GameModeEngine(store, log, new Running(), new RealServicePauser(), new NoMemoryPressure(), tweaks: Tweaks,
-                gameTweaks: () => new GameTweakEngine(backup: new BackupStore(Path.Combine(_dir, "tweaks.json")), liveMouse: false),
-                affinity: aff, topology: () => CpuTopology.Simple(4, false));
-            var game = GameEntry.Create("Jogo Teste", Path.Combine(_dir, "jogo.exe"), "Manual");
-            game.NoCpu0 = true;
+                gameTweaks: () => new GameTweakEngine(backup: new BackupStore(Path.Combine(_dir, "tweaks.json")), liveMouse: false));
 
             engine.Started(game);
-            var s = Assert.Single(log.Load());
-            Assert.Contains("Plano de energia SOLRITRA", s.Applied);
+            Assert.Contains("Plano de energia SOLRITRA", Assert.Single(log.Load()).Applied);
             Assert.Contains(PowerPlanTweak.PlanGuid, run.Run("powercfg.exe", "/getactivescheme").Output);
-            Assert.Equal(0, Convert.ToInt32(reg.Get(RegHive.CurrentUser, Dvr, "GameDVR_Enabled")));
-            Assert.Equal("GpuPreference=2;", reg.Get(RegHive.CurrentUser, Gpu, game.ExePath));
-            Assert.InRange(Convert.ToInt32(reg.Get(RegHive.LocalMachine, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Multimedia\SystemProfile", "SystemResponsiveness")), 0, 10);
-            Assert.Equal(0b1110UL, aff.Masks[42]);
+            Assert.Equal(values.Select(v => v.Applied), Now());
 
             engine.Ended(game);
             Assert.Contains(Balanced, run.Run("powercfg.exe", "/getactivescheme").Output);
-            Assert.Equal(dvrBefore, reg.Get(RegHive.CurrentUser, Dvr, "GameDVR_Enabled"));
-            Assert.Null(reg.Get(RegHive.CurrentUser, Gpu, game.ExePath));
-            Assert.Equal(0b1111UL, aff.Masks[42]);
+            Assert.Equal(values.Select(v => v.Before), Now());
             Assert.NotNull(Assert.Single(log.Load()).End);
         }
         finally
         {
+            for (var i = 0; i < values.Length; i++) Put(values[i], kept[i]);
             if (!hadPow) File.Delete(pow);
             if (!hadWork) Directory.Delete(SolritraInfo.WorkDir, true);
         }

@@ -127,15 +127,17 @@ public sealed class MonitorTests : IDisposable
             using var page = new BenchmarkPage(null!, store: new BenchStore(Tmp("benchmark.json")), library: new GameLibraryStore(Tmp("library.json")),
                 liveStream: new PresentMonStream("PresentMon.exe"), settings: new BenchSettingsStore(Tmp("settings.json")), history: new BenchHistoryStore(Tmp("historico.json")));
             using var view = new MonitorOverlayView(page);
-            (view.CpuToggle.Checked, view.RamToggle.Checked, view.CornerSelect.SelectedIndex) = (false, true, 3);
+            (view.CpuToggle.Checked, view.RamToggle.Checked, view.CornerSelect.SelectedIndex) = (false, false, 3);
             var saved = new BenchSettingsStore(Tmp("settings.json")).Load();
-            Assert.Equal((false, true, OverlayCorner.BottomRight), (saved.ShowCpu, saved.ShowRam, saved.Corner));
+            Assert.Equal((false, false, OverlayCorner.BottomRight), (saved.ShowCpu, saved.ShowRam, saved.Corner));
 
             Click(view.ToggleButton);
             Assert.True(page.LiveOn);
             Assert.Equal("Desligar overlay", view.ToggleButton.Text);
-            RenderScene(4, () => page.OverlayText2?.Contains(" FPS · 1% low ") == true && page.OverlayText3 != "");
+            RenderScene(4, () => page.OverlayText2?.Contains(" FPS · 1% low ") == true);
             Assert.Matches(@"^\d+ FPS · 1% low ", page.OverlayText2);
+            Assert.Equal("", page.OverlayText3);   // CPU e RAM desligados (esta máquina não tem GPU)
+            view.RamToggle.Checked = true;
             Assert.Matches(@"^RAM [\d,]+ de \d+ GB \(\d+%\)$", page.OverlayText3);
 
             Click(view.ToggleButton);
@@ -146,7 +148,7 @@ public sealed class MonitorTests : IDisposable
     }
 
     [Fact]
-    public void Game_window_shows_the_recording_live()
+    public void Game_window_pauses_the_measurement_while_the_game_is_in_the_background()
     {
         Environment.SetEnvironmentVariable("SUPERPACK_PRESENT_LOG", Tmp("presents.csv"));
         GameMonitorService.PresentMonPath = () => "PresentMon.exe";
@@ -160,7 +162,7 @@ public sealed class MonitorTests : IDisposable
         window.Show();
         for (var t = DateTime.Now.AddSeconds(10); service.LastLive == null && DateTime.Now < t; Thread.Sleep(20)) Application.DoEvents();
         Application.DoEvents();
-        Assert.Equal("Jogo em segundo plano: medição pausada", live.Text);   // sem Win32 aqui, o jogo nunca está em primeiro plano
+        Assert.Equal("Jogo em segundo plano: medição pausada", live.Text);   // sem Win32 aqui, nada diz qual janela está na frente
     }
 
     [Fact]
@@ -199,6 +201,18 @@ public sealed class MonitorTests : IDisposable
         Assert.Contains(cmp.Rows, r => r.Metric.Key == BenchMetrics.Processes);
         Assert.NotNull(cmp.Row(BenchMetrics.ScoreTotal));
         Assert.Equal(2, page.History.Load().Count);
+    }
+
+    [Fact]
+    public void Comparison_counts_only_changes_beyond_each_metric_noise()
+    {
+        var before = new BenchSnapshot { Metrics = { [BenchMetrics.Processes] = 100, [BenchMetrics.Boot] = 30, [BenchMetrics.CpuIdle] = 0 } };
+        var after = new BenchSnapshot { Metrics = { [BenchMetrics.Processes] = 80, [BenchMetrics.Boot] = 31, [BenchMetrics.CpuIdle] = 2 } };
+        var cmp = BenchComparison.Build(before, after);
+        Assert.Equal(BenchVerdict.Better, cmp.Row(BenchMetrics.Processes)!.Verdict);   // menos processos é melhor
+        Assert.Equal(BenchVerdict.Same, cmp.Row(BenchMetrics.Boot)!.Verdict);          // +3% fica dentro dos 5% neutros
+        Assert.Equal(BenchVerdict.Worse, cmp.Row(BenchMetrics.CpuIdle)!.Verdict);      // de zero, qualquer alta conta
+        Assert.Equal(1, cmp.BetterCount);
     }
 
     [Fact]
@@ -249,5 +263,6 @@ public sealed class MonitorTests : IDisposable
         using var view = new MonitorOverviewView(monitor);
         view.Apply(monitor.Tick());
         Assert.Matches(@"^\d{1,3}%$", view.DiskText);
+        Assert.Null(data.Sample(readSensors: false).Disk);   // sensores em pausa: nem o disco é lido
     }
 }

@@ -104,7 +104,6 @@ public sealed class OptimizeTests : IDisposable
         return packPath;
     }
 
-    /// <summary>What extracting a pack leaves in the work folder, removed at the end.</summary>
     /// <summary>The test works on an empty work folder; the one that was there (a prepared pack, say) comes back at the end.</summary>
     private void KeepWorkDir()
     {

@@ -269,6 +269,7 @@ public sealed class ShellTests : IDisposable
     {
         var factory = ClipService.Factory;
         var mode = AppShell.ModeStoreFactory;
+        var can = UpgradeGate.Can;
         var host = new NoCapture();
         var clips = new ClipSettingsStore(Path.Combine(_dir, "clipes.json"));
         clips.Save(new ClipSettings { AutoWithGame = true, OutputDir = Path.Combine(_dir, "videos"), Sound = false });
@@ -298,6 +299,7 @@ public sealed class ShellTests : IDisposable
             try { game?.Kill(); } catch { }
             ClipService.Factory = factory;
             AppShell.ModeStoreFactory = mode;
+            UpgradeGate.Can = can;
             File.Delete(Library);
         }
     }

@@ -238,6 +238,24 @@ public sealed class SystemToolsTests : IDisposable
         Assert.Equal(listed, SmartDiskScanner.Scan("/usr/sbin/smartctl").Count);
     }
 
+    [Fact]
+    public void Smart_health_marks_worn_or_failing_disks()
+    {
+        var smartctl = Path.Combine(_dir, "smartctl");
+        File.WriteAllText(smartctl, "#!/bin/sh\ncase \"$*\" in\n" +
+            "  *--scan*) echo '{\"devices\":[{\"name\":\"/dev/nvme0\",\"type\":\"nvme\"},{\"name\":\"/dev/sda\",\"type\":\"sat\"},{\"name\":\"/dev/sdb\",\"type\":\"sat\"}]}' ;;\n" +
+            "  *nvme0*) echo '{\"model_name\":\"NVMe A\",\"smart_status\":{\"passed\":true},\"temperature\":{\"current\":41},\"power_on_time\":{\"hours\":1200},\"nvme_smart_health_information_log\":{\"percentage_used\":3,\"critical_warning\":0}}' ;;\n" +
+            "  *sda*) echo '{\"model_name\":\"HD B\",\"smart_status\":{\"passed\":true},\"ata_smart_attributes\":{\"table\":[{\"id\":5,\"value\":100,\"raw\":{\"value\":8}}]}}' ;;\n" +
+            "  *sdb*) echo '{\"model_name\":\"HD C\",\"smart_status\":{\"passed\":false}}'; exit 8 ;;\nesac\n");
+        Run("chmod", "+x \"" + smartctl + "\"");
+
+        var disks = SmartDiskScanner.Scan(smartctl);
+
+        Assert.Equal(new[] { ("NVMe A", "SAUDÁVEL", "97%", "41 °C"), ("HD B", "ATENÇÃO", "—", "—"), ("HD C", "CRÍTICO", "—", "—") },
+            disks.Select(d => (d.Model, d.Health, d.Life, d.Temperature)));
+        Assert.Contains("8 setores realocados", disks[1].AlertSummary);
+    }
+
     private static string CpuName => File.ReadLines("/proc/cpuinfo").First(l => l.StartsWith("model name")).Split(':')[1].Trim();
 
     private static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
@@ -249,19 +267,23 @@ public sealed class SystemToolsTests : IDisposable
     }
 
     /// <summary>Builds the stand-in pack (stubs/payload/make_pack.py) and unpacks it as Preparar does, into a folder of
-    /// the work folder, where the pages look for their tools; the returned action removes it again.</summary>
-    private Action Prepare()
+    /// the work folder, where the pages look for their tools (or, asked, into the work folder itself, with the one that was
+    /// there put aside); the returned action removes it again.</summary>
+    private Action Prepare(bool intoWorkDir = false)
     {
         var repo = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(repo.FullName, "SuperPack.sln"))) repo = repo.Parent!;
         var pack = Path.Combine(_dir, PayloadInstaller.PackFileName);
         Run("python3", "\"" + Path.Combine(repo.FullName, "stubs", "payload", "make_pack.py") + "\" \"" + pack + "\"");
-        var target = Path.Combine(SolritraInfo.WorkDir, "teste-" + _tag);
+        var target = intoWorkDir ? SolritraInfo.WorkDir : Path.Combine(SolritraInfo.WorkDir, "teste-" + _tag);
+        var aside = SolritraInfo.WorkDir + "-" + _tag;
+        if (intoWorkDir && Directory.Exists(target)) Directory.Move(target, aside);
         new PayloadInstaller(target).InstallAsync(pack).GetAwaiter().GetResult();
         return () =>
         {
             Directory.Delete(target, true);
-            if (!Directory.EnumerateFileSystemEntries(SolritraInfo.WorkDir).Any()) Directory.Delete(SolritraInfo.WorkDir);
+            if (Directory.Exists(aside)) Directory.Move(aside, target);
+            else if (Directory.Exists(SolritraInfo.WorkDir) && !Directory.EnumerateFileSystemEntries(SolritraInfo.WorkDir).Any()) Directory.Delete(SolritraInfo.WorkDir);
         };
     }
 
@@ -300,6 +322,30 @@ public sealed class SystemToolsTests : IDisposable
             PumpUntil(() => sensors.Items.Count > 0);
 
             Assert.Contains(sensors.Items.Cast<ListViewItem>(), i => i.Text.StartsWith(CpuName + " · ") && i.SubItems[1].Text.EndsWith(" MHz"));
+        }
+        finally { unprepare(); }
+    }
+
+    [Fact]
+    public void Stability_test_finds_the_prepared_occt_and_hwinfo_and_reports_them_with_the_checklist()
+    {
+        var unprepare = Prepare(intoWorkDir: true);
+        try
+        {
+            using var page = new StressTestPage(null!);
+            var (occt, hwinfo) = (Path.Combine(SolritraInfo.WorkDir, "OCCT.exe"), Path.Combine(SolritraInfo.WorkDir, "HWiNFO64.exe"));
+            var labels = All(page).OfType<Label>().Select(l => l.Text).ToList();
+            Assert.True(labels.Contains(occt) && labels.Contains(hwinfo), string.Join(" | ", labels));
+            Assert.Equal(2, All(page).OfType<ModernButton>().Count(b => b.Text == "Abrir" && b.Enabled));
+
+            SynchronizationContext.SetSynchronizationContext(null);   // the report's await resumes here, not on a WinForms loop
+            foreach (var check in All(page).OfType<CheckBox>().Where(c => c.Text is "OCCT sem erros" or "Sem artefatos visuais")) check.Checked = true;
+            var report = ((Task<string>)typeof(StressTestPage).GetMethod("BuildReportAsync", BindingFlags.Instance | BindingFlags.NonPublic)!
+                .Invoke(page, [])!).GetAwaiter().GetResult().Split('\n').Select(l => l.TrimEnd('\r')).ToList();
+            Assert.Contains(report, l => l.StartsWith("OCCT: ") && l.EndsWith(occt));
+            Assert.Contains(report, l => l.StartsWith("HWiNFO: ") && l.EndsWith(hwinfo));
+            Assert.Equal(new[] { "[OK] OCCT sem erros", "[  ] Temperaturas dentro do esperado", "[  ] Sem travamentos ou reinicializações", "[OK] Sem artefatos visuais" },
+                report.SkipWhile(l => l != "CHECKLIST").Skip(1).Take(4));
         }
         finally { unprepare(); }
     }

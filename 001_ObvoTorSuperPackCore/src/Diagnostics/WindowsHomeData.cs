@@ -34,7 +34,7 @@ public sealed class WindowsHomeData : IHomeData
             {
                 Cpu = cpu ?? s?.CpuLoad ?? 0,
                 Gpu = gpu ?? s?.GpuLoad,
-                Disk = DiskActivity(),
+                Disk = readSensors ? DiskActivity() : null,
                 RamUsedMb = used,
                 RamTotalMb = used + avail,
                 CpuTemp = s?.CpuTemp,
@@ -59,7 +59,12 @@ public sealed class WindowsHomeData : IHomeData
 
     public void ReleaseSensors()
     {
-        lock (_gate) { _sensors?.Dispose(); _sensors = null; }
+        lock (_gate)
+        {
+            _sensors?.Dispose(); _sensors = null;
+            try { _disks?.Close(); } catch { }
+            _disks = null;
+        }
     }
 
     public Task<SystemFacts> ReadFactsAsync() => Task.Run(() =>
@@ -126,7 +131,6 @@ public sealed class WindowsHomeData : IHomeData
     public void Dispose()
     {
         ReleaseSensors();
-        try { _disks?.Close(); } catch { }
         try { _usage.Dispose(); } catch { }
     }
 }

@@ -41,15 +41,13 @@ public sealed class OpenGameCandidate
 /// </summary>
 public sealed class GameModeEngine(GameModeStore store, GameModeLog log, IProcessControl procs,
     IServicePauser services, IMemoryCleaner memory, WindowsGameMode? windows = null, Func<TweakEngine>? tweaks = null,
-    Func<GameTweakEngine>? gameTweaks = null, IAffinityProcesses? affinity = null, Func<CpuTopology>? topology = null)
+    Func<GameTweakEngine>? gameTweaks = null)
 {
     /// <summary>Os ajustes de jogo que a página do modo lista: sem gravação, prioridade para o jogo e placa de vídeo.</summary>
     private static readonly string[] GameTweakIds = ["dvr", "foreground", "responsiveness", "mmcss-games", "gpu"];
     private readonly WindowsGameMode _win = windows ?? new WindowsGameMode();
     private readonly Func<TweakEngine> _tweaks = tweaks ?? (() => new TweakEngine());
     private readonly Func<GameTweakEngine> _gameTweaks = gameTweaks ?? (() => new GameTweakEngine());
-    private readonly IAffinityProcesses _affinity = affinity ?? new WindowsAffinityProcesses();
-    private readonly Func<CpuTopology> _topology = topology ?? CpuTopologyReader.Read;
     private readonly Dictionary<string, (SessionEntry S, List<Action> Undo)> _open = new();
 
     /// <summary>Jogo com o modo aplicado agora (null = nenhum).</summary>
@@ -121,18 +119,6 @@ public sealed class GameModeEngine(GameModeStore store, GameModeLog log, IProces
                     return true;
                 });
             Tweak("Plano de energia SOLRITRA", TweakCatalog.ById("power-plan"));
-            if (game.NoCpu0)
-                Step("Jogo fora do processador 0", () =>
-                {
-                    var topo = _topology();
-                    if (AffinityPlanner.Mask(topo, true, game.SingleCcd, game.NoSmt) is not { } mask) return false;
-                    var found = _affinity.Find(exe);
-                    if (found.Count == 0) throw new InvalidOperationException("o jogo não está aberto");
-                    foreach (var (pid, _) in found) _affinity.SetAffinity(pid, mask);
-                    var all = topo.Cores.SelectMany(c => c).Where(lp => lp < 64).Aggregate(0UL, (m, lp) => m | 1UL << lp);
-                    undo.Add(() => { foreach (var (pid, _) in _affinity.Find(exe)) _affinity.SetAffinity(pid, all); });
-                    return true;
-                });
             // O perfil de resposta do jogo (aba Resposta) entra junto e sai quando ele fecha.
             foreach (var t in InputProfiles.TweakIds(InputProfiles.Of(game)).Select(TweakCatalog.ById))
                 Tweak("Resposta: " + t.Title, t);
