@@ -44,11 +44,11 @@ public static class BenchScoring
     }
 
     /// <summary>
-    /// The 1e-9 floor keeps a zero time from dividing by zero; it yields a huge ratio that the
-    /// Geometric filter still accepts as finite.
+    /// A zero or negative value on a lower-is-better test yields NaN, so the Geometric filter
+    /// leaves that test out instead of dividing by zero.
     /// </summary>
     private static double Ratio(double value, double reference, bool lowerIsBetter) =>
-        lowerIsBetter ? reference / Math.Max(value, 1e-9) : value / reference;
+        lowerIsBetter ? (value > 0 ? reference / value : double.NaN) : value / reference;
 
     // Média geométrica ponderada das razões, na escala de 1000 pontos; null se não houver nenhum teste válido.
     private static double? Geometric(params (double? Value, double Weight)[] parts)
