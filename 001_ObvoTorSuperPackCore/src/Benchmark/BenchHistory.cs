@@ -17,6 +17,8 @@ public sealed class BenchHistoryStore
     public const int MaxEntries = 200;
     private static readonly JsonSerializerOptions Json = new() { WriteIndented = false };
     private readonly object _gate = new();
+    /// <summary>True when the last read of the file failed.</summary>
+    private bool _loadFailed;
     public string Path { get; }
 
     public BenchHistoryStore(string? path = null) =>
@@ -29,11 +31,18 @@ public sealed class BenchHistoryStore
         lock (_gate)
             try
             {
+                _loadFailed = false;
                 return File.Exists(Path)
                     ? (JsonSerializer.Deserialize<List<BenchHistoryEntry>>(File.ReadAllText(Path), Json) ?? new()).OrderByDescending(e => e.Snapshot.When).ToList()
                     : new();
             }
-            catch { return new(); }
+            catch (JsonException)
+            {
+                // A malformed file is copied aside first; if that fails, Upsert leaves the file alone.
+                try { File.Copy(Path, Path + ".bak", true); } catch { _loadFailed = true; }
+                return new();
+            }
+            catch { _loadFailed = true; return new(); }
     }
 
     private void Save(List<BenchHistoryEntry> all)
@@ -48,6 +57,7 @@ public sealed class BenchHistoryStore
         lock (_gate)
         {
             var all = Load();
+            if (_loadFailed) return;
             all.RemoveAll(e => e.Id == snap.Id);
             all.Add(new BenchHistoryEntry { Slot = slot, Snapshot = Clone(snap) });
             Save(all);

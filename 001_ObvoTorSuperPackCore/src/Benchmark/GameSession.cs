@@ -117,6 +117,9 @@ public sealed class GameSessionStore
 
     private readonly object _gate = new();
 
+    /// <summary>True when the last read of the file under the lock failed.</summary>
+    private bool _loadFailed;
+
     public GameSessionStore(string? path = null)
     {
         Path = path ?? (DefaultPathProvider?.Invoke() ?? System.IO.Path.Combine(
@@ -131,6 +134,7 @@ public sealed class GameSessionStore
 
     private List<GameSession> LoadUnlocked()
     {
+        _loadFailed = false;
         try
         {
             if (!File.Exists(Path)) return new List<GameSession>();
@@ -139,8 +143,15 @@ public sealed class GameSessionStore
             // Sessions always come back newest first, whatever order the file holds.
             return data.Sessions.OrderByDescending(s => s.StartedLocal).ToList();
         }
+        catch (JsonException)
+        {
+            // A malformed file is copied aside first; if that fails, Add leaves the file alone.
+            try { File.Copy(Path, Path + ".bak", true); } catch { _loadFailed = true; }
+            return new List<GameSession>();
+        }
         catch
         {
+            _loadFailed = true;
             return new List<GameSession>();
         }
     }
@@ -166,6 +177,7 @@ public sealed class GameSessionStore
             // Load, replace and save run under one lock so two Add calls cannot overwrite each
             // other's result.
             var all = LoadUnlocked();
+            if (_loadFailed) return;
             // Removing by Id first makes Add also act as an update: saving the same session twice
             // keeps one copy.
             all.RemoveAll(s => s.Id == session.Id);

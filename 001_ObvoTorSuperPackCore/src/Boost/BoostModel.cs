@@ -41,19 +41,29 @@ public sealed class BoostLog
 {
     private const int Keep = 200;
     private readonly string _path;
+    /// <summary>True when the last read of the file failed.</summary>
+    private bool _loadFailed;
 
     public BoostLog(string? path = null)
         => _path = path ?? Path.Combine(SolritraInfo.ProgramDataDir, "history", "impulso.json");
 
     public List<BoostEntry> Load()
     {
+        _loadFailed = false;
         try { return File.Exists(_path) ? JsonSerializer.Deserialize<List<BoostEntry>>(File.ReadAllText(_path)) ?? new() : new(); }
-        catch { return new(); }
+        catch (JsonException)
+        {
+            // A malformed file is copied aside first; if that fails, Add leaves the file alone.
+            try { File.Copy(_path, _path + ".bak", true); } catch { _loadFailed = true; }
+            return new();
+        }
+        catch { _loadFailed = true; return new(); }
     }
 
     public void Add(BoostEntry e)
     {
         var all = Load();
+        if (_loadFailed) return;
         all.Insert(0, e);
         try
         {
