@@ -60,7 +60,7 @@ public static class CpuZReport
             var startInfo = new ProcessStartInfo
             {
                 FileName = cpuZ,
-                Arguments = "-txt=" + tempBase,
+                Arguments = "-txt=\"" + tempBase + "\"",
                 WorkingDirectory = Path.GetDirectoryName(cpuZ)!,
                 UseShellExecute = true
             };
