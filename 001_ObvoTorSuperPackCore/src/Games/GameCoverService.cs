@@ -84,7 +84,7 @@ public sealed class GameCoverService
             await File.WriteAllBytesAsync(path, bytes, ct);
             return path;
         }
-        catch (OperationCanceledException) { throw; }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch { return null; }
     }
 
@@ -178,7 +178,7 @@ public sealed class GameCoverService
                 }
             }
         }
-        catch (OperationCanceledException) { throw; }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch { return null; }
 
         try
@@ -225,7 +225,7 @@ public sealed class GameCoverService
                     result.Add(Assets + pattern.Replace("${FILENAME}", file));
             }
         }
-        catch (OperationCanceledException) { throw; }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch { }
         return result;
     }
