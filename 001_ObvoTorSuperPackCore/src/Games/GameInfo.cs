@@ -123,7 +123,7 @@ public sealed class GameInfoService
             File.WriteAllText(FileFor(id), JsonSerializer.Serialize(info));
             return info;
         }
-        catch (OperationCanceledException) { throw; }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch { return null; }
     }
 
