@@ -18,7 +18,7 @@ public sealed class GameFilterWatcher : IDisposable
     private readonly Dictionary<string, GameEntry> _tracked = new();
     public event Action<string, bool, string>? Changed; // (jogo, ligou?, nome do filtro)
 
-    public IReadOnlyCollection<GameEntry> Playing => _tracked.Values;
+    public IReadOnlyCollection<GameEntry> Playing { get { lock (_tracked) return _tracked.Values.ToList(); } }
     public bool AutoOn => _autoOn;
     private CancellationTokenSource? _cts;
 
@@ -45,7 +45,7 @@ public sealed class GameFilterWatcher : IDisposable
         var s = _settings();
         // Turning auto off undoes only a filter this watcher applied, then forgets all tracked
         // games.
-        if (!s.AutoApply) { if (_autoOn) { _engine.Reset(); _autoOn = false; } _tracked.Clear(); return; }
+        if (!s.AutoApply) { if (_autoOn) { _engine.Reset(); _autoOn = false; } lock (_tracked) _tracked.Clear(); return; }
 
         var library = _library();
         var running = _procs.RunningExeNames();
@@ -59,14 +59,14 @@ public sealed class GameFilterWatcher : IDisposable
         foreach (var gone in _tracked.Keys.Where(id => !now.ContainsKey(id)).ToList())
         {
             var g = _tracked[gone];
-            _tracked.Remove(gone);
+            lock (_tracked) _tracked.Remove(gone);
             Changed?.Invoke(g.Name, false, "");
         }
         // Divulga novos jogos e aplica o filtro de cada um.
         foreach (var (id, g) in now)
         {
             if (_tracked.ContainsKey(id)) continue;
-            _tracked[id] = g;
+            lock (_tracked) _tracked[id] = g;
             var filter = Resolve(g, s);
             var name = "";
             // With several games, the last newly started one sets the active filter.

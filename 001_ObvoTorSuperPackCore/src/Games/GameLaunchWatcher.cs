@@ -18,7 +18,7 @@ public sealed class GameLaunchWatcher : IDisposable
     private readonly Dictionary<string, GameEntry> _playing = new();
     private CancellationTokenSource? _cts;
 
-    public IReadOnlyCollection<GameEntry> Playing => _playing.Values;
+    public IReadOnlyCollection<GameEntry> Playing { get { lock (_playing) return _playing.Values.ToList(); } }
     public event Action<GameEntry, ISet<string>>? Started;
     public event Action<GameEntry>? Ended;
 
@@ -40,14 +40,14 @@ public sealed class GameLaunchWatcher : IDisposable
             var isPlaying = running.Contains(Path.GetFileName(g.ExePath));
             if (isPlaying && !_playing.ContainsKey(g.Id))
             {
-                _playing[g.Id] = g;
+                lock (_playing) _playing[g.Id] = g;
                 // The running set is passed so handlers can inspect other processes without a
                 // second query.
                 Started?.Invoke(g, running);
             }
             else if (!isPlaying && _playing.ContainsKey(g.Id))
             {
-                _playing.Remove(g.Id);
+                lock (_playing) _playing.Remove(g.Id);
                 Ended?.Invoke(g);
             }
         }
@@ -56,7 +56,7 @@ public sealed class GameLaunchWatcher : IDisposable
         foreach (var id in _playing.Keys.Where(id => lib.All(x => x.Id != id)).ToList())
         {
             var g = _playing[id];
-            _playing.Remove(id);
+            lock (_playing) _playing.Remove(id);
             Ended?.Invoke(g);
         }
     }
