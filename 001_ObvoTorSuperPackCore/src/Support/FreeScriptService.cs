@@ -37,9 +37,11 @@ public static class FreeScriptConfig
             {
                 if (p.Value.ValueKind != JsonValueKind.Object) continue;
                 var o = p.Value;
-                // Only a literal false hides the entry; a missing field, true, 0 or a string all
-                // leave it active.
-                var active = !o.TryGetProperty("ativo", out var a) || a.ValueKind != JsonValueKind.False;
+                // Only a literal false or 0 hides the entry; a missing field, true, any other number
+                // or a string all leave it active.
+                var active = !o.TryGetProperty("ativo", out var a)
+                             || !(a.ValueKind == JsonValueKind.False
+                                  || (a.ValueKind == JsonValueKind.Number && a.TryGetInt32(out var z) && z == 0));
                 // An order outside 0..999 or a non-integer gives null, so the entry sorts after
                 // every ordered one.
                 int? order = o.TryGetProperty("ordem", out var ov)
