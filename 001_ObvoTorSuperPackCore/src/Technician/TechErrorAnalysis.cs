@@ -262,7 +262,8 @@ namespace ObvoTor.SuperPack.Core.Technician
                 rep.Headline = "O PC reiniciou ou travou no meio do teste das " + at;
                 rep.Short = "o PC reiniciou ou travou durante o teste";
             }
-            else if (rep.Verdict != TechVerdict.Problem)
+            else if (rep.Verdict != TechVerdict.Problem
+                     && !(rep.ReadError != null && rep.InWindow.Count == 0 && rep.Before.Count == 0))
             {
                 rep.Verdict = TechVerdict.Attention;
                 rep.Headline = "O teste das " + at + " não terminou, mas o Windows não registrou queda";
