@@ -42,7 +42,9 @@ public sealed class LsoTweak : CommandTweak
             // Only protocols that were True are named, so enable on revert turns back on exactly
             // what disable turned off.
             var args = (v4 ? " -IPv4" : "") + (v6 ? " -IPv6" : "");
-            return (enable ? "Enable" : "Disable") + "-NetAdapterLso -Name " + CommandContext.Q(p[0]) + args + " -ErrorAction Stop";
+            // Adapters that no longer exist under the saved name are skipped instead of stopping the script.
+            return "if (@(Get-NetAdapter -ErrorAction SilentlyContinue | Where-Object { $_.Name -eq " + CommandContext.Q(p[0]) + " }).Count) { " +
+                   (enable ? "Enable" : "Disable") + "-NetAdapterLso -Name " + CommandContext.Q(p[0]) + args + " -ErrorAction Stop }";
         }));
     }
 

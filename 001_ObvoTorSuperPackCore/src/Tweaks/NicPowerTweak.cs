@@ -53,9 +53,11 @@ public sealed class NicPowerTweak : CommandTweak
         string.Join("; ", lines.Select(l =>
         {
             var a = l.Split('|');
-            return "Set-NetAdapterAdvancedProperty -Name " + CommandContext.Q(a[0]) +
+            // Adapters that no longer exist under the saved name are skipped instead of stopping the script.
+            return "if (@(Get-NetAdapter -ErrorAction SilentlyContinue | Where-Object { $_.Name -eq " + CommandContext.Q(a[0]) + " }).Count) { " +
+                   "Set-NetAdapterAdvancedProperty -Name " + CommandContext.Q(a[0]) +
                    " -RegistryKeyword " + CommandContext.Q(a[1]) +
-                   " -RegistryValue " + CommandContext.Q(restore ? a[2].Split(',')[0] : "0") + " -ErrorAction Stop";
+                   " -RegistryValue " + CommandContext.Q(restore ? a[2].Split(',')[0] : "0") + " -ErrorAction Stop }";
         }));
 
     /// <summary>
