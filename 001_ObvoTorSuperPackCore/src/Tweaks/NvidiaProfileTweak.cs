@@ -148,7 +148,7 @@ public sealed class NvidiaProfileTweak : CommandTweak
                 StopDriver(c);
                 foreach (var n in have) try { File.Copy(Path.Combine(backup, n), Path.Combine(c.DrsDir, n), true); } catch { }
                 StartDriver(c);
-                c.State.Remove(BackupKey);
+                if (c.State.Get(BackupKey) == backup) c.State.Remove(BackupKey);
                 r.Errors.Add("O perfil deixou o banco do driver inconsistente e foi desfeito " +
                              "(o Painel de Controle NVIDIA continua como estava).");
             }
