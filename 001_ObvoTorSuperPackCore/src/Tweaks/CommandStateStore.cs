@@ -29,7 +29,12 @@ public sealed class CommandStateStore
     {
         lock (_gate)
         {
-            var d = Load();
+            // Read without Load's fallback: a file that can't be read now throws here, before the
+            // command acts, instead of being overwritten with this one change. A malformed file is
+            // copied aside first.
+            Dictionary<string, string> d;
+            try { d = File.Exists(_path) ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(_path)) ?? new() : new(); }
+            catch (JsonException) { File.Copy(_path, _path + ".bak", true); d = new(); }
             edit(d);
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_path))!);
             File.WriteAllText(_path, JsonSerializer.Serialize(d, new JsonSerializerOptions { WriteIndented = true }));

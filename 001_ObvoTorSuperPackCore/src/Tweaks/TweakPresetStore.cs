@@ -14,6 +14,7 @@ public sealed class TweakPresetStore
     public const string FileKind = "solritra-preset";
     private readonly string _path;
     private readonly object _gate = new();
+    private bool _loadFailed;
 
     public TweakPresetStore(string path = null) { _path = path ?? System.IO.Path.Combine(SolritraInfo.ProgramDataDir, "history", "presets-otimizacoes.json"); }
     public string FilePath => _path;
@@ -44,6 +45,7 @@ public sealed class TweakPresetStore
         // others call Load and Save while already holding it.
         lock (_gate)
         {
+            _loadFailed = false;
             try
             {
                 // A missing, unreadable or malformed file yields an empty TweakPresetData rather
@@ -51,7 +53,12 @@ public sealed class TweakPresetStore
                 if (System.IO.File.Exists(_path))
                     return JsonSerializer.Deserialize<TweakPresetData>(System.IO.File.ReadAllText(_path)) ?? new TweakPresetData();
             }
-            catch { }
+            catch (JsonException)
+            {
+                // A malformed file is copied aside first; if that fails, Save leaves the file alone.
+                try { System.IO.File.Copy(_path, _path + ".bak", true); } catch { _loadFailed = true; }
+            }
+            catch { _loadFailed = true; }
             return new TweakPresetData();
         }
     }
@@ -62,6 +69,7 @@ public sealed class TweakPresetStore
         {
             // Write failures are swallowed, so callers get no signal that a change was not
             // persisted.
+            if (_loadFailed) return;
             try
             {
                 System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(_path)!);
