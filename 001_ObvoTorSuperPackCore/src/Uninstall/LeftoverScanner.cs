@@ -97,10 +97,11 @@ public sealed class LeftoverScanner
 
         // A pasta é de outro programa instalado: irmão de mesmo nome, ou pasta dentro, acima ou igual à instalação dele.
         bool OtherOwns(string dir) =>
-            others.Any(o => names.Contains(LeftoverGuard.Norm(o.Name)) && o.Name != t.Name   // irmão de mesmo nome
+            others.Any(o => !(o.Hive == t.Hive && string.Equals(o.KeyPath, t.KeyPath, StringComparison.OrdinalIgnoreCase))
+                           && (names.Contains(LeftoverGuard.Norm(o.Name)) && o.Name != t.Name   // irmão de mesmo nome
                            || (o.InstallLocation.Length > 3 && (dir.StartsWith(o.InstallLocation.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase)
                                || o.InstallLocation.TrimEnd('\\').StartsWith(dir.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase)
-                               || string.Equals(o.InstallLocation.TrimEnd('\\'), dir.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))));
+                               || string.Equals(o.InstallLocation.TrimEnd('\\'), dir.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase)))));
 
         // Outro programa instalado do mesmo editor.
         bool SamePublisherInstalled() =>
