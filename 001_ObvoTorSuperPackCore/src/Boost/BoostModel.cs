@@ -98,7 +98,7 @@ public sealed class RealBoostSystem : IBoostSystem
     private static IEnumerable<FileInfo> Files(string dir, string pattern)
     {
         if (!Directory.Exists(dir)) return Enumerable.Empty<FileInfo>();
-        try { return new DirectoryInfo(dir).EnumerateFiles(pattern, SearchOption.AllDirectories).ToList(); }
+        try { return new DirectoryInfo(dir).EnumerateFiles(pattern, new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 }).ToList(); }
         catch { return new DirectoryInfo(dir).EnumerateFiles(pattern).ToList(); }
     }
 
@@ -113,7 +113,7 @@ public sealed class RealBoostSystem : IBoostSystem
             catch { skipped++; }
         }
         if (Directory.Exists(dir))
-            foreach (var sub in Directory.GetDirectories(dir, "*", SearchOption.AllDirectories).OrderByDescending(s => s.Length))
+            foreach (var sub in Directory.GetDirectories(dir, "*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 }).OrderByDescending(s => s.Length))
                 try { if (!Directory.EnumerateFileSystemEntries(sub).Any()) Directory.Delete(sub); } catch { }
         return (bytes, files, skipped);
     }

@@ -88,7 +88,14 @@ public sealed class RealScanSystem : IScanSystem
 
     public IReadOnlyList<string> Files(string dir, string pattern, bool recursive)
     {
-        try { return Directory.GetFiles(dir, pattern, recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly); }
+        try
+        {
+            return Directory.GetFiles(dir, pattern, new EnumerationOptions
+            {
+                RecurseSubdirectories = recursive, IgnoreInaccessible = true,
+                AttributesToSkip = 0, MatchType = MatchType.Win32
+            });
+        }
         catch { return Array.Empty<string>(); }
     }
 
