@@ -157,7 +157,7 @@ public sealed class MonitorStressView : UserControl
         // The width reserves room for the vertical scrollbar so the layout does not shift when it
         // appears. The width never goes below 640, and a narrower window scrolls sideways instead.
         int w = Math.Max(ClientSize.Width - Padding.Horizontal - SystemInformation.VerticalScrollBarWidth, 640);
-        int x = Padding.Left, y = Padding.Top;
+        int x = Padding.Left + AutoScrollPosition.X, y = Padding.Top + AutoScrollPosition.Y;
         _hero.SetBounds(x, y, w, 190);
         if (_hero.Controls["heroText"] is { } t) t.Width = w - 48;
         _start.Location = new Point(_hero.Width - 24 - _start.Width, _hero.Height - 24 - _start.Height);
@@ -172,7 +172,7 @@ public sealed class MonitorStressView : UserControl
         y += _verdict.Height + Padding.Bottom;
         // Only the height matters for scrolling. A height equal to the bottom of the verdict card
         // plus the bottom padding lets the page scroll vertically to the last card.
-        AutoScrollMinSize = new Size(0, y);
+        AutoScrollMinSize = new Size(0, y - AutoScrollPosition.Y);
     }
 
     #endregion

@@ -295,9 +295,9 @@ namespace ObvoTor.SuperPack.App.Ui.Pages
             // The layout never goes below 640 px wide; narrower panels scroll sideways instead of
             // squeezing the cards. The 2 px margin keeps a border from touching the scroll bar.
             int width = Math.Max(640, _scroll.ClientSize.Width - 2);
-            int y = 0;
+            int x = _scroll.AutoScrollPosition.X, y = _scroll.AutoScrollPosition.Y;
 
-            _info.SetBounds(0, y, width, 100);
+            _info.SetBounds(x, y, width, 100);
             // Four equal info columns within a 20 px margin on each side; for width 840, each
             // column is 200 px and each value label 190 px.
             int infoColumn = (width - 40) / 4;
@@ -311,17 +311,17 @@ namespace ObvoTor.SuperPack.App.Ui.Pages
             // Two speed cards with a 12 px gap; the right card takes width - half - 12 so an odd
             // width leaves no 1 px gap at the edge.
             int half = (width - 12) / 2;
-            LayoutSpeedCard(_downCard, _downGauge, _downStats, _downCaps, 0, y, half);
-            LayoutSpeedCard(_upCard, _upGauge, _upStats, _upCaps, half + 12, y, width - half - 12);
+            LayoutSpeedCard(_downCard, _downGauge, _downStats, _downCaps, x, y, half);
+            LayoutSpeedCard(_upCard, _upGauge, _upStats, _upCaps, x + half + 12, y, width - half - 12);
             y += 282;
 
             // Split 56% / 19% / the rest, with two 12 px gaps; for width 1000 the cards are 560,
             // 190 and 226 px.
             int activity = (int)(width * 0.56), latency = (int)(width * 0.19);
             int bloat = width - activity - latency - 24;
-            _activityCard.SetBounds(0, y, activity, 240);
-            _latencyCard.SetBounds(activity + 12, y, latency, 240);
-            _bloatCard.SetBounds(activity + latency + 24, y, bloat, 240);
+            _activityCard.SetBounds(x, y, activity, 240);
+            _latencyCard.SetBounds(x + activity + 12, y, latency, 240);
+            _bloatCard.SetBounds(x + activity + latency + 24, y, bloat, 240);
 
             int nameWidth = Math.Max(120, activity - 190);
             // The check columns sit at 27% and 76% of the space after a 190 px name area; each 60
@@ -340,7 +340,7 @@ namespace ObvoTor.SuperPack.App.Ui.Pages
 
             // Only the height is set; it reaches the bottom of the last row of cards plus a 12 px
             // margin, so AutoScroll shows a vertical bar when the panel is shorter.
-            _scroll.AutoScrollMinSize = new Size(0, y + 240 + 12);
+            _scroll.AutoScrollMinSize = new Size(0, y - _scroll.AutoScrollPosition.Y + 240 + 12);
         }
 
         private void LayoutSpeedCard(RoundedPanel card, SpeedGauge gauge, Label[] stats, Label[] caps, int x, int y, int w)
