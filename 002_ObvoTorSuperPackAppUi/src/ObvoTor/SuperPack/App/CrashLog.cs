@@ -78,7 +78,10 @@ public static class CrashLog
         // Caps simultaneous dialogs at three: the counter drops again in finally, so only errors
         // raised while dialogs are still open get skipped.
         if (Interlocked.Increment(ref _dialogsShown) > 3)
+        {
+            Interlocked.Decrement(ref _dialogsShown);
             return;
+        }
         try
         {
             var onde = logged is null ? "" : "\n\nO detalhe técnico foi salvo em:\n" + logged;
