@@ -91,7 +91,7 @@ internal sealed class BenchImageForm : Form
             int w = Math.Max(300, _scroll.ClientSize.Width - SystemInformation.VerticalScrollBarWidth - 4);
             // Height keeps the bitmap's aspect ratio; the long cast avoids int overflow on very
             // tall images.
-            _picture.SetBounds(0, 0, w, (int)(w * (long)_bitmap.Height / _bitmap.Width));
+            _picture.SetBounds(_scroll.AutoScrollPosition.X, _scroll.AutoScrollPosition.Y, w, (int)(w * (long)_bitmap.Height / _bitmap.Width));
         }
         else
         {

@@ -203,7 +203,7 @@ public sealed class SessionReportWindow : Form
         // The canvas height follows the taller column plus the bottom border, so the body's scroll
         // range covers every card.
         var height = Math.Max(leftY, rightY) + Margin;
-        _canvas.SetBounds(0, 0, viewport, height);
+        _canvas.SetBounds(_body.AutoScrollPosition.X, _body.AutoScrollPosition.Y, viewport, height);
         ScrollExtent.Set(_body, height);
     }
 }
