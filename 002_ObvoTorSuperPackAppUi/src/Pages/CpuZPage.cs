@@ -121,6 +121,7 @@ public sealed class CpuZPage : UserControl
             ForeColor = Theme.TextMuted,
             Font = new Font(Theme.Family, 9F),
         });
+        featureCard.Controls.SetChildIndex(featureCard.Controls[1], 0);
 
         _reportStatus = new Label
         {
