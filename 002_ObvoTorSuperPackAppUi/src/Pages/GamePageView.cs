@@ -443,6 +443,10 @@ public sealed class GamePageView : UserControl
         // The button is moved after the height change so it always sits 4 px under the
         // description.
         _showMore.Top = _desc.Bottom + 4;
+        // Chips, metadata and the header height follow the button, so nothing overlaps or is cut.
+        _chips.Top = _showMore.Bottom + 6;
+        _meta.Top = _chips.Bottom + 6;
+        _desc.Parent!.Height = _meta.Bottom + 10;
 
         // Chips de gênero (máx. 4), depois do indicador de loja fixo.
         foreach (var genreChip in _chips.Controls.OfType<Label>().Skip(1).ToList())
