@@ -891,9 +891,10 @@ public sealed class NetworkPage : UserControl
         {
             // Each task writes only its own index, so results are kept in row order even though
             // tasks finish in any order.
-            var measured = new DnsMeasurement[_dnsList.Items.Count];
+            var rows = _dnsList.Items.Cast<ListViewItem>().ToArray();
+            var measured = new DnsMeasurement[rows.Length];
 
-            await Task.WhenAll(_dnsList.Items.Cast<ListViewItem>().Select(async (it, i) =>
+            await Task.WhenAll(rows.Select(async (it, i) =>
             {
                 var server = it.SubItems[1].Text;
                 // A row with an empty primary field is counted as one failure without being
@@ -921,8 +922,15 @@ public sealed class NetworkPage : UserControl
                 return;
             }
 
+            // a lista foi refeita durante o teste: as medições não batem mais com as linhas.
+            if (!rows.SequenceEqual(_dnsList.Items.Cast<ListViewItem>()))
+            {
+                _dnsStatus.Text = "A lista mudou durante o teste. Clique em \"Testar todos\" de novo.";
+                return;
+            }
+
             // quem não respondeu vai para o fim, quem respondeu mais rápido para o topo.
-            var order = _dnsList.Items.Cast<ListViewItem>()
+            var order = rows
                 .Select((it, i) => (it, m: measured[i], i))
                 .OrderBy(x => x.m is null || x.m.MedianMs is null ? 1 : 0)
                 .ThenBy(x => x.m?.MedianMs ?? 0)
