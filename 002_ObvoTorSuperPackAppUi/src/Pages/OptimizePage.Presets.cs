@@ -945,6 +945,7 @@ public sealed partial class OptimizePage
             // undone in one go.
             if (!string.IsNullOrEmpty(savedName))
                 _presets.RecordApplied(savedName, applied.Concat(svcOff.Select(TweakPresets.ServiceId)));
+            _commandsAt = Environment.TickCount64 - CommandsFreshMs;
             RefreshAll();
             // The cached service lists are updated without querying Windows again.
             foreach (var entry in svcOff)
@@ -1018,6 +1019,7 @@ public sealed partial class OptimizePage
                 reverted.Select(t => t.Id)
                     .Concat(p.Applied.Where(i => !TweakPresets.IsService(i) && FindCard(i) is { } c && c.Status != TweakStatus.Aplicado && reverted.All(t => t.Id != i)))
                     .Concat(svcApplied.Where(n => _services.StartOf(n) != 4).Select(TweakPresets.ServiceId)));
+            _commandsAt = Environment.TickCount64 - CommandsFreshMs;
             RefreshAll();
             foreach (var entry in svcBack)
                 SyncServiceStart(entry, true);

@@ -670,6 +670,7 @@ public sealed partial class OptimizePage : UserControl
     {
         // The refresh comes first so the statuses are current. SetNotice then replaces the counter
         // text.
+        if (t.Command is not null) _commandsAt = Environment.TickCount64 - CommandsFreshMs;
         RefreshAll();
         if (!r.Ok)
         {
