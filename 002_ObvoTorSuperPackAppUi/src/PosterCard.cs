@@ -102,7 +102,7 @@ public sealed class PosterCard : Control
         {
             // The hit area is grown 4 px per side (30×30 around the 22×22 star) so near misses
             // still toggle instead of activating the card.
-            if (ShowStar && StarRect.Inflate2(4).Contains(e.Location)) FavoriteToggled?.Invoke(this, EventArgs.Empty);
+            if (ShowStar && Tag.Length == 0 && StarRect.Inflate2(4).Contains(e.Location)) FavoriteToggled?.Invoke(this, EventArgs.Empty);
             else Activated?.Invoke(this, EventArgs.Empty);
         }
         base.OnMouseDown(e);
