@@ -48,7 +48,7 @@ internal sealed class RailPanel : Panel, IHighlightRail
     {
         base.OnLayout(levent);
         // Re-sync at the rest pose after a relayout (resize/grow) — only when NOT animating, so a live glide isn't cut.
-        if (_target != null && (_move == null || _move.Finished || _move.Cancelled))
+        if (_target is { Active: true } && (_move == null || _move.Finished || _move.Cancelled))
         {
             // Dropping the spent handle means a later layout doesn't keep checking it, and it
             // re-snaps to the target's current bounds.
