@@ -150,6 +150,8 @@ public sealed class AccountTests : IDisposable
         using var page = new FreeScriptsPage(scripts);
         Assert.Equal(new[] { "limpeza-rapida" }, page.ScriptIds);
         Assert.Equal("Apaga os temporários do usuário (lista do stand-in).", scripts.Scripts[0].Summary);
+        // The server turns a script off with "ativo": 0.
+        Assert.Empty(FreeScriptConfig.Apply(scripts.Scripts, FreeScriptConfig.Parse("{\"ok\":true,\"scripts\":{\"limpeza-rapida\":{\"ativo\":0}}}")));
 
         var ok = Wait(scripts.DownloadAsync(scripts.Scripts[0]));
         Assert.True(ok.Ok, ok.Message);
@@ -310,6 +312,11 @@ public sealed class AccountTests : IDisposable
             Assert.StartsWith("O PC reiniciou ou travou no meio do teste das", view.ErrorCard.Headline);
             Assert.Null(new TechRunMarker().Read());
         }
+
+        // The same interrupted test when Windows doesn't let the log be read: the page says so.
+        new TechRunMarker().Write(new TechRunMarker.Data { StartLocal = now.AddMinutes(-20), Title = "Processador" });
+        using (var view = new TechStabilityView(() => new NoSensors(), new UnreadableEvents()))
+            Assert.Equal("Não consegui ler o registro de erros do Windows", view.ErrorCard.Headline);
     }
 
     private sealed class MadeEvents(params RawWinEvent[] all) : IWinEventSource
@@ -317,6 +324,12 @@ public sealed class AccountTests : IDisposable
         public IReadOnlyList<RawWinEvent> Read(DateTime fromLocal, DateTime toLocal) =>
             all.Where(e => e.TimeLocal >= fromLocal && e.TimeLocal <= toLocal).ToList();
         public string LastError => null!;
+    }
+
+    private sealed class UnreadableEvents : IWinEventSource
+    {
+        public IReadOnlyList<RawWinEvent> Read(DateTime fromLocal, DateTime toLocal) => [];
+        public string LastError => "Acesso negado";
     }
 
     private sealed class NoSensors : ITechSensorSource

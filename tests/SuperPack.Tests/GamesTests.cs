@@ -30,6 +30,17 @@ public sealed class GamesTests : IDisposable
             Task.FromResult(new HttpResponseMessage(HttpStatusCode.NotFound));
     }
 
+    private sealed class CatalogueTimesOut : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage r, CancellationToken ct)
+        {
+            if (r.RequestUri!.Host == "api.steampowered.com") return Task.FromException<HttpResponseMessage>(new TaskCanceledException());
+            var jpeg = new byte[GameCoverService.MinImageBytes];
+            jpeg[0] = 0xFF; jpeg[1] = 0xD8;
+            return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(jpeg) });
+        }
+    }
+
     private sealed class NoMemoryPressure : IMemoryCleaner
     {
         public MemoryState Read() => new(8L << 30, 6L << 30, 0);
@@ -82,6 +93,11 @@ public sealed class GamesTests : IDisposable
         Assert.Same(g, view.Detail!.Game);
         view.CloseDetail();
         Assert.Null(view.Detail);
+
+        // The store catalogue times out: the cover still comes from the CDN.
+        SynchronizationContext.SetSynchronizationContext(null);
+        var slow = new GameCoverService(new CatalogueTimesOut(), Dir("covers-cdn"));
+        Assert.NotNull(slow.GetCoverPathAsync(g.Id, g.Name, g.SteamAppId).GetAwaiter().GetResult());
     }
 
     [Fact]

@@ -201,6 +201,11 @@ public sealed class MonitorTests : IDisposable
         Assert.Contains(cmp.Rows, r => r.Metric.Key == BenchMetrics.Processes);
         Assert.NotNull(cmp.Row(BenchMetrics.ScoreTotal));
         Assert.Equal(2, page.History.Load().Count);
+
+        // No startup programs is a real reading: that part is left out, not scored in the billions.
+        var none = new BenchSnapshot { Metrics = { [BenchMetrics.Processes] = 100, [BenchMetrics.Startup] = 0 } };
+        BenchScoring.Apply(none);
+        Assert.Equal(1000, none.Metrics[BenchMetrics.ScoreResp]);
     }
 
     [Fact]
@@ -251,6 +256,11 @@ public sealed class MonitorTests : IDisposable
         var report = SessionReportBuilder.Build(session);
         Assert.Equal(session.Fps.FpsPerSecond.Count, report.Fps.Count);
         Assert.Contains(report.Rows, r => r.Label == "FPS médio");
+
+        // A session history that can't be read is kept aside, not overwritten by the new session.
+        File.WriteAllText(Tmp("sessoes.json"), "{\"Sessions\":[{");
+        new GameSessionStore(Tmp("sessoes.json")).Add(session);
+        Assert.Equal("{\"Sessions\":[{", File.ReadAllText(Tmp("sessoes.json.bak")));
     }
 
     [Fact]

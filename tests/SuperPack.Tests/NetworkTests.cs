@@ -122,6 +122,7 @@ public sealed class NetworkTests : IDisposable
         var backup = Path.Combine(SolritraInfo.WorkDir, "..", "backups", "dns-backup.json");
         var hadBackup = File.Exists(backup);
         var factory = NetworkPage.CustomDnsFactory;
+        var measurer = NetworkPage.DnsMeasurer;
         NetworkPage.CustomDnsFactory = () => new DnsCustomStore(Path.Combine(_dir, "dns.json"));
         try
         {
@@ -141,6 +142,17 @@ public sealed class NetworkTests : IDisposable
             Click(page.DnsSaveButton);
             Assert.Contains(("Casa", "127.0.0.53", "", "Meus DNS"), page.DnsRows);
 
+            // A DNS saved while the test runs: the answers are not matched to the rebuilt list.
+            var answers = new TaskCompletionSource<bool>();
+            NetworkPage.DnsMeasurer = async (server, ct) => { await answers.Task; return new DnsMeasurement { Server = server, MedianMs = 10 }; };
+            var test = Call(page, "TestDnsAsync");
+            page.DnsName.Text = "Trabalho";
+            page.DnsPrimary.Text = "127.0.0.54";
+            Click(page.DnsSaveButton);
+            answers.SetResult(true);
+            await test;
+            Assert.Equal("A lista mudou durante o teste. Clique em \"Testar todos\" de novo.", page.DnsStatusText);
+
             page.DnsPrimary.Text = "1.1.1.1";
             page.DnsSecondary.Text = "1.0.0.1";
             await Call(page, "ApplyDnsAsync");
@@ -152,6 +164,7 @@ public sealed class NetworkTests : IDisposable
         finally
         {
             NetworkPage.CustomDnsFactory = factory;
+            NetworkPage.DnsMeasurer = measurer;
             if (!hadBackup) File.Delete(backup);
         }
     }

@@ -217,6 +217,12 @@ public sealed class OptimizeTests : IDisposable
         await page.UndoPresetAsync("Meu preset");
         Assert.Equal(3, Convert.ToInt32(_reg.Get(RegHive.LocalMachine, Svc + "RemoteRegistry", "Start")));
         Assert.Null(_reg.Get(RegHive.CurrentUser, @"System\GameConfigStore", "GameDVR_Enabled"));
+
+        // A presets file that can't be read is kept aside before the next change is saved over it.
+        var saved = File.ReadAllText(Tmp("presets.json"));
+        File.WriteAllText(Tmp("presets.json"), saved.Substring(0, saved.Length / 2));
+        page.TogglePreset("dvr");
+        Assert.Equal(saved.Substring(0, saved.Length / 2), File.ReadAllText(Tmp("presets.json.bak")));
     }
 
     // Job 4: Boost. A free task cleans the files made for it and reports what it freed; an advanced one asks for the plan.

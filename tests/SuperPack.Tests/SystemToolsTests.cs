@@ -297,6 +297,8 @@ public sealed class SystemToolsTests : IDisposable
         {
             using var page = new CpuZPage(null!);
             Assert.Contains(All(page).OfType<Label>(), l => l.Text.EndsWith("— pronto para uso"));
+            var heading = All(page).OfType<Label>().Single(l => l.Text == "ITENS PARA CONFERÊNCIA");
+            Assert.True(All(page).OfType<Label>().Single(l => l.Text.StartsWith("•  Processador")).Top >= heading.Bottom);
             var button = All(page).OfType<ModernButton>().Single(b => b.Text == "Gerar relatório");
             typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(button, [EventArgs.Empty]);
             PumpUntil(() => asked.Count > 0);
