@@ -1,7 +1,7 @@
 namespace ObvoTor.SuperPack.App.Ui;
 
 /// <summary>
-/// A 240-degree segmented ring gauge (rebuild's memory hero). Each segment
+/// A 240-degree segmented ring gauge. Each segment
 /// is its own line so end caps stay rounded and the fill colour rides
 /// the ramp; empty segments draw the track colour.
 /// <see cref="Fill"/> is clamped to 0..1.

@@ -1,11 +1,11 @@
 namespace ObvoTor.SuperPack.App.Ui;
 
 /// <summary>
-/// One row of the Home "Atalhos" card (rebuild's screens/home.jsx Shortcuts):
+/// One row of the Home "Atalhos" card:
 /// icon badge, bold title, muted subtitle, chevron; the whole row navigates.
 ///
-/// Owner-drawn like every other pack control, so keyboard support is explicit
-/// (rebuild's Atalhos footnote, P2-22): it is a focusable control with a
+/// Owner-drawn like every other pack control, so keyboard support is explicit:
+/// it is a focusable control with a
 /// push-button accessible role, and Enter/Space activate it.
 /// </summary>
 public sealed class ShortcutRow : Control

@@ -1,7 +1,7 @@
 namespace ObvoTor.SuperPack.App.Ui;
 
 /// <summary>
-/// Onboarding step indicator (rebuild's screens/onboarding.jsx StepDots):
+/// Onboarding step indicator:
 /// finished steps get a check, the current step fills accent with its
 /// number, upcoming steps stay neutral.
 /// </summary>

@@ -2,7 +2,7 @@ namespace ObvoTor.SuperPack.App.Ui;
 
 /// <summary>
 /// Headline gauge: CPU / memory. Null renders an honest "N/D" — the metric
-/// is never invented. <see cref="Tile"/> switches to rebuild's P1 hero tile
+/// is never invented. <see cref="Tile"/> switches to the hero tile
 /// (icon + caption + big number + gradient fill) while keeping the same
 /// Value/Unit/WarnAt API the memory view binds to.
 /// </summary>
@@ -26,12 +26,12 @@ public sealed class UsageBar : Control
 
     public string Unit { get; set; } = "%";
 
-    /// <summary>Heroicons key for the tile icon (P1-13): paged "performance",
+    /// <summary>Heroicons key for the tile icon: paged "performance",
     /// process-list "activity". Empty draws none.</summary>
     public string IconKey { get; set; } = "";
 
     /// <summary>
-    /// Reading level (percent) at which the hero tile warns (P1-12).
+    /// Reading level (percent) at which the hero tile warns.
     /// </summary>
     public double WarnAt { get; set; } = 90;
 

@@ -117,7 +117,7 @@ public sealed class OptimizeTests : IDisposable
         });
     }
 
-    // Job 1: Geral. A free-plan tweak is applied and reverted (registry written, then removed); a paid one asks for the plan.
+    // Geral. A free-plan tweak is applied and reverted (registry written, then removed); a paid one asks for the plan.
     [Fact]
     public void Geral_FreeTweakAppliesAndReverts_PaidTweakShowsThePrompt()
     {
@@ -150,7 +150,7 @@ public sealed class OptimizeTests : IDisposable
         Assert.Equal(TweakStatus.Off, paid.Status);
     }
 
-    // Job 2: startup programs. Locked on the free plan; the list shows a Run entry, and switched off it stays off the next time.
+    // Startup programs. Locked on the free plan; the list shows a Run entry, and switched off it stays off the next time.
     [Fact]
     public void Startup_RunEntryIsListed_AndSwitchedOffStaysOff()
     {
@@ -175,7 +175,7 @@ public sealed class OptimizeTests : IDisposable
         Assert.Contains("teste.exe", again.Command);
     }
 
-    // Job 3: services and presets. Locked on the free plan; a service is switched off and a saved preset is applied.
+    // Services and presets. Locked on the free plan; a service is switched off and a saved preset is applied.
     [Fact]
     public async Task ServicesAndPresets_SetAServiceAndApplyASavedPreset()
     {
@@ -225,7 +225,7 @@ public sealed class OptimizeTests : IDisposable
         Assert.Equal(saved.Substring(0, saved.Length / 2), File.ReadAllText(Tmp("presets.json.bak")));
     }
 
-    // Job 4: Boost. A free task cleans the files made for it and reports what it freed; an advanced one asks for the plan.
+    // Boost. A free task cleans the files made for it and reports what it freed; an advanced one asks for the plan.
     [Fact]
     public void Boost_FreeTaskFreesItsFiles_AdvancedTaskShowsThePrompt()
     {
@@ -259,7 +259,7 @@ public sealed class OptimizeTests : IDisposable
         finally { (BoostPage.TaskFactory, BoostPage.LogFactory) = (tasks, logs); }
     }
 
-    // Job 5: Restore. A point created with a name is listed; an empty name is not refused: it becomes "ponto manual".
+    // Restore. A point created with a name is listed; an empty name is not refused: it becomes "ponto manual".
     [Fact]
     public async Task Restore_CreatedPointIsListed()
     {
@@ -276,7 +276,7 @@ public sealed class OptimizeTests : IDisposable
         Assert.Equal("SuperPack - ponto manual", page.Rows[0].Point.Description);
     }
 
-    // Job 6: the wizard. Preparar extracts the pack beside the program; the run page then runs the steps to their end.
+    // The wizard. Preparar extracts the pack beside the program; the run page then runs the steps to their end.
     [Fact]
     public async Task Wizard_PrepareExtractsThePack_AndTheRunReachesTheEnd()
     {
@@ -315,7 +315,7 @@ public sealed class OptimizeTests : IDisposable
         Assert.Contains("reg.exe import", calls);
     }
 
-    // Job 7: --prepare from the command line: 0 with a pack beside the run (progress printed), 2 without one.
+    // --prepare from the command line: 0 with a pack beside the run (progress printed), 2 without one.
     [Fact]
     public void Prepare_CommandLine_ExitsZeroWithAPack_AndTwoWithout()
     {

@@ -58,8 +58,8 @@ public sealed class GameSessionTable
         // o quadro (lógica, comandos ao driver), GPU = processar o quadro. Em resolução
         // maior sobe o tempo de GPU e, se passar da CPU, o FPS segue a placa.
         Add("CPU ocupada por quadro (mediana)", "ms", 2, true, f => f.Latency?.CpuBusyMedMs, 8.0);
-        // Only this row passes sensor as true through the positional arguments, so it gets
-        // verdicts but no best-session marker.
+        // This row passes neutral as true through the positional arguments: it is only
+        // informative, so every verdict is Same.
         Add("GPU ocupada por quadro (mediana)", "ms", 2, true, f => f.Latency?.GpuBusyMedMs, 8.0, false, true);
         // Sensores: nenhuma fica "MELHOR" — calor alto não é bom nem ruim sem o corte de referência do chip
         Add("Temperatura máxima da CPU", "°C", 0, lowerBetter: true,
