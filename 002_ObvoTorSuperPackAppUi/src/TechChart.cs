@@ -84,14 +84,14 @@ public sealed class TechChart : DashControl
         if (_pts.Count < 2)
         {
             Text(g, "Os gráficos aparecem quando o teste começa.", sub, Theme.TextMuted,
-                new RectangleF(P(16), P(38), Width - P(32), P(40)));
+                new RectangleF(P(16), P(HeaderH), Width - P(32), P(40)));
             return;
         }
         // The time axis spans at least 5 seconds, so a run with a few close samples is not
         // stretched across the full width and t1 - t0 is never zero.
         double t0 = _pts[0].T, t1 = Math.Max(t0 + 5, _pts[^1].T);
         var series = VisibleSeries();
-        float y = P(38);
+        float y = P(HeaderH);
         foreach (var s in series)
         {
             var area = new RectangleF(P(16), y + P(20), Width - P(32) - P(110), P(PanelH) - P(30));

@@ -487,8 +487,7 @@ public sealed class ClipEngine : IDisposable
         try
         {
             if (seconds <= 0 || new FileInfo(ts).Length == 0) return ClipResult.Fail("A gravação ficou vazia (parou antes do primeiro pedaço).", recording: true);
-            var res = Finish(ts, this._settings().Normalized(), "Gravação", seconds, recording: true);
-            return res;
+            return Finish(ts, this._settings().Normalized(), "Gravação", seconds, recording: true);
         }
         finally { try { File.Delete(ts); } catch { } }
     }

@@ -238,7 +238,7 @@ public sealed class NvapiDrs : INvidiaDrs, IDisposable
 
     // The application struct shapes the driver may expect, newest first: the size, and the
     // version word the driver checks, which is that size with the struct version in its high word.
-    private static readonly (int, uint)[] AppShapes = { (20492, 20492 | 0x50000u), (20492, 20492 | 0x40000u), (16396, 16396 | 0x40000u), (16392, 16392 | 0x30000u), (12296, 12296 | 0x20000u) };
+    private static readonly (int, uint)[] AppShapes = { (20492, 20492 | 0x50000u), (20492, 20492 | 0x40000u), (AppSizeV4, AppSizeV4 | 0x40000u), (16392, 16392 | 0x30000u), (12296, 12296 | 0x20000u) };
     private int _appShape = -1;
 
     public DrsProfile? FindByName(string profileName)

@@ -32,8 +32,7 @@ public sealed class MonitorSettingsStore
         try
         {
             // Valor que não cabe em int (ex.: UInt32 grande) vira null (automático).
-            var v = Convert.ToInt32(raw);
-            return v;
+            return Convert.ToInt32(raw);
         }
         catch
         {

@@ -137,7 +137,7 @@ public static class TechOptimization
         {
             Id = "timer",
             Kind = TechOptKind.TimerHelper,
-            Ids = new[] { "timer-resolution" },
+            Ids = new[] { TimerTweakId },
             Title = "Relógio do Windows em 0,5 ms (sem o SuperPack aberto)",
             Description = "Faz o mesmo que o ISLC: o relógio do Windows bate a cada 0,5 ms em " +
                           "vez de 15,6 ms, e os jogos e o mouse respondem de forma mais " +

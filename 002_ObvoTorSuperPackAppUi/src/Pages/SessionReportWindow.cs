@@ -188,7 +188,7 @@ public sealed class SessionReportWindow : Form
         var rightY = y;
 
         _chart.SetBounds(left, leftY, leftW, 340);
-        leftY += 340 + 14;
+        leftY += 340 + Gap;
         _rows.SetBounds(left, leftY, leftW, _rows.WantedHeight);
         leftY += _rows.WantedHeight;
 
@@ -196,7 +196,7 @@ public sealed class SessionReportWindow : Form
         _stats.SetBounds(right, rightY, rightW, statsH);
         rightY += statsH + Gap;
         _alerts.SetBounds(right, rightY, rightW, 250);
-        rightY += 250 + 14;
+        rightY += 250 + Gap;
         _procs.SetBounds(right, rightY, rightW, 350);
         rightY += 350;
 
