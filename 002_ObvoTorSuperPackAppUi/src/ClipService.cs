@@ -88,7 +88,7 @@ public sealed class ClipService : IDisposable
     {
         Message = null;
         var game = GameExe is null ? null : ClipTargets.ForExe(GameExe, GameName ?? "Jogo");
-        var target = ClipTargets.WithChosenMonitor(game ?? ClipTargets.Screen0(), Settings);
+        var target = ClipTargets.WithChosenMonitor(game ?? ClipTargets.PrimaryScreen(), Settings);
         return Task.Run(() => Engine.Start(target));
     }
 

@@ -81,7 +81,7 @@ public static class ClipTargets
 
     /// <summary>A tela primária do Windows, com o índice dela entre as telas
     /// e a sua resolução.</summary>
-    public static ClipTarget Screen0(string name = "Tela")
+    public static ClipTarget PrimaryScreen(string name = "Tela")
     {
         // If PrimaryScreen is null, the first screen is used, and its index is looked up again so
         // MonitorIndex matches AllScreens.

@@ -140,5 +140,5 @@ public sealed class HealthDetailsPanel : UserControl
         Focus();
     }
 
-    public void Hide2() => Visible = false;
+    public void ClosePanel() => Visible = false;
 }

@@ -102,7 +102,7 @@ public sealed class PosterCard : Control
         {
             // The hit area is grown 4 px per side (30×30 around the 22×22 star) so near misses
             // still toggle instead of activating the card.
-            if (ShowStar && Tag.Length == 0 && StarRect.Inflate2(4).Contains(e.Location)) FavoriteToggled?.Invoke(this, EventArgs.Empty);
+            if (ShowStar && Tag.Length == 0 && StarRect.Inflated(4).Contains(e.Location)) FavoriteToggled?.Invoke(this, EventArgs.Empty);
             else Activated?.Invoke(this, EventArgs.Empty);
         }
         base.OnMouseDown(e);
@@ -297,5 +297,5 @@ internal static class RectExtensions
     /// <summary>
     /// r is a copy, so the caller's rectangle is left unchanged.
     /// </summary>
-    public static Rectangle Inflate2(this Rectangle r, int by) { r.Inflate(by, by); return r; }
+    public static Rectangle Inflated(this Rectangle r, int by) { r.Inflate(by, by); return r; }
 }

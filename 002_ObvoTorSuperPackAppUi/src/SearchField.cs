@@ -28,7 +28,7 @@ public sealed class SearchField : Control
     /// <summary>
     /// Raised when the inner TextBox gets focus; the control's own focus events are not involved.
     /// </summary>
-    public event Action? Focused2;
+    public event Action? BoxFocused;
     public event Action? Blurred;
 
     public SearchField()
@@ -44,7 +44,7 @@ public sealed class SearchField : Control
         _box.PlaceholderText = "Procurar…";
         _box.MaxLength = 60;
         _box.TextChanged += (_, _) => { QueryChanged?.Invoke(_box.Text); Invalidate(); };
-        _box.GotFocus += (_, _) => { _focused = true; Invalidate(); Focused2?.Invoke(); };
+        _box.GotFocus += (_, _) => { _focused = true; Invalidate(); BoxFocused?.Invoke(); };
         _box.LostFocus += (_, _) => { _focused = false; Invalidate(); Blurred?.Invoke(); };
         // Marking these keys as input keys sends them to KeyDown instead of letting the form use
         // them for dialog navigation.

@@ -606,7 +606,7 @@ public sealed class SettingsOverlay : Control
     public void SelectTab(int i) { _tabs.SelectedIndex = i; ShowTab(i); }
     public IReadOnlyList<SettingToggle> Toggles => new[] { _tAutostart, _tWidget, _tMinimized, _tMinOnGame, _tMinMonitoring, _tTray };
     public ModernButton SaveButton => _save;
-    public ModernButton CancelButton2 => _cancel;
+    public ModernButton CancelButton => _cancel;
     public string StatusText => _status.Text;
     public Rectangle CardBounds => _card.Bounds;
     /// <summary>

@@ -127,18 +127,18 @@ internal sealed class BenchTable : Control
                      .Concat(_cmp.After.Notes.Select(x => "Depois: " + x))
                      .Concat(_cmp.Warnings))
             {
-                cell2(g, Font, Theme.StatusWarning, left, y, col, "⚠ " + note);
+                DrawNoteLine(g, Font, Theme.StatusWarning, left, y, col, "⚠ " + note);
                 y += 24;
             }
             foreach (var c in _cmp.ConfigChanges)
             {
-                cell2(g, Font, Theme.TextMuted, left, y, col, "Ajuste mudou — " + c.Name + ": " + c.Before + " → " + c.After);
+                DrawNoteLine(g, Font, Theme.TextMuted, left, y, col, "Ajuste mudou — " + c.Name + ": " + c.Before + " → " + c.After);
                 y += 24;
             }
         }
     }
 
-    private static void cell2(Graphics g, Font f, Color c, int x, int y, int cw, string t)
+    private static void DrawNoteLine(Graphics g, Font f, Color c, int x, int y, int cw, string t)
         => TextRenderer.DrawText(g, t, f, new Rectangle(x, y, cw, 24), c,
             TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine);
 }

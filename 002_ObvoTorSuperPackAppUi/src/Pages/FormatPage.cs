@@ -236,7 +236,7 @@ public sealed class FormatPage : UserControl
     public ModernButton DiagnoseButton => _diagBtn;
     public ModernButton BackupButton => _backupBtn;
     public ModernButton PrepareButton => _prepare;
-    public ModernButton CancelButton2 => _cancel;
+    public ModernButton CancelButton => _cancel;
     public ModernButton RebootButton => _reboot;
     public ModernButton CleanupButton => _cleanup;
     public ModernButton RestoreDriversButton => _restoreDrivers;

@@ -36,7 +36,7 @@ public sealed class RestorePage : UserControl
     private readonly Label _empty;
     private readonly FlowLayoutPanel _list;
     private readonly List<RestoreRow> _rows = new();
-    private string _notice0 = "";
+    private string _noticeText = "";
     private bool _busy;
     private bool _loaded;
     private bool _refreshing;
@@ -261,7 +261,7 @@ public sealed class RestorePage : UserControl
 
     private void SetNotice(string text, bool ok)
     {
-        _notice0 = text;
+        _noticeText = text;
         _notice.Text = text;
         _notice.ForeColor = text.Length == 0
             ? Theme.TextMuted

@@ -241,8 +241,8 @@ public sealed class StartPage : UserControl
         _hSeeAll.Click += (_, _) => { if (_health is not null) _hDetails.Open(_health); };
         _hero.Controls.Add(_hSeeAll);
 
-        _hDetails.CloseRequested += () => _hDetails.Hide2();
-        _hDetails.Navigate += key => { _hDetails.Hide2(); _navigate(key); };
+        _hDetails.CloseRequested += () => _hDetails.ClosePanel();
+        _hDetails.Navigate += key => { _hDetails.ClosePanel(); _navigate(key); };
         Controls.Add(_hDetails);
 
         _deltaTimer.Tick += (_, _) => { _deltaTimer.Stop(); _hDelta.Visible = false; };
