@@ -123,7 +123,7 @@ public sealed class HealthDetailsPanel : UserControl
             // Every section header except the first gets an extra 14-pixel gap above it.
             if (c is HealthSectionHeader) y += y > 4 ? 14 : 0;
             c.SetBounds(Margin, y + _scroll.AutoScrollPosition.Y, contentWidth, c.Height);
-            y += c.Height + (c is HealthSectionHeader ? 6 : 6);
+            y += c.Height + 6;
         }
         // Sets the scroll height to the content height plus a 20-pixel bottom margin.
         _scroll.AutoScrollMinSize = new Size(0, y + 20);
