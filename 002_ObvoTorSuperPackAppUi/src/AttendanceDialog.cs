@@ -106,14 +106,14 @@ public sealed class AttendanceDialog : Form
 
         // The timer refresh passes no keepStatus, so within 5 s it replaces any message from
         // Unlock, Conclude or Copy with the session state.
-        _tick.Tick += (_, _) => Refresh2();
-        Shown += (_, _) => { Refresh2(); _tick.Start(); };
+        _tick.Tick += (_, _) => RefreshView();
+        Shown += (_, _) => { RefreshView(); _tick.Start(); };
         // The timer is disposed both here and in Dispose; Dispose is safe to call twice.
         FormClosed += (_, _) => _tick.Dispose();
 
         // Sets the initial state before the form is shown; Shown refreshes again right before the
         // timer starts.
-        Refresh2();
+        RefreshView();
     }
 
     private static void StyleBox(TextBox t, Point at, Size size)
@@ -162,7 +162,7 @@ public sealed class AttendanceDialog : Form
             Changed?.Invoke();
         }
         // keepStatus keeps the service's message visible and only updates the Conclude button.
-        Refresh2(keepStatus: true);
+        RefreshView(keepStatus: true);
     }
 
     private void Conclude()
@@ -173,14 +173,14 @@ public sealed class AttendanceDialog : Form
         SetStatus(had ? "Atendimento concluído: o modo técnico foi trancado neste PC." : "O modo técnico já estava trancado.", false);
         // Raised even when nothing was active; listeners must tolerate a no-op change.
         Changed?.Invoke();
-        Refresh2(keepStatus: true);
+        RefreshView(keepStatus: true);
     }
 
     /// <summary>
     /// Conclude is enabled only while a session is current, so an expired session disables it on
     /// the next tick.
     /// </summary>
-    public void Refresh2(bool keepStatus = false)
+    public void RefreshView(bool keepStatus = false)
     {
         var cur = _svc.Current;
         if (!keepStatus)

@@ -27,13 +27,13 @@ public sealed class ClipsPage : UserControl
 
     /// <summary>
     /// Seconds and SecondsText are parallel: chip i of "Quanto guardar" stores Seconds[i], and
-    /// Refresh2 maps back with IndexOf, so a saved value missing from this array leaves no chip
+    /// RefreshView maps back with IndexOf, so a saved value missing from this array leaves no chip
     /// lit.
     /// </summary>
     private static readonly int[] Seconds = { 15, 30, 60, 120, 180, 300 };
     private static readonly string[] SecondsText = { "15 s", "30 s", "1 min", "2 min", "3 min", "5 min" };
     /// <summary>
-    /// Index order must match the "Qualidade" chip labels (Leve, Equilibrada, Alta); Refresh2
+    /// Index order must match the "Qualidade" chip labels (Leve, Equilibrada, Alta); RefreshView
     /// relies on the same order to light the chip back.
     /// </summary>
     private static readonly string[] QualityKeys = { "leve", "equilibrado", "alta" };
@@ -89,7 +89,7 @@ public sealed class ClipsPage : UserControl
     private readonly System.Windows.Forms.Timer _tick = new() { Interval = 1000 };
     /// <summary>
     /// _loading keeps a second gallery load from starting while one runs; _binding stops Save and
-    /// toggle handlers from writing back while Refresh2 pushes settings into the controls;
+    /// toggle handlers from writing back while RefreshView pushes settings into the controls;
     /// _loadingMics does the same for the mic combo.
     /// </summary>
     private bool _loading, _binding, _loadingMics;
@@ -153,9 +153,9 @@ public sealed class ClipsPage : UserControl
         _install.Click += async (_, _) =>
         {
             await _svc.InstallFfmpegAsync(null);
-            // Refresh2 rather than only the gallery, because a finished install changes which
+            // RefreshView rather than only the gallery, because a finished install changes which
             // buttons are visible.
-            Ui(Refresh2);
+            Ui(RefreshView);
         };
 
         _cardSettings = Card();
@@ -289,7 +289,7 @@ public sealed class ClipsPage : UserControl
             if (Visible)
             {
                 _tick.Start();
-                Refresh2();
+                RefreshView();
                 LoadGallery();
             }
             else
@@ -311,7 +311,7 @@ public sealed class ClipsPage : UserControl
             StopPreview();
         };
 
-        Refresh2();
+        RefreshView();
         LoadGallery();
     }
 
@@ -350,7 +350,7 @@ public sealed class ClipsPage : UserControl
 
     public IReadOnlyList<Chip> ChipsOf(string group) => _groups.First(g => g.Name == group).Chips;
 
-    public void Refresh2()
+    public void RefreshView()
     {
         // While _binding is set, setting Checked and Value raises change events that must not
         // save; finally clears it even if a setter throws.
@@ -795,14 +795,14 @@ public sealed class ClipsPage : UserControl
     private void OnServiceChanged()
     {
         if (IsDisposed) return;
-        Refresh2();
+        RefreshView();
     }
 
     private async Task OnToggleAsync()
     {
         if (_svc.Engine.Running) await _svc.StopCaptureAsync();
         else await _svc.StartCaptureAsync();
-        Ui(Refresh2);
+        Ui(RefreshView);
     }
 
     private static RoundedPanel Card() => new() { Radius = 18, BackColor = Theme.Surface, BorderColor = Theme.Border };
@@ -853,7 +853,7 @@ public sealed class ClipsPage : UserControl
             var c = new Chip(labels[i]) { Name = "chip-" + name + "-" + labels[i], BackColor = Theme.Surface };
             c.Click += (_, _) =>
             {
-                // The clicked chip is lit at once, before the save and the Refresh2 that follows
+                // The clicked chip is lit at once, before the save and the RefreshView that follows
                 // it.
                 foreach (var o in chips) o.On = ReferenceEquals(o, c);
                 on(idx);
@@ -876,7 +876,7 @@ public sealed class ClipsPage : UserControl
             BackColor = Theme.Surface,
             Name = "toggle-" + title,
         };
-        // Changes made by Refresh2 while binding are ignored, so loading settings never saves them
+        // Changes made by RefreshView while binding are ignored, so loading settings never saves them
         // again.
         t.CheckedChanged += (_, _) => { if (!_binding) on(t.Checked); };
         _cardSettings.Controls.Add(t);
@@ -932,11 +932,11 @@ public sealed class ClipsPage : UserControl
 
     private void Save(ClipSettings s)
     {
-        // Blocks a save loop: Refresh2 sets controls, which raise events that would call Save
+        // Blocks a save loop: RefreshView sets controls, which raise events that would call Save
         // again.
         if (_binding) return;
         _svc.Apply(s);
-        Refresh2();
+        RefreshView();
     }
 
     // --- layout ---

@@ -189,12 +189,12 @@ public sealed class GameNvidiaView : WF.UserControl
         driverCard.Controls.Add(_extraNote);
         // Read the driver again each time the page is shown, because the profile may have changed
         // elsewhere while the page was hidden.
-        VisibleChanged += (_, _) => { if (Visible) Refresh2(); };
-        Refresh2();
+        VisibleChanged += (_, _) => { if (Visible) RefreshView(); };
+        RefreshView();
     }
 
     /// <summary>Atualiza a leitura.</summary>
-    public void Refresh2()
+    public void RefreshView()
     {
         // Without an exe path there is no driver profile to look up, so the service is never
         // called and every control is turned off.

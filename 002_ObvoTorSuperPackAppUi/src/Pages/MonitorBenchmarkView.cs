@@ -156,7 +156,7 @@ public sealed class MonitorBenchmarkView : UserControl
     public void Reload()
     {
         _session = _store.Load();
-        Refresh2();
+        RefreshView();
     }
 
     private void SetDuration(bool oneMinute)
@@ -169,7 +169,7 @@ public sealed class MonitorBenchmarkView : UserControl
         _c60.On = oneMinute;
     }
 
-    private void Refresh2()
+    private void RefreshView()
     {
         var before = _session.Before;
         var after = _session.After;
@@ -327,7 +327,7 @@ public sealed class MonitorBenchmarkView : UserControl
     public async Task StartAsync()
     {
         // Reentrancy guard. A second click or an outside caller cannot start a run while one is
-        // pending, because the button's Enabled state is only refreshed by Refresh2.
+        // pending, because the button's Enabled state is only refreshed by RefreshView.
         if (_busy) return;
         // "Antes" até que exista um antes. Assim medir de novo não regrava o
         // antes e a comparação não vira zero.
@@ -335,7 +335,7 @@ public sealed class MonitorBenchmarkView : UserControl
         var seconds = _oneMinute ? 60 : 30;
 
         _busy = true;
-        Refresh2();
+        RefreshView();
         SetNotice("Teste em andamento: a cena abriu numa janela. Esc cancela.", true);
 
         // Peak temperatures stay null unless the monitor reports a reading. A null here turns into
@@ -360,10 +360,10 @@ public sealed class MonitorBenchmarkView : UserControl
             result.MaxGpuTemp = maxGpu;
             if (intoBefore) _session.Before = result; else _session.After = result;
             _store.Save(_session);
-            // _busy is cleared before Refresh2 so the refresh re-enables the button and chips. The
+            // _busy is cleared before RefreshView so the refresh re-enables the button and chips. The
             // finally block repeats this for every exit path.
             _busy = false;
-            Refresh2();
+            RefreshView();
             var side = intoBefore ? "ANTES" : "DEPOIS";
             // The runner's Note is shown only when the verdict is not Usable. A usable run always
             // gets the FPS summary, and the notice turns green only in that case.
@@ -378,13 +378,13 @@ public sealed class MonitorBenchmarkView : UserControl
             // A cancelled run reaches neither the session assignment nor Save, so the stored ANTES
             // and DEPOIS stay as they were.
             _busy = false;
-            Refresh2();
+            RefreshView();
             SetNotice("Teste cancelado. Nada foi salvo.", false);
         }
         catch (Exception ex)
         {
             _busy = false;
-            Refresh2();
+            RefreshView();
             SetNotice("Não foi possível rodar a cena de teste: " + ex.Message, false);
         }
         finally
@@ -406,7 +406,7 @@ public sealed class MonitorBenchmarkView : UserControl
         // A fresh session is saved right away, so a reload after a reset shows no ANTES or DEPOIS.
         _session = new SceneSession();
         _store.Save(_session);
-        Refresh2();
+        RefreshView();
         // Clearing the notice also collapses its row through LayoutAll.
         SetNotice("", true);
     }

@@ -648,7 +648,7 @@ namespace ObvoTor.SuperPack.App.Ui.Pages
 
         // A referência é que o default da comparação, que por sua vez é o que a apresentação mostra:
         // um evento só atualiza as três coisas, para elas não mostrarem respostas diferentes.
-        private void Refresh2() => RebuildSessions();
+        private void RefreshView() => RebuildSessions();
 
         private void TogglePick(string id)
         {

@@ -42,20 +42,20 @@ public sealed class OptimizationFlowPage : UserControl
             if (!Confirm("Isso limpará somente o andamento deste fluxo.\n\nContinuar?"))
                 return;
             WorkflowProgress.Reset();
-            Refresh2();
+            RefreshView();
         }));
         Controls.Add(row);
         Controls.Add(footer);
         Controls.Add(_summary);
         Controls.Add(title);
-        Refresh2();
+        RefreshView();
     }
 
     protected override void OnVisibleChanged(EventArgs e)
     {
         base.OnVisibleChanged(e);
         if (Visible)
-            Refresh2();
+            RefreshView();
     }
 
     private RoundedPanel BuildCleanCard()
@@ -189,7 +189,7 @@ public sealed class OptimizationFlowPage : UserControl
         {
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("powershell.exe", "-NoProfile -ExecutionPolicy Bypass -WindowStyle Hidden -Command \"irm 'https://christitus.com/win' | iex\"") { UseShellExecute = false, CreateNoWindow = true });
             WorkflowProgress.SaveStep(0, "WINUTIL ABERTO");
-            Refresh2();
+            RefreshView();
         }
         catch (Exception ex) { Warn("Não foi possível abrir o WinUtil.\n" + ex.Message); }
     }
@@ -216,7 +216,7 @@ public sealed class OptimizationFlowPage : UserControl
             Warn("O Windows não criou o ponto. Verifique a Proteção do Sistema.");
     }
 
-    private void Refresh2()
+    private void RefreshView()
     {
         RefreshPrepare();
         RefreshClean();

@@ -152,12 +152,12 @@ public sealed class TechToolsView : UserControl
         Resize += (_, _) => LayoutAll();
         // Statuses are rechecked on every show, since preparing happens on another tab and
         // shortcuts can change outside the app while this tab is hidden.
-        VisibleChanged += (_, _) => { if (Visible) Refresh2(); };
+        VisibleChanged += (_, _) => { if (Visible) RefreshView(); };
 
-        Refresh2();
+        RefreshView();
     }
 
-    public void Refresh2()
+    public void RefreshView()
     {
         var sc = new TechToolShortcuts();
         foreach (var tool in TechTools.All)
@@ -226,9 +226,9 @@ public sealed class TechToolsView : UserControl
         {
             SetNotice((made.Count > 0 ? "Colocados: " + string.Join(", ", made) + ". " : "") + string.Join(" ", blocked), warn: true, success: false);
         }
-        // Refresh2 updates the row statuses and button states, and its LayoutAll resizes the
+        // RefreshView updates the row statuses and button states, and its LayoutAll resizes the
         // notice to the text just set.
-        Refresh2();
+        RefreshView();
     }
 
     private void OpenTool(TechTool t)
@@ -275,7 +275,7 @@ public sealed class TechToolsView : UserControl
             SetNotice("Não consegui remover: " + string.Join(" ", blocked), warn: true, success: false);
         }
         // Same as after Put: statuses, buttons and notice height are refreshed together.
-        Refresh2();
+        RefreshView();
     }
 
     private void SetNotice(string text, bool warn, bool success)
