@@ -188,7 +188,7 @@ public sealed class SessionReportWindow : Form
         var rightY = y;
 
         _chart.SetBounds(left, leftY, leftW, 340);
-        leftY += 340 + 14;
+        leftY += 340 + Gap;
         _rows.SetBounds(left, leftY, leftW, _rows.WantedHeight);
         leftY += _rows.WantedHeight;
 
@@ -196,14 +196,14 @@ public sealed class SessionReportWindow : Form
         _stats.SetBounds(right, rightY, rightW, statsH);
         rightY += statsH + Gap;
         _alerts.SetBounds(right, rightY, rightW, 250);
-        rightY += 250 + 14;
+        rightY += 250 + Gap;
         _procs.SetBounds(right, rightY, rightW, 350);
         rightY += 350;
 
         // The canvas height follows the taller column plus the bottom border, so the body's scroll
         // range covers every card.
         var height = Math.Max(leftY, rightY) + Margin;
-        _canvas.SetBounds(0, 0, viewport, height);
+        _canvas.SetBounds(_body.AutoScrollPosition.X, _body.AutoScrollPosition.Y, viewport, height);
         ScrollExtent.Set(_body, height);
     }
 }
