@@ -13,13 +13,13 @@ internal static class ReportPaint
     public static readonly Color Amber = Theme.StatusWarning;
 
     /// <summary>
-    /// Only Ready and Warning have their own colors; any other tone gets the warning color.
+    /// Only Ready and Warning have their own colors; any other tone gets the danger color.
     /// </summary>
     public static Color ToneColor(ReportTone t) => t switch
     {
         ReportTone.Ready => Theme.StatusOk,
-        ReportTone.Warning => Theme.StatusDanger,
-        _ => Theme.StatusWarning,
+        ReportTone.Warning => Theme.StatusWarning,
+        _ => Theme.StatusDanger,
     };
 
     /// <summary>Card padrão de seção do boletim (fundo escuro + borda).</summary>

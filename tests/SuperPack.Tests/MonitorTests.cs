@@ -257,6 +257,14 @@ public sealed class MonitorTests : IDisposable
         Assert.Equal(session.Fps.FpsPerSecond.Count, report.Fps.Count);
         Assert.Contains(report.Rows, r => r.Label == "FPS médio");
 
+        // A program busy in the background makes it a warning, and the report window paints its banner amber, not red.
+        session.Processes.Add(new SessionProcessRecord { Name = "atualizador.exe", AvgCpu = 20, Background = true });
+        using (var window = new SessionReportWindow(session))
+        {
+            Assert.Equal(ReportTone.Warning, window.Banner.Tone);
+            Assert.Equal(Theme.StatusWarning, ReportPaint.ToneColor(window.Banner.Tone));
+        }
+
         // A session history that can't be read is kept aside, not overwritten by the new session.
         File.WriteAllText(Tmp("sessoes.json"), "{\"Sessions\":[{");
         new GameSessionStore(Tmp("sessoes.json")).Add(session);
