@@ -110,6 +110,15 @@ public sealed class ShellTests : IDisposable
         Assert.InRange(home.Health!.Score, 0, 100);
         Assert.NotEqual("Calculando a saúde do seu PC…", home.HealthHeadline);
         Assert.NotEmpty(home.Suggestions);
+
+        // At 1000 pixels the cards stand in two columns, each too narrow for two columns of "Seu PC": no caption
+        // runs under a value, and the resize releases the session rows it builds again.
+        var sessionRows = home.Cards[3].Controls.Cast<Control>().First(c => c.GetType() == typeof(Panel)).Controls.Cast<Control>().ToList();
+        home.Size = new Size(1000, 800);
+        var pc = home.Cards[6].Controls.OfType<Label>().ToList();
+        Assert.DoesNotContain(pc, a => pc.Any(b => a != b && a.Bounds.IntersectsWith(b.Bounds)));
+        Assert.All(sessionRows, c => Assert.True(c.IsDisposed));
+
         var row = home.IssueRows.First(r => r.Issue!.Target.StartsWith("n-"));
         Click(row);
         Assert.Equal(row.Issue!.Target, shell.CurrentKey);

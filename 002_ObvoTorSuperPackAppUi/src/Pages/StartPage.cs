@@ -601,6 +601,7 @@ public sealed class StartPage : UserControl
 
     private void UpdateSessions()
     {
+        foreach (var c in _sessionList.Controls.Cast<Control>().ToList()) { c.Font.Dispose(); c.Dispose(); }
         _sessionList.Controls.Clear();
         _sessionTitles.Clear();
         var all = _data.Sessions();
@@ -1087,14 +1088,17 @@ public sealed class StartPage : UserControl
             var row = cw >= 520 ? i / 2 : i;
             var x = 24 + col * (bw / 2);
             var y = 62 + row * 48;
-            // In the single column each entry takes 28 pixels, overriding the 48-pixel rows of the
-            // two-column grid.
+            // In the single column each entry takes one 28-pixel line, overriding the 48-pixel rows
+            // of the two-column grid. A value under its caption needs 36 pixels, so there the value
+            // sits beside its caption, `beside` pixels in.
+            var beside = cw < 520 ? 120 : 0;
             if (cw < 520) y = 58 + i * 28;
-            _pcLabels[i].SetBounds(x, y, bw / (cw >= 520 ? 2 : 1) - 8, 16);
-            _pcValues[i].SetBounds(x, y + 16, bw / (cw >= 520 ? 2 : 1) - 8, 20);
+            _pcLabels[i].SetBounds(x, beside > 0 ? y + 3 : y, (beside > 0 ? beside : bw / 2) - 8, 16);
+            _pcValues[i].SetBounds(x + beside, beside > 0 ? y : y + 16, bw / (cw >= 520 ? 2 : 1) - 8 - beside, 20);
         }
         // Session labels are built at the list's width at build time, so they are rebuilt after
-        // every resize to follow the new column.
+        // every resize to follow the new column. The old ones and their fonts are released first.
+        foreach (var c in _sessionList.Controls.Cast<Control>().ToList()) { c.Font.Dispose(); c.Dispose(); }
         _sessionList.Controls.Clear();
         UpdateSessions();
     }
